@@ -1,0 +1,20 @@
+using System;
+
+namespace BelnoRio.Messaging
+{
+    /// <summary>
+    /// Adds no state of its own. ErrorCode is null unless the three-argument constructor is used.
+    /// </summary>
+    [Serializable()]
+    public class InvalidDestinationException : MessageException
+    {
+
+        public InvalidDestinationException(String reason, String errorCode, Exception innerException) : base(reason, errorCode,innerException)
+        {
+        }
+
+        public InvalidDestinationException(String reason) : base(reason)
+        {
+        }
+    }
+}

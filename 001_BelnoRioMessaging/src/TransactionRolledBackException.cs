@@ -1,0 +1,20 @@
+using System;
+
+namespace BelnoRio.Messaging
+{
+    /// <summary>
+    /// Adds no state of its own. ErrorCode is set only by the three-argument constructor.
+    /// </summary>
+    [Serializable()]
+    public class TransactionRolledBackException: MessageException
+    {
+
+        public TransactionRolledBackException(String reason, String errorCode, Exception innerException) : base(reason, errorCode, innerException)
+        {
+        }
+
+        public TransactionRolledBackException(String reason) : base(reason)
+        {
+        }
+    }
+}

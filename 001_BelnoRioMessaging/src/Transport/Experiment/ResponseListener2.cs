@@ -1,0 +1,13 @@
+namespace BelnoRio.Messaging.Transport.Experiment
+{
+    /// <summary>
+    /// handle the result of a two way asynchronous subrequest
+    /// </summary>
+    class ResponseListener2 : ITwoWayResponseListener
+    {
+        public void OnResponse(IReceivedOneWay rr)
+        {
+            PingExample.HandleResponse(" AsyncResponse", rr.GetRequest());
+        }
+    }
+} // end of namespace

@@ -1,0 +1,208 @@
+namespace BelnoRio.Messaging.Transport.T3Client
+{
+	internal sealed class T3JVMID
+	{
+		private const long serialVersionUID = -2573312136796037590L;
+
+		internal const int INVALID_PORT = -1;
+		private const long INVALID_DIFFERENTIATOR = 0L;
+
+		internal const byte HAS_HOST_ADDRESS = 0x01;
+		private const byte HAS_ROUTER = 0x02;
+		private const byte HAS_CLUSTER_ADDRESS = 0x04;
+		internal const byte HAS_DOMAIN_NAME = 0x08;
+		internal const byte HAS_SERVER_NAME = 0x10;
+		internal const byte HAS_DNS_NAME = 0x20;
+		private const byte HAS_CHANNEL = 0x40;
+
+		// Values for ObjectStreamClass.flags.
+		private const byte SC_BLOCK_DATA = 0x08;
+		private const byte SC_EXTERNALIZABLE = 0x04;
+
+		private const short STREAM_VERSION = 5;
+
+		private const string className = "belnorio.rjvm.JVMID";
+
+		private byte flags;
+		private string hostAddress;
+		private long differentiator;
+		private int rawAddress;
+		private int[] ports;
+		private string serverName;
+		private string dnsName;
+
+		private byte[] buf;
+
+		internal byte[] Buf
+		{
+			get
+			{
+				return buf;
+			}
+		}
+
+		internal bool Server
+		{
+			get
+			{
+				return serverName != null || Bootstrapping;
+			}
+		}
+
+		internal bool Bootstrapping
+		{
+			get
+			{
+				return differentiator == INVALID_DIFFERENTIATOR;
+			}
+		}
+
+		internal byte Flags
+		{
+			get
+			{
+				return flags;
+			}
+		}
+
+		internal long Differentiator
+		{
+			get
+			{
+				return differentiator;
+			}
+		}
+
+		internal string HostAddress
+		{
+			get
+			{
+				return hostAddress;
+			}
+		}
+
+		internal int RawAddress
+		{
+			get
+			{
+				return rawAddress;
+			}
+		}
+
+		internal int[] Ports
+		{
+			get
+			{
+				return ports;
+			}
+		}
+
+		internal string DNSName
+		{
+			get
+			{
+				return dnsName;
+			}
+		}
+
+		internal string ServerName
+		{
+			get
+			{
+				return serverName;
+			}
+		}
+
+		internal T3JVMID(byte flags, long differentiator, string hostAddress, int rawAddress, int[] ports)
+		{
+			this.flags = flags;
+			this.differentiator = differentiator;
+			this.hostAddress = hostAddress;
+			this.rawAddress = rawAddress;
+			serverName = null;
+			dnsName = null;
+			// copy the ports
+			if (ports != null)
+			{
+				this.ports = new int[ports.Length];
+				for (int i = 0; i < ports.Length; ++i)
+				{
+					this.ports[i] = ports[i];
+				}
+			}
+
+			ChunkOutputStream @out = ChunkOutputStream.alloc();
+			@out.WriteByte(0); // in mem stream version
+			Write(@out);
+			buf = @out.OutMemStream.ToArray();
+		}
+
+		// Write this on an outputstream, not in our internal buf
+		private void Write2(ChunkOutputStream outStream)
+		{
+			outStream.Write(buf, 0, buf.Length);
+		}
+
+		private void Write(ChunkOutputStream out_Renamed)
+		{
+			out_Renamed.WriteShort(STREAM_MAGIC);
+			out_Renamed.WriteShort(STREAM_VERSION);
+
+			// TC_OBJECT is 0x73
+			out_Renamed.WriteUnsignedByte(TC_OBJECT);
+			out_Renamed.WriteUnsignedByte(TC_CLASSDESC); // object is a class
+
+			// ObjectStreamClass.write
+			out_Renamed.WriteUTFString(className); // name
+			out_Renamed.WriteLong(serialVersionUID); // id
+			out_Renamed.WriteUnsignedByte(SC_BLOCK_DATA | SC_EXTERNALIZABLE); // flags
+			out_Renamed.WriteShort(0); // # fields
+
+			// Finish off by writing magic for end of class annotations
+			out_Renamed.WriteUnsignedByte(TC_ENDBLOCKDATA);
+			out_Renamed.WriteUnsignedByte(TC_NULL); // no super class
+			out_Renamed.WriteUnsignedByte(TC_BLOCKDATA); //start of blockdata
+
+			int startPoint = (int) out_Renamed.OutMemStream.Position; // used to calculate blockdata length
+
+			out_Renamed.Skip(1); //skip blockdata length
+
+			out_Renamed.WriteUnsignedByte(flags);
+			out_Renamed.WriteLong(differentiator); // differentiator
+			out_Renamed.WriteUTFString(hostAddress);
+			if (dnsName != null)
+			{
+				// property set
+				out_Renamed.WriteUTFString(dnsName);
+			}
+			out_Renamed.WriteInt(rawAddress);
+
+			if (ports == null || ports.Length == 0)
+			{
+				out_Renamed.WriteInt(0);
+			}
+			else
+			{
+				out_Renamed.WriteInt(ports.Length);
+				for (int i = 0; i < ports.Length; ++i)
+				{
+					out_Renamed.WriteInt(ports[i]);
+				}
+			}
+
+			int endPoint = (int) out_Renamed.OutMemStream.Position;
+			int blockLength = endPoint - startPoint - 1; // one byte for the length
+			out_Renamed.OutMemStream.Position = startPoint;
+			out_Renamed.WriteUnsignedByte(blockLength);
+			out_Renamed.OutMemStream.Position = endPoint;
+			out_Renamed.WriteUnsignedByte(TC_ENDBLOCKDATA);
+		}
+
+		private static byte TC_NULL = 0x70;
+		private static byte TC_CLASSDESC = 0x72;
+		private static byte TC_OBJECT = 0x73;
+		private static byte TC_BLOCKDATA = 0x77;
+		private static byte TC_ENDBLOCKDATA = 0x78;
+		private static short STREAM_MAGIC = unchecked((short)(short) 0xACED);
+	}
+}

@@ -1,0 +1,7 @@
+namespace MixForward
+{
+	/// <summary>
+	/// Receives the name of the module that failed.
+	/// </summary>
+	public delegate void LoadError(string szErrorModule);
+}

@@ -1,0 +1,7 @@
+namespace MixForward
+{
+	/// <summary>
+	/// Receives the folder where loading starts.
+	/// </summary>
+	public delegate void LoadStart(string szFolder);
+}

@@ -1,0 +1,9 @@
+namespace PluginLogger
+{
+    enum logType
+    {
+        Info = 0,
+        Warning = 1,
+        Error = 2,
+    }
+}

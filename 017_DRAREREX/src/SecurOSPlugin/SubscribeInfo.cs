@@ -1,0 +1,17 @@
+namespace SecurOSPlugin
+{
+    /// <summary>
+    /// Holds the subscription URI and terminal URI as public fields.
+    /// </summary>
+    class SubscribeInfo
+    {
+        /// <summary>
+        /// uri подписки
+        /// </summary>
+        public string id_subsribe;
+        /// <summary>
+        /// uri терминала
+        /// </summary>
+        public string id_terminal;
+    }
+}

@@ -1,0 +1,117 @@
+using System;
+using System.Text;
+using System.Net;
+using System.Threading;
+
+
+using PluginLogger;
+using System.IO;
+
+namespace SecurOSPlugin
+{
+    class WrapperHttpListener
+    {
+        public delegate void OnEvent(string msg);
+        public delegate void OnMessageLog(string logStr, logType type);
+        public event OnEvent onEventData;
+        public event OnMessageLog onMessageLog;
+
+        string _url;
+        volatile bool isListening;
+        Thread bgListnearThread;
+
+        HttpListener _listener;
+        HttpListenerContext context;
+        HttpListenerRequest request;
+        HttpListenerResponse response;
+
+        public WrapperHttpListener(string url)
+        {
+            _url = url;
+            _listener = new HttpListener();
+        }
+
+
+        public void StartListen()
+        {
+            try
+            {
+                _listener.Prefixes.Add(_url);
+                _listener.Start();
+
+                isListening = true;
+                onLog("Start listener server ...", logType.Info);
+
+                bgListnearThread = new Thread(new ThreadStart(Start));
+                bgListnearThread.IsBackground = true;
+                bgListnearThread.Start();
+            }
+            catch (Exception ex)
+            {
+                onLog("failed to create Listener Server " + ex.Message, logType.Error);
+            }
+        }
+
+        public async void Start()
+        {
+
+            try
+            {
+                while (isListening)
+                {
+                    context = await _listener.GetContextAsync();
+                    request = context.Request;
+                    response = context.Response;
+
+                    if (!request.HasEntityBody)
+                    {
+                        onLog("Request has not entity body", logType.Warning);
+                    }
+
+                    System.IO.Stream body = request.InputStream;
+                    System.Text.Encoding encoding = request.ContentEncoding;
+
+                    System.IO.StreamReader reader = new System.IO.StreamReader(body, encoding);
+                    string s = reader.ReadToEnd();
+
+                    response.Headers.Clear();
+                    response.SendChunked = false;
+                    response.StatusCode = (int)HttpStatusCode.OK;
+                    response.Headers.Add("Server", string.Empty);
+                    response.Headers.Add("Date", string.Empty);
+
+                    response.Close();
+
+                    onEventData(s);
+                }
+
+            }
+            catch (Exception ex)
+            {
+                onLog("Listener undefined behavior " + ex.Message, logType.Error);
+            }
+
+        }
+
+        public void onLog(string message, logType type)
+        {
+            if (onMessageLog != null)
+            {
+                onMessageLog(message, type);
+            }
+        }
+
+        public void StopListen()
+        {
+            onLog("Stop listener server ...", logType.Info);
+            if (bgListnearThread != null && _listener != null)
+            {
+                _listener.Stop();
+                _listener.Close();
+
+                bgListnearThread.Join(1000);
+            }
+        }
+
+    }
+}
