@@ -23,7 +23,7 @@ namespace BelnoRio.Messaging
             }
         }
 
-        public BytesMessage() : base(ProxyMessage.CreateMessage(ProxyMessage.MESSAGE_TYPE_BYTES))
+        public BytesMessage() : base(ProxyMessage.CreateMessage(ProxyMessage.BYTESMESSAGEIMPL))
         {
             // Reader and writer wrap the same stream, so they share its position.
             reader = new MarshalReader(Proxy.Stream, null);

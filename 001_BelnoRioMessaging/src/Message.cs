@@ -105,12 +105,12 @@ namespace BelnoRio.Messaging
             int proxyMessageType = proxyMessage.Type;
             switch (proxyMessageType)
             {
-                case ProxyMessage.MESSAGE_TYPE_BYTES: return new BytesMessage((ProxyBytesMessage)proxyMessage);
-                case ProxyMessage.MESSAGE_TYPE_HDR: return new HeaderMessage((ProxyHdrMessage)proxyMessage);
-                case ProxyMessage.MESSAGE_TYPE_MAP: return new MapMessage((ProxyMapMessage)proxyMessage);
-                case ProxyMessage.MESSAGE_TYPE_OBJECT: return new ObjectMessage((ProxyObjectMessage)proxyMessage);
-                case ProxyMessage.MESSAGE_TYPE_STREAM: return new StreamMessage((ProxyStreamMessage)proxyMessage);
-                case ProxyMessage.MESSAGE_TYPE_TEXT: return new TextMessage((ProxyTextMessage)proxyMessage);
+                case ProxyMessage.BYTESMESSAGEIMPL: return new BytesMessage((ProxyBytesMessage)proxyMessage);
+                case ProxyMessage.HDRMESSAGEIMPL: return new HeaderMessage((ProxyHdrMessage)proxyMessage);
+                case ProxyMessage.MAPMESSAGEIMPL: return new MapMessage((ProxyMapMessage)proxyMessage);
+                case ProxyMessage.OBJECTMESSAGEIMPL: return new ObjectMessage((ProxyObjectMessage)proxyMessage);
+                case ProxyMessage.STREAMMESSAGEIMPL: return new StreamMessage((ProxyStreamMessage)proxyMessage);
+                case ProxyMessage.TEXTMESSAGEIMPL: return new TextMessage((ProxyTextMessage)proxyMessage);
             }
             throw new NotSupportedException("Message type is not supported");
         }

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using BelnoRio.Messaging.Transport.Util;
+using BelnoRio.Messaging.Util;
 
 
 namespace BelnoRio.Messaging.Transport

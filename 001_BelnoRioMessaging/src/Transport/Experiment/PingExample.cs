@@ -82,7 +82,7 @@ namespace BelnoRio.Messaging.Transport.Experiment
 					case TransportError.TYPE_CODE:
 						throw new System.ApplicationException(((System.Object) mr).ToString());
 					
-					case PingRequest.REQ_CODE:
+					case PingRequest.TYPE_CODE:
 						if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))
 							Logger.LogLn(text + " received: " + mr);
 						break;
@@ -97,7 +97,7 @@ namespace BelnoRio.Messaging.Transport.Experiment
 		{
 			switch (marshalTypeCode)
 			{
-				case PingRequest.REQ_CODE:
+				case PingRequest.TYPE_CODE:
 					return new PingRequest();
 			}
 			return null;
