@@ -105,7 +105,8 @@ namespace BelnoRio.Messaging.Transport.T3Client
         /// <summary>Frames what was written after the header space and sends it whole.</summary>
         internal void SendOneWay(ChunkOutputStream output)
         {
-            T3Message message = new T3Message(new T3Header(T3.CMD_ONE_WAY, qos, (sbyte)0, 0, 0), null);
+            // An empty array, not null: Write counts the abbreviation count byte only for an array.
+            T3Message message = new T3Message(new T3Header(T3.CMD_ONE_WAY, qos, (sbyte)0, 0, 0), new T3Abbrev[0]);
             message.Write(output);
             message.Print();
             lock (sendLock)
