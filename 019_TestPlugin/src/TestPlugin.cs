@@ -40,7 +40,7 @@ namespace TestPlugin
 			string sVal = inBytes != null ? Encoding.Default.GetString(inBytes) : null;
 			if (sVal!=null)
 			{
-				out_Val.Add(new KeyValuePair<string, object>("<A>" + sVal + "</A>", "1"));
+				out_Val.Add(new KeyValuePair<string, object>("1", "<A>" + sVal + "</A>"));
 			}
 			else
 			{

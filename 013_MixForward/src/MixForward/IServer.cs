@@ -28,10 +28,10 @@ namespace MixForward
 
 	class ServerEventArgs : EventArgs
 	{
-		public ServerEventArgs(string clientId, string clientName)
+		public ServerEventArgs(string clientId, string typeName)
 		{
 			ClientId = clientId;
-			ClientName = clientName;
+			ClientName = typeName;
 		}
 
 		public string ClientId { get; private set; }
@@ -44,11 +44,11 @@ namespace MixForward
 	/// </summary>
 	class ServerDataEventArgs : ServerEventArgs
 	{
-		public ServerDataEventArgs(string clientId, string clientName, byte[] data, ForwardContracts.PluginAdditionalInfo info = null)
-			: base(clientId, clientName)
+		public ServerDataEventArgs(string clientId, string typeName, byte[] data, ForwardContracts.PluginAdditionalInfo additional = null)
+			: base(clientId, typeName)
 		{
 			Data = data;
-			Info = info;
+			Info = additional;
 		}
 
 		public byte[] Data { get; private set; }

@@ -60,8 +60,8 @@ namespace MixForward
         {
             List<KeyValuePair<String, Object>> list = new List<KeyValuePair<String, Object>>();
 
-            // Translate replaces the list through out, so the one made above is never read.
-            var res = _plugin.Translate(data, out list);
+            // Translate adds its results to the list it is given.
+            var res = _plugin.Translate(data, ref list);
 
             foreach (KeyValuePair<String, Object> v in list)
             {

@@ -64,6 +64,22 @@ namespace DRAREREX.Misc
 		}
 
 		/// <summary>
+		/// Calls event; extension form of <see cref="Call{T}(object, EventHandler{T}, T)"/>.
+		/// </summary>
+		public static void Call<T>(this EventHandler<T> handler, object sender, T args) where T : EventArgs
+		{
+			Call(sender, handler, args);
+		}
+
+		/// <summary>
+		/// Calls event; extension form of <see cref="Call{T}(object, ContainingEventHandler{T}, T)"/>.
+		/// </summary>
+		public static void Call<T>(this ContainingEventHandler<T> handler, object sender, T args)
+		{
+			Call(sender, handler, args);
+		}
+
+		/// <summary>
 		/// Call function in multithreading mode.
 		/// If del.Target is ISynchronizeInvoke,
 		/// function will be executed through del.Target.

@@ -14,7 +14,7 @@ namespace DRAREREX.Misc
         /// <param name="entity">Объект для проверки.</param>
         /// <returns>Проверяемый объект.</returns>
         /// <exception cref="ArgumentNullException">Если проверяемый объект равен null.</exception>
-        public static T CheckNull<T>(T entity)
+        public static T CheckNull<T>(this T entity)
         {
             // The exception carries the type's full name in place of the parameter name.
             return CheckNull(entity, typeof(T).FullName);
