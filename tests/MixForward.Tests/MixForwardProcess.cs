@@ -1,0 +1,189 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace MixForward.Tests
+{
+    /// <summary>
+    /// MixForward started the way the README starts it: mono MixForward.exe under the display of
+    /// the test run, from a copy of bin/ that holds the test's own MixForward.exe.xml.
+    /// </summary>
+    public sealed class MixForwardProcess : IDisposable
+    {
+        public static readonly string RepoRoot = findRoot();
+        public static readonly string Bin = Path.Combine(RepoRoot, "bin");
+
+        public readonly string Folder;
+        private readonly Process _process;
+
+        /// <param name="config">The inner elements of mix_forward_configuration.</param>
+        /// <param name="prepare">Called with the copied folder before the program starts.</param>
+        public MixForwardProcess(string config, Action<string> prepare = null)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "mixforward-" + Guid.NewGuid().ToString("N"));
+            copy(Bin, Folder);
+            File.WriteAllText(Path.Combine(Folder, "MixForward.exe.xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><mix_forward_configuration>" + config + "</mix_forward_configuration>");
+            prepare?.Invoke(Folder);
+
+            var info = new ProcessStartInfo("mono", "MixForward.exe") { WorkingDirectory = Folder, UseShellExecute = false };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            _process = Process.Start(info);
+        }
+
+        public string LogFile { get { return Path.Combine(Folder, "MixForward.exe.log"); } }
+
+        public string Log
+        {
+            get
+            {
+                try
+                {
+                    using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (var reader = new StreamReader(stream))
+                        return reader.ReadToEnd();
+                }
+                catch (IOException)
+                {
+                    return string.Empty;
+                }
+            }
+        }
+
+        /// <summary>Waits until the program's log holds the text; fails the test with the log otherwise.</summary>
+        public void WaitForLog(string text, int seconds = 20)
+        {
+            if (!Wait(() => Log.Contains(text), seconds))
+                Assert.Fail(string.Format("'{0}' not in the log:\n{1}", text, Log));
+        }
+
+        public static bool Wait(Func<bool> condition, int seconds)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!_process.HasExited)
+                    _process.Kill();
+                _process.WaitForExit(5000);
+                Directory.Delete(Folder, true);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>TCP input on the port, the given protocol, one forward to the device for all ids.</summary>
+        public static string TcpConfig(int port, string protocol, int devicePort, string more = "")
+        {
+            return string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>{1}</ProtocolName>" +
+                "<HttpStreaming use=\"false\"/><forwards><forward ip=\"127.0.0.1\" port=\"{2}\" id=\"*\"/></forwards>{3}", port, protocol, devicePort, more);
+        }
+
+        private static void copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from))
+                copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        private static string findRoot()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "MixForward.sln")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+
+    /// <summary>A forward device: listens on loopback and collects what MixForward sends it.</summary>
+    public sealed class ForwardDevice : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly StringBuilder _received = new StringBuilder();
+
+        public ForwardDevice()
+        {
+            _listener.Start();
+            new Thread(accept) { IsBackground = true }.Start();
+        }
+
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        public string Received
+        {
+            get { lock (_received) return _received.ToString(); }
+        }
+
+        /// <summary>Waits until the device has received the text; fails the test with what it got otherwise.</summary>
+        public void WaitFor(string text, int seconds = 20)
+        {
+            if (!MixForwardProcess.Wait(() => Received.Contains(text), seconds))
+                Assert.Fail(string.Format("'{0}' not received; got:\n{1}", text, Received));
+        }
+
+        private void accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = _listener.AcceptTcpClient();
+                    new Thread(() => read(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void read(TcpClient client)
+        {
+            var buffer = new byte[65536];
+            try
+            {
+                using (var stream = client.GetStream())
+                {
+                    int length;
+                    while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        lock (_received) _received.Append(Encoding.UTF8.GetString(buffer, 0, length));
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+        }
+    }
+}
