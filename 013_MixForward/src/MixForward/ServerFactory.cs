@@ -20,9 +20,7 @@ namespace MixForward
 			dict[PortType.MSMQ] = createMSMQServer;
 			dict[PortType.PLUGIN] = createPluginServer;
 			dict[PortType.WEBSERVICE] = createWebService;
-#if JMS
 			dict[PortType.JMS] = createJMSClient;
-#endif
 			dict[PortType.TCPCLIENT] = createTcpClient;
 
 			Func<MixForwardConfig, IServer> creator;
@@ -68,12 +66,10 @@ namespace MixForward
 			return new WebServiceHolder(config.ServerPort);
 		}
 
-#if JMS
 		private static IServer createJMSClient(MixForwardConfig config)
 		{
 			return new JMSHolder(config.JMSSettings);
 		}
-#endif
 
 		private static IServer createTcpClient(MixForwardConfig config)
 		{
