@@ -9,7 +9,7 @@ namespace BelnoRio.Messaging.Transport
     /// started, so work that blocks for a reply never starves the work that brings the reply.
     /// Threads left idle for a minute end.
     /// </summary>
-    public sealed class TransportThreadPoolImpl : ITransportThreadPool
+    internal sealed class TransportThreadPoolImpl : ITransportThreadPool
     {
         private const int IDLE_MILLIS = 60000;
 
