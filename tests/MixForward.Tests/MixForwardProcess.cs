@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,8 @@ namespace MixForward.Tests
 
         /// <param name="config">The inner elements of mix_forward_configuration.</param>
         /// <param name="prepare">Called with the copied folder before the program starts.</param>
-        public MixForwardProcess(string config, Action<string> prepare = null)
+        /// <param name="environment">More environment variables for the program only.</param>
+        public MixForwardProcess(string config, Action<string> prepare = null, IDictionary<string, string> environment = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "mixforward-" + Guid.NewGuid().ToString("N"));
             copy(Bin, Folder);
@@ -34,6 +36,8 @@ namespace MixForward.Tests
 
             var info = new ProcessStartInfo("mono", "MixForward.exe") { WorkingDirectory = Folder, UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var variable in environment ?? new Dictionary<string, string>())
+                info.EnvironmentVariables[variable.Key] = variable.Value;
             _process = Process.Start(info);
         }
 
