@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace MixForward.Tests
+{
+    public class SecurOSTests
+    {
+        const string EVENTS = @"[
+  {""type"": ""FACE_X_SERVER"", ""action"": ""DETECTION"", ""id"": ""1"", ""time"": ""2024-05-06T07:08:08.000"", ""params"": {""comment"": ""{\""cam_id\"": \""5\""}""}},
+  {""type"": ""FACE_X_SERVER"", ""action"": ""MATCH"", ""id"": ""1"", ""time"": ""2024-05-06T07:08:09.000"",
+   ""params"": {""comment"": ""{\""cam_id\"": \""5\"", \""similarity\"": 0.5, \""person\"": {\""first_name\"": \""Ivan\"", \""middle_name\"": \""I.\"", \""last_name\"": \""Petrov\""}}""}},
+  {""type"": ""CAM"", ""action"": ""VCA_EVENT"", ""id"": ""5"", ""time"": ""2024-05-06T07:08:10.000"",
+   ""params"": {""description"": ""Line crossed"", ""commentText"": ""Zone 1"", ""comment"": """"}}
+]";
+
+        [Fact]
+        public void SubscribedEventsArriveAsBlocksFromTheStandIn()
+        {
+            int apiPort = MixForwardProcess.FreePort(), callbackPort = MixForwardProcess.FreePort();
+            var events = Path.GetTempFileName();
+            File.WriteAllText(events, EVENTS);
+            var output = new StringBuilder();
+            var info = new ProcessStartInfo("mono", string.Format("SecurOSServer.exe http://127.0.0.1:{0}/api/v1/ securos secret", apiPort))
+            {
+                WorkingDirectory = Path.Combine(MixForwardProcess.RepoRoot, "stubs", "SecurOSServer", "bin"),
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            // Only MATCH of the face server: its DETECTION, though SecurOS posts it, is dropped by the plugin.
+            var settings = string.Format("<PluginSettings><SecurOSSettings><BaseApiURL>http://127.0.0.1:{0}/api/v1/</BaseApiURL><Login>securos</Login><Password>secret</Password>" +
+                "<Subscribtions><CallbackUrl>http://127.0.0.1:{1}/</CallbackUrl><ObjectInfo Type=\"FACE_X_SERVER\" id=\"1\"><SubscribeEvent Name=\"MATCH\"/></ObjectInfo>" +
+                "<ObjectInfo Type=\"CAM\" idTerminal=\"7\"><SubscribeEvent Name=\"VCA_EVENT\"/></ObjectInfo></Subscribtions></SecurOSSettings></PluginSettings>", apiPort, callbackPort);
+            var securOS = Process.Start(info);
+            securOS.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            securOS.BeginOutputReadLine();
+            Func<string, bool> printed = text => MixForwardProcess.Wait(() => { lock (output) return output.ToString().Contains(text); }, 20);
+            try
+            {
+                Assert.True(printed("SecurOS stand-in at"), output.ToString());
+                using (var device = new ForwardDevice())
+                using (var program = new MixForwardProcess("<InputPortType>PLUGIN</InputPortType><ProtocolName>SecurOS</ProtocolName><HttpStreaming use=\"false\"/>" +
+                    string.Format("<forwards><forward ip=\"127.0.0.1\" port=\"{0}\" id=\"*\"/></forwards>", device.Port) + settings))
+                {
+                    program.WaitForLog("SecurOS server: start listeninig...OK");
+                    Assert.True(printed("subscribed 2:"), output.ToString());
+                    securOS.StandardInput.WriteLine(events);
+
+                    device.WaitFor("<description>Line crossed</description>");
+                    var received = device.Received.Replace("\r", "");
+                    Assert.Contains("<FunctionNumber>2</FunctionNumber>\n  <FunctionName>FACE_X_SERVER.MATCH</FunctionName>", received);
+                    Assert.Contains("<cam_id>5</cam_id>", received);
+                    Assert.Contains("<person>Ivan I. Petrov</person>", received);
+                    Assert.Contains("<FunctionNumber>3</FunctionNumber>\n  <FunctionName>CAM.VCA_EVENT</FunctionName>", received);
+                    Assert.DoesNotContain("DETECTION", received);
+                    // The match is keyed by its camera, the VCA event by the terminal of its object.
+                    program.WaitForLog("Send XML to device <5>");
+                    program.WaitForLog("Send XML to device <7>");
+                }
+            }
+            finally
+            {
+                securOS.Kill();
+                File.Delete(events);
+            }
+        }
+    }
+}
