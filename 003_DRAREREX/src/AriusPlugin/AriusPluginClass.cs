@@ -176,13 +176,12 @@ namespace AriusPlugin
 						}
 	        	        transactionBlock.AddValue("Description", description);
 	        	        string quantity = line.Substring(50, 8);
-	        	        // Trimming zeros from both ends removes trailing zeros as well, so
-	        	        // 00012000 becomes 12 and shows as 12 rather than 12,000.
-	        	        quantity = quantity.Trim(new char[]{'0'});
+	        	        // Only leading zeros go, so 00012000 becomes 12000 and shows as 12,000.
+	        	        quantity = quantity.TrimStart(new char[]{'0'});
 	        	        if (!string.IsNullOrEmpty(quantity))
 						{
 							// A decimal comma goes in only when more digits than the precision
-							// remain, so 1500 becomes 1,5 but 500 stays 500.
+							// remain, so 1500 becomes 1,500 but 500 stays 500.
 							if (quantity.Length > PRECISION_QUANTITY)
 	        	            {
 	        	                quantity = quantity.Insert(quantity.Length - PRECISION_QUANTITY, ",");
@@ -197,7 +196,7 @@ namespace AriusPlugin
 	        	        string unit = line.Substring(58, 2);
 	        	        transactionBlock.AddValue("Unit", unit);
 	        	        string unitaryValue = line.Substring(60, 10);
-	        	        unitaryValue = unitaryValue.Trim(new char[]{'0'});
+	        	        unitaryValue = unitaryValue.TrimStart(new char[]{'0'});
 	        	        if (!string.IsNullOrEmpty(unitaryValue))
 						{
 							if (unitaryValue.Length > PRECISION_UNITARY_TOTAL_VALUE)
@@ -220,7 +219,7 @@ namespace AriusPlugin
 	        	        	totalValue = totalValue.Remove(0, 1);
 	        	        	badTotal = true;
 	        	        }
-	        	        totalValue = totalValue.Trim(new char[]{'0'});
+	        	        totalValue = totalValue.TrimStart(new char[]{'0'});
 	        	        // An all-zero total adds no TotalValue element, unlike the other numeric
 	        	        // fields, which fall back to 0.
 	        	        if (!string.IsNullOrEmpty(totalValue))

@@ -80,10 +80,11 @@ namespace VelreRio
                             _currentPosition = 0;
                         }
                         // 36 is '$'. It opens a line and is itself not stored, so it appears in no
-                        // field. Text gathered before a '$' stays in _sb and joins the next line.
+                        // field. Text gathered before a '$' is dropped.
                         if (data[i] == 36)
                         {
                             _isFenmeroAllow = true;
+                            _sb.Clear();
                         }
                         else
                         {
