@@ -33,8 +33,9 @@ namespace MixForward.Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), "protocols-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            // LbvPlugin's class is internal; SyteTra holds no plugin; VelreRio's constructor throws without its settings.
-            foreach (var dll in new[] { "Protocols/TestPlugin.dll", "Protocols/LbvPlugin.dll", "Protocols/VelreRio.dll", "SyteTra.dll" })
+            // LbvPlugin's class is internal; SyteTra holds no plugin. (VelreRio is not copied: a test process keeps the first
+            // copy it loads, and StreamPluginTests loads it from bin/Protocols, beside its settings.)
+            foreach (var dll in new[] { "Protocols/TestPlugin.dll", "Protocols/LbvPlugin.dll", "SyteTra.dll" })
                 File.Copy(Path.Combine(MixForwardProcess.Bin, dll), Path.Combine(folder, Path.GetFileName(dll)));
             File.WriteAllText(Path.Combine(folder, "readme.dll"), "not an assembly");
 
@@ -48,9 +49,8 @@ namespace MixForward.Tests
             Assert.Equal(2, count);
             Assert.Equal(new[] { "LbvPlugin", "test" }, new SortedSet<string>(loader.GetLoadedPluginsTypes()));
             Assert.Equal("LbvPlugin.dll", loader.GetPluginFileInfo("LbvPlugin").Name);
-            Assert.Equal(3, errors.Count);
+            Assert.Equal(2, errors.Count);
             Assert.Contains(errors, e => e.Contains("SyteTra.dll"));
-            Assert.Contains(errors, e => e.Contains("VelreRio.dll") && e.Contains("FenmeroSettings.xml"));
             Assert.Contains(errors, e => e.Contains("readme.dll"));
             Assert.NotSame(loader.GetPosTranslator("test"), loader.GetPosTranslator("test"));
             Assert.Null(loader.GetPosTranslator("none"));
