@@ -170,7 +170,7 @@ namespace DataMan
             m_dataManSystem.OnSaveImage += (data, imageId) =>
             {
                 var image = ImageArrivedEventArgs.GetImageFromImageBytes(data);
-                var filepath = string.Format("{0}\\BAD_READ_{1}.jpeg", _settings.SaveImagePathOnBadResults, imageId);
+                var filepath = Path.Combine(_settings.SaveImagePathOnBadResults, string.Format("BAD_READ_{0}.jpeg", imageId));
 
                 // A save failure goes to OnPosError instead of escaping into the client's event.
                 try
