@@ -126,11 +126,13 @@ namespace MixForward.Tests
     /// <summary>A forward device: listens on loopback and collects what MixForward sends it.</summary>
     public sealed class ForwardDevice : IDisposable
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener _listener;
         private readonly StringBuilder _received = new StringBuilder();
 
-        public ForwardDevice()
+        /// <param name="port">0 for any free port.</param>
+        public ForwardDevice(int port = 0)
         {
+            _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
             new Thread(accept) { IsBackground = true }.Start();
         }

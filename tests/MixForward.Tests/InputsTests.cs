@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace MixForward.Tests
+{
+    /// <summary>The other inputs and outputs of the started program (issue 6).</summary>
+    public class InputsTests
+    {
+        private const string Forward = "<HttpStreaming use=\"false\"/><ProtocolName>test</ProtocolName><forwards><forward ip=\"127.0.0.1\" port=\"{0}\" id=\"*\"/></forwards>";
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("239.255.77.7")]
+        public void UdpDatagramsReachThePluginAndTheForward(string group)
+        {
+            int port = MixForwardProcess.FreePort();
+            string multicast = group == null ? "" : "<MultiCast>true</MultiCast><MultiCastIP>" + group + "</MultiCastIP>";
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>UDP</InputPortType><ServerPort>{0}</ServerPort>", port) + multicast + string.Format(Forward, device.Port)))
+            using (var udp = new UdpClient())
+            {
+                program.WaitForLog("'UDP' server at port " + port + ": start listeninig...OK");
+                // TTL 0 keeps the datagram on this host: the kernel loops it back to the group's members and sends nothing out.
+                udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
+                udp.Send(Encoding.ASCII.GetBytes("weight"), 6, group ?? "127.0.0.1", port);
+
+                device.WaitFor("<A>weight</A>");
+            }
+        }
+
+        [Fact]
+        public void WebServicePosEventReachesThePluginAndAnswersTheStatus()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>WEBSERVICE</InputPortType><ServerPort>{0}</ServerPort>", port) + string.Format(Forward, device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                string block = "{\"Terminal\":\"7\",\"FunctionNumber\":\"1\",\"TransactionTimestamp\":\"2024-01-02T03:04:05.678\"}";
+                Func<string, string> post = body =>
+                {
+                    using (var client = new WebClient())
+                    {
+                        // Mono's WCF stops the process on application/json: text/plain it takes.
+                        client.Headers[HttpRequestHeader.ContentType] = "text/plain";
+                        return client.UploadString(string.Format("http://localhost:{0}/PosEvent", port), body);
+                    }
+                };
+
+                Assert.Contains("\"Status\":\"ok\"", post(block));
+                device.WaitFor("<A>" + block + "</A>");
+                string missing = post("{\"Terminal\":\"7\"}");
+                Assert.Contains("\"Status\":\"error\"", missing);
+                Assert.Contains("Mandatory parameters", missing);
+            }
+        }
+
+        [Fact]
+        public void TcpClientAsksEachAddressAndHandsTheAnswerToThePlugin()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            try
+            {
+                string address = string.Format("<TcpClients_Settings><Address IpAddress=\"127.0.0.1\" Port=\"{0}\" Message=\"GET\" Interval=\"1000\" IdTerminal=\"5\"/></TcpClients_Settings>", ((IPEndPoint)peer.LocalEndpoint).Port);
+                using (var device = new ForwardDevice())
+                using (var program = new MixForwardProcess("<InputPortType>TCPCLIENT</InputPortType>" + address + string.Format(Forward, device.Port)))
+                {
+                    Assert.True(MixForwardProcess.Wait(peer.Pending, 20), "MixForward did not connect:\n" + program.Log);
+                    using (var client = peer.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        Assert.Equal("GET\r", readUntil(stream, "\r"));
+                        stream.Write(Encoding.ASCII.GetBytes("W=12.5"), 0, 6);
+
+                        device.WaitFor("<A>W=12.5</A>");
+                    }
+                }
+            }
+            finally
+            {
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void ForwardIsReconnectedAndPingedAndNewDeviceIdsLogTheForwardsSection()
+        {
+            int port = MixForwardProcess.FreePort(), devicePort = MixForwardProcess.FreePort();
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", devicePort, "<PingTime>1</PingTime>")))
+            {
+                program.WaitForLog("start listeninig...OK");
+                // The device comes up only now: the pool's next attempt connects, then the idle line is pinged.
+                using (var device = new ForwardDevice(devicePort))
+                {
+                    device.WaitFor("<FunctionNumber>77777</FunctionNumber>");
+                    foreach (var text in new[] { "one", "two" })
+                        using (var pos = new TcpClient("127.0.0.1", port))
+                        {
+                            pos.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, 3);
+                            device.WaitFor("<A>" + text + "</A>");
+                        }
+
+                    program.WaitForLog("<forward ip=\"MUST SET!\" port=\"MUST SET!\" id=\"1\" />");
+                    Assert.Single(Regex.Matches(program.Log, "Forwards section:").Cast<Match>());
+                }
+            }
+        }
+
+        [Fact]
+        public void HttpStreamingClientGetsThePluginOutputForItsTerminal()
+        {
+            int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
+            string config = string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>test</ProtocolName>" +
+                "<HttpStreaming use=\"true\" ip=\"http://127.0.0.1\" port=\"{1}\"/>", port, httpPort);
+            using (var program = new MixForwardProcess(config))
+            {
+                program.WaitForLog("start listeninig...OK");
+                using (var http = new TcpClient("127.0.0.1", httpPort))
+                {
+                    var stream = http.GetStream();
+                    var get = Encoding.ASCII.GetBytes("GET /transactions?terminalId=1 HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                    stream.Write(get, 0, get.Length);
+                    program.WaitForLog("Http client connected: terminalId=1");
+                    foreach (var text in new[] { "one", "two" })
+                    {
+                        using (var pos = new TcpClient("127.0.0.1", port))
+                            pos.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, 3);
+                        readUntil(stream, "data: <A>" + text + "</A>\r\n\r\n");
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void ReceiveSendTestPluginRepliesToThePosSocket()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "ReceiveSendTest", device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                using (var pos = new TcpClient("127.0.0.1", port))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
+                    Assert.Equal("ping", readUntil(pos.GetStream(), "ping"));
+                }
+                device.WaitFor("ping");
+            }
+        }
+
+        [Fact]
+        public void InputLogRollsToBakPastLogFileMaxSize()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port, "<LogInput>true</LogInput><LogFileMaxSize>10</LogFileMaxSize>")))
+            {
+                // The program log rolls at the same tiny size, so the input port itself tells when the program is up.
+                TcpClient pos = null;
+                Assert.True(MixForwardProcess.Wait(() => { try { pos = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 20));
+                string log = Path.Combine(program.Folder, "MixForward.exe.Client.TCP.127.0.0.1_" + ((IPEndPoint)pos.Client.LocalEndPoint).Port + ".LOG");
+                using (pos)
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("0123456789AB"), 0, 12);
+                    Assert.True(MixForwardProcess.Wait(() => File.Exists(log + ".BAK"), 20), "no " + log + ".BAK");
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("xyz"), 0, 3);
+                    device.WaitFor("<A>xyz</A>");
+                }
+                // The open log is buffered: the disconnect closes it.
+                Assert.True(MixForwardProcess.Wait(() => readShared(log) == "xyz", 20), "LOG holds: " + readShared(log));
+                Assert.Equal("0123456789AB", readShared(log + ".BAK"));
+            }
+        }
+
+        private static string readShared(string path)
+        {
+            try
+            {
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                    return reader.ReadToEnd();
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>Reads the stream until it holds the text; fails after 20 seconds.</summary>
+        private static string readUntil(Stream stream, string text)
+        {
+            var received = new StringBuilder();
+            var buffer = new byte[4096];
+            stream.ReadTimeout = 20000;
+            while (!received.ToString().Contains(text))
+            {
+                int length = stream.Read(buffer, 0, buffer.Length);
+                Assert.True(length > 0, "closed before '" + text + "'; got: " + received);
+                received.Append(Encoding.ASCII.GetString(buffer, 0, length));
+            }
+            return received.ToString();
+        }
+    }
+}
