@@ -53,9 +53,12 @@ namespace MixForward.Tests
             {
                 program.WaitForLog("Using protocol : <LbvPlugin>");
                 foreach (var type in new[] { "AriusPlugin", "VelreRio", "GAAPPlugin", "LbvPlugin", "LOCPlugin", "LanleNix", "ReceiveSendTest",
-                    "TeraokaPlugin", "TransformXmlPlugin", "TruckScale1Plugin", "TruckScalesPlugin" })
+                    "TeraokaPlugin", "TransformXmlPlugin", "TruckScale1Plugin", "TruckScalesPlugin", "test", "IikoREST", "SelvaVel",
+                    "OFDPlatform", "SecurOS", "DataManPlugin", "LogisticsSystemPlugin" })
                     Assert.Contains("<" + type + ">(", program.Log);
-                Assert.DoesNotContain("is not plugin", program.Log);
+                // The SDK replacement beside DataMan.dll is the only DLL of Protocols without a plugin.
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(program.Log, "is not plugin"));
+                Assert.Contains("Cognex.DataMan.SDK.dll is not plugin", program.Log);
             }
         }
 
