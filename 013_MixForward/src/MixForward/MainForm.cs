@@ -852,7 +852,8 @@ namespace MixForward
         {
             // Runs once per device id the pool tries to send to. Each new id logs a full forwards
             // section covering every id seen so far. Ids without a configured forward appear with
-            // MUST SET! as ip and port.
+            // MUST SET! as ip and port. Plugins that send from several threads call this at once.
+            lock (_senders)
             if (!_senders.ContainsKey(id))
             {
                 _senders[id] = id;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Net;
 using System.IO;
 
@@ -18,9 +19,11 @@ namespace OFDPlatformPlugin
 		string m_baseUrl;
 		public event OnMessageLog onEventLog;
 		/// <summary>
-		/// The first query covers only the span from client creation to the given dateTo.
+		/// Where each register's next window starts; its first query covers only the span from client
+		/// creation to the given dateTo.
 		/// </summary>
-		DateTime m_dateFrom = DateTime.UtcNow; 
+		DateTime m_created = DateTime.UtcNow;
+		ConcurrentDictionary<string, DateTime> m_dateFrom = new ConcurrentDictionary<string, DateTime>();
 
 		public OFDHttpClient(string baseUrl, string token)
 		{			
@@ -36,12 +39,11 @@ namespace OFDPlatformPlugin
 		public string GetReceipts(string kktRegNumber, DateTime dateTo)
 		{
 			string request = string.Format("{0}/receipts?dateFrom={1}&dateTo={2}&dataType=1", kktRegNumber,
-				m_dateFrom.ToLocalTime().ToString(TIME_ISO),
+				m_dateFrom.GetOrAdd(kktRegNumber, m_created).ToLocalTime().ToString(TIME_ISO),
 				dateTo.ToLocalTime().ToString(TIME_ISO));
-			// Each call starts where the previous one ended, so receipt windows never overlap; the
-			// window advances even if the request below throws, and it is shared across all
-			// registers.
-			m_dateFrom = dateTo;
+			// Each call starts where the same register's previous one ended, so its receipt windows
+			// never overlap; the window advances even if the request below throws.
+			m_dateFrom[kktRegNumber] = dateTo;
 			return sendRequest(request);
 		}
 

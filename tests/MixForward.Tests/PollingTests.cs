@@ -1,0 +1,145 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace MixForward.Tests
+{
+    /// <summary>The autonomous plugins that poll an HTTP service, each against its stand-in in stubs/PollingServices.</summary>
+    public class PollingTests
+    {
+        [Fact]
+        public void SelvaVelPurchasesReachTheForward()
+        {
+            using (var device = new ForwardDevice())
+            using (var run = new PollingRun("SelvaVel", "secret", Forward(device, "*")))
+            {
+                run.GiveData();
+                device.WaitFor("<purchase_id>P2</purchase_id>");
+                Assert.Matches("(?s)<FunctionName>Purchase</FunctionName>\\s*<purchase_id>P1</purchase_id>.*<payment_amount>12.5</payment_amount>.*" +
+                    "<FunctionName>Purchase</FunctionName>\\s*<purchase_id>P2</purchase_id>", device.Received);
+            }
+        }
+
+        [Fact]
+        public void OfdReceiptsOfTwoRegistersReachTheirForwards()
+        {
+            using (var till1 = new ForwardDevice())
+            using (var till2 = new ForwardDevice())
+            using (var run = new PollingRun("OFDPlatform", "secret", Forward(till1, "0001") + Forward(till2, "0002")))
+            {
+                run.GiveData();
+                waitForReceipt(till1, "11", "0001", "Milk", "Bread");
+                waitForReceipt(till2, "21", "0002", "Tea", "Salt");
+                Assert.DoesNotContain("Tea", till1.Received);
+            }
+        }
+
+        [Theory]
+        [InlineData("SelvaVel", "Error parsing xml response")]
+        [InlineData("OFDPlatform", "Incorrect organization kkts obtaining process: The remote server returned an error: (401) Unauthorized")]
+        public void AWrongTokenGivesNoDataAndThePluginsErrorReachesTheLog(string type, string error)
+        {
+            using (var device = new ForwardDevice())
+            using (var run = new PollingRun(type, "wrong", Forward(device, "*")))
+            {
+                run.GiveData();
+                run.Program.WaitForLog(error);
+                Assert.False(MixForwardProcess.Wait(() => device.Received.Length > 0, 3), device.Received);
+            }
+        }
+
+        /// <summary>The receipt block, one block per item and the closing block, in that order.</summary>
+        private static void waitForReceipt(ForwardDevice till, string rqId, string register, string item1, string item2)
+        {
+            var blocks = string.Format("(?s)<rqId>{0}</rqId>.*<kktRegId>{1}</kktRegId>.*<FunctionNumber>1</FunctionNumber>.*<name>{2}</name>.*<FunctionNumber>2</FunctionNumber>" +
+                ".*<name>{3}</name>.*<FunctionNumber>2</FunctionNumber>.*<FunctionNumber>3</FunctionNumber>\\s*<rqId>{0}</rqId>\\s*<kktRegId>{1}</kktRegId>", rqId, register, item1, item2);
+            Assert.True(MixForwardProcess.Wait(() => Regex.IsMatch(till.Received, blocks), 20), till.Received);
+        }
+
+        private static string Forward(ForwardDevice device, string id)
+        {
+            return string.Format("<forward ip=\"127.0.0.1\" port=\"{0}\" id=\"{1}\"/>", device.Port, id);
+        }
+    }
+
+    /// <summary>
+    /// The plugin's stand-in started as the README starts it (token "secret", data file with no
+    /// transactions yet), then MixForward with a PLUGIN config for the plugin pointed at it.
+    /// </summary>
+    sealed class PollingRun : IDisposable
+    {
+        private const string Kkts = "{\"kktList\":{\"orgName\":\"Shop\",\"orgBranches\":[{\"branchId\":1,\"kkts\":[{\"kktRegNumber\":\"0001\"}]," +
+            "\"branches\":[{\"branchId\":2,\"branches\":[],\"kkts\":[{\"kktRegNumber\":\"0002\"}]}]}]},\"receipts\":[";
+
+        public readonly MixForwardProcess Program;
+        private readonly string _type;
+        private readonly bool _selvaVel;
+        private readonly string _data = Path.GetTempFileName();
+        private readonly Process _service;
+
+        public PollingRun(string type, string token, string forwards)
+        {
+            _selvaVel = type == "SelvaVel";
+            File.WriteAllText(_data, _selvaVel ? "[]" : Kkts + "]}");
+            int port = MixForwardProcess.FreePort();
+            var exe = Path.Combine(MixForwardProcess.RepoRoot, "stubs", "PollingServices", "bin", "PollingServices.exe");
+            _service = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} http://127.0.0.1:{2}/ secret \"{3}\"",
+                exe, _selvaVel ? "selvavel" : "ofd", port, _data)) { UseShellExecute = false, RedirectStandardOutput = true });
+            var listening = new ManualResetEventSlim();
+            _service.OutputDataReceived += (sender, e) => { if (e.Data != null && e.Data.StartsWith("Listening")) listening.Set(); };
+            _service.BeginOutputReadLine();
+            Assert.True(listening.Wait(20000), "stand-in did not start");
+
+            Program = new MixForwardProcess(string.Format("<InputPortType>PLUGIN</InputPortType><ProtocolName>{0}</ProtocolName><PluginSettings>" +
+                "<{1}><BaseUrl>http://127.0.0.1:{2}/</BaseUrl><Token>{3}</Token><RequestInterval>500</RequestInterval></{1}></PluginSettings>" +
+                "<HttpStreaming use=\"false\"/><forwards>{4}</forwards>", type, _selvaVel ? "SelvaVelSettings" : "OFDSettings", port, token, forwards));
+            _type = type;
+        }
+
+        /// <summary>
+        /// Two purchases, or a receipt of two items for each of two registers, made now, so that
+        /// they fall after the plugin's start (awaited first); the file is replaced whole, as the stand-in reads it
+        /// on every request.
+        /// </summary>
+        public void GiveData()
+        {
+            Program.WaitForLog(_type + " server: start listeninig...OK");
+            var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var data = _selvaVel
+                ? "[" + purchase("P1", "12.5", now) + "," + purchase("P2", "3", now) + "]"
+                : Kkts + receipt("0001", "11", now, "Milk", "Bread") + "," + receipt("0002", "21", now, "Tea", "Salt") + "]}";
+            File.WriteAllText(_data + ".new", data);
+            File.Replace(_data + ".new", _data, null);
+        }
+
+        private static string purchase(string id, string amount, string time)
+        {
+            return string.Format("{{\"purchase_id\":\"{0}\",\"external_purchase_id\":\"E{0}\",\"payment_amount\":{1},\"purchase_datetime\":\"{2}\"," +
+                "\"sale_point_id\":\"1\",\"sale_point_name\":\"Shop\"}}", id, amount, time);
+        }
+
+        private static string receipt(string register, string rqId, string time, string item1, string item2)
+        {
+            return string.Format("{{\"kktRegId\":\"{0}\",\"rqId\":{1},\"receiptDate\":\"{2}\",\"totalSum\":300,\"items\":[" +
+                "{{\"name\":\"{3}\",\"price\":100,\"quantity\":1,\"sum\":100}},{{\"name\":\"{4}\",\"price\":200,\"quantity\":1,\"sum\":200}}]}}",
+                register, rqId, time, item1, item2);
+        }
+
+        public void Dispose()
+        {
+            Program.Dispose();
+            try
+            {
+                _service.Kill();
+                _service.WaitForExit(5000);
+            }
+            catch (Exception)
+            {
+            }
+            File.Delete(_data);
+        }
+    }
+}
