@@ -39,6 +39,10 @@ namespace MixForward.Tests
             form = show(out ui);
             click(form, menu(form, "closeToolStripMenuItem"));
             Assert.True(ui.Join(10000), "File->Close did not end the message loop");
+
+            // The closed forms stay subscribed to the loader that other tests of this process use.
+            foreach (var handler in new[] { "OnLoadEnd", "OnLoadError" })
+                typeof(PluginLoader).GetField(handler, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(PluginLoader.Instance, null);
         }
 
         /// <summary>Runs a new MainForm in Application.Run on an STA thread, as Program does.</summary>
