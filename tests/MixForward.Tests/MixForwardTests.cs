@@ -13,8 +13,11 @@ namespace MixForward.Tests
         {
             int port = MixForwardProcess.FreePort();
             using (var device = new ForwardDevice())
-            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port)))
+            // A plugin whose constructor throws (VelreRio without its settings) is reported; the others still serve.
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port),
+                folder => File.Delete(Path.Combine(folder, "Protocols", "Settings", "FenmeroSettings.xml"))))
             {
+                program.WaitForLog("VelreRio.dll (");
                 program.WaitForLog("<test>(TestPlugin.dll)");
                 program.WaitForLog("start listeninig...OK");
                 using (var pos = new TcpClient("127.0.0.1", port))
