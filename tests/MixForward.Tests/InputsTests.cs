@@ -174,24 +174,11 @@ namespace MixForward.Tests
                     device.WaitFor("<A>xyz</A>");
                 }
                 // The open log is buffered: the disconnect closes it.
-                Assert.True(MixForwardProcess.Wait(() => readShared(log) == "xyz", 20), "LOG holds: " + readShared(log));
-                Assert.Equal("0123456789AB", readShared(log + ".BAK"));
+                Assert.True(MixForwardProcess.Wait(() => MixForwardProcess.ReadShared(log) == "xyz", 20), "LOG holds: " + MixForwardProcess.ReadShared(log));
+                Assert.Equal("0123456789AB", MixForwardProcess.ReadShared(log + ".BAK"));
             }
         }
 
-        private static string readShared(string path)
-        {
-            try
-            {
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var reader = new StreamReader(stream))
-                    return reader.ReadToEnd();
-            }
-            catch (IOException)
-            {
-                return null;
-            }
-        }
 
         /// <summary>Reads the stream until it holds the text; fails after 20 seconds.</summary>
         private static string readUntil(Stream stream, string text)

@@ -45,18 +45,21 @@ namespace MixForward.Tests
 
         public string Log
         {
-            get
+            get { return ReadShared(LogFile) ?? string.Empty; }
+        }
+
+        /// <summary>A file that the program may hold open, or null when it cannot be read.</summary>
+        public static string ReadShared(string path)
+        {
+            try
             {
-                try
-                {
-                    using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    using (var reader = new StreamReader(stream))
-                        return reader.ReadToEnd();
-                }
-                catch (IOException)
-                {
-                    return string.Empty;
-                }
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                    return reader.ReadToEnd();
+            }
+            catch (IOException)
+            {
+                return null;
             }
         }
 
@@ -190,6 +193,59 @@ namespace MixForward.Tests
         public void Dispose()
         {
             _listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// A stand-in of stubs/ started as the README starts it: mono &lt;name&gt;.exe in stubs/&lt;name&gt;/bin,
+    /// with what it prints collected and lines written to its standard input.
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+
+        /// <param name="started">What the stand-in prints once it listens.</param>
+        public StandIn(string name, string arguments, string started)
+        {
+            var info = new ProcessStartInfo("mono", name + ".exe " + arguments)
+            {
+                WorkingDirectory = Path.Combine(MixForwardProcess.RepoRoot, "stubs", name, "bin"),
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            _process = Process.Start(info);
+            _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            WaitFor(started);
+        }
+
+        public string Output { get { lock (_output) return _output.ToString(); } }
+
+        /// <summary>Waits until the stand-in has printed the text; fails the test with its output otherwise.</summary>
+        public void WaitFor(string text)
+        {
+            if (!MixForwardProcess.Wait(() => Output.Contains(text), 20))
+                Assert.Fail(string.Format("'{0}' not printed by the stand-in:\n{1}", text, Output));
+        }
+
+        public void WriteLine(string line)
+        {
+            var bytes = Encoding.UTF8.GetBytes(line + "\n");
+            _process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+            _process.StandardInput.BaseStream.Flush();
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!_process.HasExited)
+                    _process.Kill();
+                _process.WaitForExit(5000);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace MixForward.Tests
@@ -78,20 +76,14 @@ namespace MixForward.Tests
         private readonly string _type;
         private readonly bool _selvaVel;
         private readonly string _data = Path.GetTempFileName();
-        private readonly Process _service;
+        private readonly StandIn _service;
 
         public PollingRun(string type, string token, string forwards)
         {
             _selvaVel = type == "SelvaVel";
             File.WriteAllText(_data, _selvaVel ? "[]" : Kkts + "]}");
             int port = MixForwardProcess.FreePort();
-            var exe = Path.Combine(MixForwardProcess.RepoRoot, "stubs", "PollingServices", "bin", "PollingServices.exe");
-            _service = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} http://127.0.0.1:{2}/ secret \"{3}\"",
-                exe, _selvaVel ? "selvavel" : "ofd", port, _data)) { UseShellExecute = false, RedirectStandardOutput = true });
-            var listening = new ManualResetEventSlim();
-            _service.OutputDataReceived += (sender, e) => { if (e.Data != null && e.Data.StartsWith("Listening")) listening.Set(); };
-            _service.BeginOutputReadLine();
-            Assert.True(listening.Wait(20000), "stand-in did not start");
+            _service = new StandIn("PollingServices", string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data), "Listening");
 
             Program = new MixForwardProcess(string.Format("<InputPortType>PLUGIN</InputPortType><ProtocolName>{0}</ProtocolName><PluginSettings>" +
                 "<{1}><BaseUrl>http://127.0.0.1:{2}/</BaseUrl><Token>{3}</Token><RequestInterval>500</RequestInterval></{1}></PluginSettings>" +
@@ -131,14 +123,7 @@ namespace MixForward.Tests
         public void Dispose()
         {
             Program.Dispose();
-            try
-            {
-                _service.Kill();
-                _service.WaitForExit(5000);
-            }
-            catch (Exception)
-            {
-            }
+            _service.Dispose();
             File.Delete(_data);
         }
     }

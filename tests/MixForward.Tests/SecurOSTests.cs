@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Text;
 using Xunit;
 
 namespace MixForward.Tests
@@ -22,30 +20,20 @@ namespace MixForward.Tests
             int apiPort = MixForwardProcess.FreePort(), callbackPort = MixForwardProcess.FreePort();
             var events = Path.GetTempFileName();
             File.WriteAllText(events, EVENTS);
-            var output = new StringBuilder();
-            var info = new ProcessStartInfo("mono", string.Format("SecurOSServer.exe http://127.0.0.1:{0}/api/v1/ securos secret", apiPort))
-            {
-                WorkingDirectory = Path.Combine(MixForwardProcess.RepoRoot, "stubs", "SecurOSServer", "bin"),
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-            };
             // Only MATCH of the face server: its DETECTION, though SecurOS posts it, is dropped by the plugin.
             var settings = string.Format("<PluginSettings><SecurOSSettings><BaseApiURL>http://127.0.0.1:{0}/api/v1/</BaseApiURL><Login>securos</Login><Password>secret</Password>" +
                 "<Subscribtions><CallbackUrl>http://127.0.0.1:{1}/</CallbackUrl><ObjectInfo Type=\"FACE_X_SERVER\" id=\"1\"><SubscribeEvent Name=\"MATCH\"/></ObjectInfo>" +
                 "<ObjectInfo Type=\"CAM\" idTerminal=\"7\"><SubscribeEvent Name=\"VCA_EVENT\"/></ObjectInfo></Subscribtions></SecurOSSettings></PluginSettings>", apiPort, callbackPort);
-            var securOS = Process.Start(info);
-            securOS.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            securOS.BeginOutputReadLine();
-            Func<string, bool> printed = text => MixForwardProcess.Wait(() => { lock (output) return output.ToString().Contains(text); }, 20);
             try
             {
-                Assert.True(printed("SecurOS stand-in at"), output.ToString());
+                using (var securOS = new StandIn("SecurOSServer", string.Format("http://127.0.0.1:{0}/api/v1/ securos secret", apiPort), "SecurOS stand-in at"))
                 using (var device = new ForwardDevice())
                 using (var program = new MixForwardProcess("<InputPortType>PLUGIN</InputPortType><ProtocolName>SecurOS</ProtocolName><HttpStreaming use=\"false\"/>" +
                     string.Format("<forwards><forward ip=\"127.0.0.1\" port=\"{0}\" id=\"*\"/></forwards>", device.Port) + settings))
                 {
                     program.WaitForLog("SecurOS server: start listeninig...OK");
-                    Assert.True(printed("subscribed 2:"), output.ToString());
-                    securOS.StandardInput.WriteLine(events);
+                    securOS.WaitFor("subscribed 2:");
+                    securOS.WriteLine(events);
 
                     device.WaitFor("<description>Line crossed</description>");
                     var received = device.Received.Replace("\r", "");
@@ -61,7 +49,6 @@ namespace MixForward.Tests
             }
             finally
             {
-                securOS.Kill();
                 File.Delete(events);
             }
         }
