@@ -41,10 +41,11 @@ namespace MixForward
 					try
 					{
 						var plugin = (IBasePosPlugin)Activator.CreateInstance(type, true);
+						var name = plugin.GetPluginType();
 						lock (_plugins)
 						{
-							_plugins[plugin.GetPluginType()] = type;
-							_files[plugin.GetPluginType()] = new FileInfo(dll);
+							_plugins[name] = type;
+							_files[name] = new FileInfo(dll);
 						}
 						loaded++;
 						dispose(plugin);
