@@ -35,6 +35,44 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void UdpGoesOnReceivingAfterAnEmptyDatagram()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>UDP</InputPortType><ServerPort>{0}</ServerPort>", port) + string.Format(Forward, device.Port)))
+            using (var udp = new UdpClient())
+            {
+                program.WaitForLog("'UDP' server at port " + port + ": start listeninig...OK");
+                udp.Send(new byte[0], 0, "127.0.0.1", port);
+                udp.Send(Encoding.ASCII.GetBytes("text"), 4, "127.0.0.1", port);
+
+                device.WaitFor("<A>text</A>");
+            }
+        }
+
+        [Fact]
+        public void TcpServesClientsAfterOneResetsAtOnce()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                // A probe resets at once; it may lose the race with the accept, so it repeats until one is refused.
+                Assert.True(MixForwardProcess.Wait(() =>
+                {
+                    using (var probe = new TcpClient("127.0.0.1", port))
+                        probe.LingerState = new LingerOption(true, 0);
+                    return program.Log.Contains("The socket is not connected");
+                }, 20), program.Log);
+                using (var pos = new TcpClient("127.0.0.1", port))
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("text"), 0, 4);
+
+                device.WaitFor("<A>text</A>");
+            }
+        }
+
+        [Fact]
         public void WebServicePosEventReachesThePluginAndAnswersTheStatus()
         {
             int port = MixForwardProcess.FreePort();
@@ -86,6 +124,32 @@ namespace MixForward.Tests
             finally
             {
                 peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void TcpClientPeerDropReleasesTheClientAndWritesOutItsInputLog()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            int peerPort = ((IPEndPoint)peer.LocalEndpoint).Port;
+            string address = string.Format("<TcpClients_Settings><Address IpAddress=\"127.0.0.1\" Port=\"{0}\" Message=\"GET\" Interval=\"1000\" IdTerminal=\"5\"/></TcpClients_Settings>", peerPort);
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess("<InputPortType>TCPCLIENT</InputPortType><LogInput>true</LogInput>" + address + string.Format(Forward, device.Port)))
+            {
+                Assert.True(MixForwardProcess.Wait(peer.Pending, 20), "MixForward did not connect:\n" + program.Log);
+                using (var client = peer.AcceptTcpClient())
+                {
+                    // The peer goes away for good: no reconnect opens the log again.
+                    peer.Stop();
+                    readUntil(client.GetStream(), "GET\r");
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("W=1;"), 0, 4);
+                    device.WaitFor("<A>W=1;</A>");
+                }
+                program.WaitForLog("Disconnected client");
+                string log = Path.Combine(program.Folder, "MixForward.exe.Client.TCPCLIENT.127.0.0.1_" + peerPort + ".LOG");
+                Assert.True(MixForwardProcess.Wait(() => MixForwardProcess.ReadShared(log) == "W=1;", 20), "LOG holds: " + MixForwardProcess.ReadShared(log));
+                Assert.False(File.Exists(Path.Combine(program.Folder, "MixForward.exe.Client.TCPCLIENT.TCPCLIENT.LOG")));
             }
         }
 

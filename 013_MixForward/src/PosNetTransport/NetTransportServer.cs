@@ -140,8 +140,8 @@ namespace PosNetTransport
 
         /// <summary>
         /// Runs on an I/O thread for each accepted client. It reports the client, registers it,
-        /// starts its receive loop and then posts the next accept. If any step throws, no further
-        /// accept is posted.
+        /// starts its receive loop and then posts the next accept, also when a step for this client
+        /// threw. Only a closed main socket ends the accept loop.
         /// </summary>
         private void OnClientConnect(IAsyncResult asyn)
         {
@@ -162,17 +162,18 @@ namespace PosNetTransport
                     m_workerSocketMap.Add(workerSocket, 0);
                 }
                 WaitForData(workerSocket);
-                // Only one accept is outstanding at a time, so the next one is posted only after
-                // this client is set up.
-                m_mainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
             catch (ObjectDisposedException)
             {System.Diagnostics.Debugger.Log(0, "1", "\n OnClientConnection: Socket has been closed\n");
+                return;
             }
             catch (SocketException se)
             {
                 if(m_onTransportError!=null){m_onTransportError(se);}
             }
+            // Only one accept is outstanding at a time, so the next one is posted only after
+            // this client is set up or has failed.
+            m_mainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
         }
         /// <summary>
         /// Posts one asynchronous receive with a fresh 8192-byte buffer per call. A handler must
@@ -274,9 +275,8 @@ namespace PosNetTransport
                 //this 10054 error means the remote has closed the socket 
                 if (se.ErrorCode == 10054)
                 {
-                    // A UDP socket is not connected to a peer, so a reset there neither reports a
-                    // disconnect nor removes a worker. That receive loop simply stops, because no
-                    // new receive is posted.
+                    // A UDP socket is not connected to a peer, so a reset there (an empty datagram)
+                    // neither reports a disconnect nor removes a worker: it goes on receiving.
                     if (ProtocolType == ProtocolType.Tcp)
                     {
                         System.Net.IPEndPoint st = (IPEndPoint)theSockId.m_currentSocket.RemoteEndPoint;
@@ -293,6 +293,10 @@ namespace PosNetTransport
                                 m_workerSocketMap.Remove(theSockId.m_currentSocket);
                             }
                         }
+                    }
+                    else
+                    {
+                        WaitForData(theSockId.m_currentSocket);
                     }
                 }
                 else

@@ -158,9 +158,7 @@ namespace MixForward.Server
                 _sock.Connect(endPoint);
                 if (_sock.Connected)
                 {
-                    // The connected event uses the fixed id "TCPCLIENT" and the "address:port"
-                    // name as type name, the reverse of how data events are tagged.
-                    CSU.Call(sender: this, handler: clientConnected, args: new ServerEventArgs(clientId: TCPCLIENT, typeName: Name));
+                    CSU.Call(sender: this, handler: clientConnected, args: new ServerEventArgs(clientId: Name, typeName: TCPCLIENT));
                 }
                 return true;
             }
@@ -278,12 +276,12 @@ namespace MixForward.Server
                         catch (SocketException ex)
                         {
                             CSU.Call(sender: this, handler: error, args: ex);
-                            CSU.Call(sender: this, handler: clientDisconnected, args: new ServerEventArgs(clientId: TCPCLIENT, typeName: Name));
+                            CSU.Call(sender: this, handler: clientDisconnected, args: new ServerEventArgs(clientId: Name, typeName: TCPCLIENT));
                             break;
                         }
                         catch (Exception)
                         {
-                            CSU.Call(sender: this, handler: clientDisconnected, args: new ServerEventArgs(clientId: TCPCLIENT, typeName: Name));
+                            CSU.Call(sender: this, handler: clientDisconnected, args: new ServerEventArgs(clientId: Name, typeName: TCPCLIENT));
                             break;
                         }
                         // An interval of 0 or less polls again immediately after each reply.
