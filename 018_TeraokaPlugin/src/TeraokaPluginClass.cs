@@ -58,7 +58,7 @@ namespace TeraokaPlugin
                     //производим парсинг данных
                     string parseString = _parserData.ToString();
                     // Matching waits until a full CRLF-terminated line is buffered. The regex then
-                    // runs over the whole buffer, not only up to that line end.
+                    // runs over the whole buffer, which is cleared through the end of the line that matched.
                     int posStop = parseString.IndexOf(TeraokaXmlConst.ENDOFSTRING);
                     if (posStop != -1)
                     {
@@ -82,7 +82,7 @@ namespace TeraokaPlugin
                             //отдаем данные на обработку
                             OnDataReady(this, new DataReadyEventArgs(info.Address.ToString(), xmlDoc, null));
                             //очищаем буфер
-                            _parserData.Remove(0, posStop+TeraokaXmlConst.ENDOFSTRING.Length);
+                            _parserData.Remove(0, parseString.IndexOf(TeraokaXmlConst.ENDOFSTRING, product.Index) + TeraokaXmlConst.ENDOFSTRING.Length);
                         }
                     }
                     // Once the buffer passes 255 characters, each call drops only its first

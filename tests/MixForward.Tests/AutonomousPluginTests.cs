@@ -78,6 +78,8 @@ namespace MixForward.Tests
                 Assert.True(MixForwardProcess.Wait(() => Regex.Matches(device.Received, "</TransactionBlock>").Count == 12, 90), device.Received + program.Log);
                 Assert.Matches(@"<FunctionName>Handover</FunctionName>\s*<c15>r2c15</c15>\s*<c16>r2c16</c16>\s*" +
                     @"<TransactionTimestamp>2024-05-02T10:17:00.000</TransactionTimestamp>\s*<c17_timestamp>2024-05-02 10:17:00</c17_timestamp>\s*<c18>r2c18</c18>\s*</TransactionBlock>", device.Received);
+                Assert.Equal(new[] { "AWB is generated", "AWBs are associated to a container", "Container is sealed", "Container is placed near a gate",
+                    "Container ready to load", "Handover" }, Regex.Matches(device.Received, "<FunctionName>(.*?)</FunctionName>").Cast<Match>().Select(m => m.Groups[1].Value).Distinct());
                 Assert.True(MixForwardProcess.Wait(() => !File.Exists(csv), 10));
             }
         }

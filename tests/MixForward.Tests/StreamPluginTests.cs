@@ -161,6 +161,14 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void TeraokaSendsEachScaleLineOnceAfterALineThatIsNot()
+        {
+            Assert.Equal(new[] { "item_name=Apples", "item_name=Plums", "item_name=Figs" },
+                decode("TeraokaPlugin", new PluginAdditionalInfo { Address = IPAddress.Loopback }, "P2000123,Apples,1,250,62,50,50,00,0,1\r\n",
+                    "GARBAGE LINE\r\n", "P2000789,Plums,2,000,30,00,15,00,0,3\r\n", "P2000999,Figs,0,500,12,50,25,00,0,4\r\n").Select(b => b.Split(';')[2]));
+        }
+
+        [Fact]
         public void TransformXmlRunsEachBlockThroughTheShippedXslt()
         {
             Assert.Equal(new[]

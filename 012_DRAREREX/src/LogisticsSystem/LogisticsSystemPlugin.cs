@@ -46,10 +46,9 @@ namespace LogisticsSystem {
 		public event EventHandler<PosErrorEventArgs> OnPosError;
 
 		/// <summary>
-		/// 23:59:59 is one second short of a full day, so each reschedule runs one second earlier
-		/// than the day before.
+		/// A full day, so each reschedule runs at the same time as the day before.
 		/// </summary>
-		TimeSpan _day = new TimeSpan(23, 59, 59);
+		TimeSpan _day = TimeSpan.FromDays(1);
 
 		public LogisticsSystemPlugin() {
 			_timer = new Timer(onTimer);
@@ -59,7 +58,7 @@ namespace LogisticsSystem {
 				new DataTransactionStep("AWB is generated",                                          COUNT_STEP * 0, COUNT_STEP),
 				new DataTransactionStep("AWBs are associated to a container",                        COUNT_STEP * 1, COUNT_STEP - 2),
 				new DataTransactionStep("Container is sealed",                                       COUNT_STEP * 1 + 4, COUNT_STEP - (COUNT_STEP - 2)),
-				new DataTransactionStep("Сontainer is placed near a gate", COUNT_STEP * 1 + 6, COUNT_STEP - (COUNT_STEP - 3)),
+				new DataTransactionStep("Container is placed near a gate", COUNT_STEP * 1 + 6, COUNT_STEP - (COUNT_STEP - 3)),
 				new DataTransactionStep("Container ready to load",                                   COUNT_STEP * 2 + 7, COUNT_STEP - (COUNT_STEP - 3)),
 				new DataTransactionStep("Handover",                                                  COUNT_STEP * 2 + 3, COUNT_STEP - (COUNT_STEP - 4))
 			};
