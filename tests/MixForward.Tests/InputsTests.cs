@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using MixForward.Server;
 using Xunit;
 
 namespace MixForward.Tests
@@ -81,22 +83,52 @@ namespace MixForward.Tests
             {
                 program.WaitForLog("start listeninig...OK");
                 string block = "{\"Terminal\":\"7\",\"FunctionNumber\":\"1\",\"TransactionTimestamp\":\"2024-01-02T03:04:05.678\"}";
-                Func<string, string> post = body =>
-                {
-                    using (var client = new WebClient())
-                    {
-                        // Mono's WCF stops the process on application/json: text/plain it takes.
-                        client.Headers[HttpRequestHeader.ContentType] = "text/plain";
-                        return client.UploadString(string.Format("http://localhost:{0}/PosEvent", port), body);
-                    }
-                };
 
-                Assert.Contains("\"Status\":\"ok\"", post(block));
+                Assert.Contains("\"Status\":\"ok\"", post(port, "PosEvent", block));
                 device.WaitFor("<A>" + block + "</A>");
-                string missing = post("{\"Terminal\":\"7\"}");
+                string missing = post(port, "PosEvent", "{\"Terminal\":\"7\"}");
                 Assert.Contains("\"Status\":\"error\"", missing);
                 Assert.Contains("Mandatory parameters", missing);
             }
+        }
+
+        [Fact]
+        public void WebServiceRawEventsReachThePluginUnchecked()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>WEBSERVICE</InputPortType><ServerPort>{0}</ServerPort>", port) + string.Format(Forward, device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                foreach (var raw in new[] { new[] { "xml", "<PosEvent><Terminal>7</Terminal></PosEvent>" }, new[] { "json", "{\"Terminal\":\"8\"}" } })
+                {
+                    Assert.Matches("<Status>ok</Status>|\"Status\":\"ok\"", post(port, "RawEvent?content=" + raw[0], raw[1]));
+                    device.WaitFor("<A>" + raw[1] + "</A>");
+                }
+            }
+        }
+
+        /// <summary>The XML route, called as WCF calls it, with the holder that the program's ServerFactory makes (Mono's WCF does not route its query).</summary>
+        [Fact]
+        public void WebServiceXmlPosEventChecksTheTransactionBlock()
+        {
+            string type = PortType.WEBSERVICE;
+            var holder = ServerFactory.CreateServer(new MixForwardConfig { InputPortType = type }, ref type);
+            var received = new List<ServerDataEventArgs>();
+            holder.OnDataReceived += (s, e) => received.Add(e);
+            Func<string, string> post = body =>
+            {
+                var answer = new WebServiceServer().PosEventXml(new MemoryStream(Encoding.UTF8.GetBytes(body)));
+                return answer.Status + ": " + answer.Description;
+            };
+            string block = "<TransactionBlock><Terminal>7</Terminal><FunctionNumber>1</FunctionNumber><TransactionTimestamp>2024-01-02T03:04:05.678</TransactionTimestamp></TransactionBlock>";
+
+            Assert.Equal("ok: ", post(block));
+            Assert.Equal(block, Encoding.UTF8.GetString(received.Single().Data));
+            Assert.Equal("7", received.Single().Info.Terminal);
+            Assert.Equal("error: Invalid xml data", post(block.Replace("TransactionBlock", "PosEvent")));
+            Assert.StartsWith("error: Mandatory parameters", post(block.Replace("<Terminal>7</Terminal>", "<Terminal/>")));
+            Assert.Single(received);
         }
 
         [Fact]
@@ -243,6 +275,16 @@ namespace MixForward.Tests
             }
         }
 
+
+        private static string post(int port, string path, string body)
+        {
+            using (var client = new WebClient())
+            {
+                // Mono's WCF stops the process on application/json: text/plain it takes.
+                client.Headers[HttpRequestHeader.ContentType] = "text/plain";
+                return client.UploadString(string.Format("http://localhost:{0}/{1}", port, path), body);
+            }
+        }
 
         /// <summary>Reads the stream until it holds the text; fails after 20 seconds.</summary>
         private static string readUntil(Stream stream, string text)
