@@ -175,7 +175,7 @@ namespace JmsServer
         internal void Stamp(ProxyMessage message, ProxyDestination destination)
         {
             message.MessageId = "ID:" + Interlocked.Increment(ref messageCount);
-            message.Timestamp = (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000;
+            message.Timestamp = Now();
             if (message.Expiration != 0)
             {
                 message.Expiration += message.Timestamp;
@@ -223,9 +223,15 @@ namespace JmsServer
             }
         }
 
+        /// <summary>Milliseconds since 1970, as the library's time stamps count.</summary>
+        private static long Now()
+        {
+            return (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000;
+        }
+
         private static Entry Take(Consumer c)
         {
-            long now = (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000;
+            long now = Now();
             List<Entry> entries = c.Source.Entries;
             for (int i = 0; i < entries.Count; i++)
             {
@@ -403,13 +409,7 @@ namespace JmsServer
             }
             lock (server)
             {
-                foreach (object o in Objects())
-                {
-                    if (o is Session)
-                    {
-                        server.Close((Session)o);
-                    }
-                }
+                CloseSessions(null);
                 server.Deliver();
             }
             socket.Close();
@@ -546,13 +546,7 @@ namespace JmsServer
                         ((Connection)target).Started = command.IsSet(CONNECTION_START);
                         if (command.IsSet(CONNECTION_CLOSE))
                         {
-                            foreach (object o in Objects())
-                            {
-                                if (o is Session && ((Session)o).Connection == target)
-                                {
-                                    server.Close((Session)o);
-                                }
-                            }
+                            CloseSessions((Connection)target);
                         }
                     }
                     Console.WriteLine("Client " + number + (command.IsSet(CONNECTION_CLOSE) ? " closes" : command.IsSet(CONNECTION_START) ? " starts" : " stops") + " a connection");
@@ -896,11 +890,21 @@ namespace JmsServer
             }
         }
 
-        private List<object> Objects()
+        /// <summary>Closes this client's sessions of the connection, or all of them when it is null; under the server's lock.</summary>
+        private void CloseSessions(Connection connection)
         {
+            List<object> all;
             lock (objects)
             {
-                return new List<object>(objects.Values);
+                all = new List<object>(objects.Values);
+            }
+            foreach (object o in all)
+            {
+                Session session = o as Session;
+                if (session != null && (connection == null || session.Connection == connection))
+                {
+                    server.Close(session);
+                }
             }
         }
     }
