@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using BelnoRio.Messaging.Proxy;
@@ -10,7 +11,25 @@ namespace BelnoRio.Messaging
 	internal sealed class ObjectMessage : Message, IObjectMessage
 	{
 		private object content = null;
-		private BinaryFormatter formatter = new BinaryFormatter();
+		private BinaryFormatter formatter = new BinaryFormatter { Binder = new ApplicationTypesBinder() };
+
+		/// <summary>
+		/// The body comes from a remote sender, so only the application's own types are made from
+		/// it: framework types other than primitives, and delegates, are refused.
+		/// </summary>
+		private sealed class ApplicationTypesBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName, true);
+				Assembly assembly = type.Assembly;
+				if (((assembly.GlobalAssemblyCache || assembly == typeof(object).Assembly) && !type.IsPrimitive) || typeof(Delegate).IsAssignableFrom(type))
+				{
+					throw new SerializationException("Type " + type + " is not accepted in an object message");
+				}
+				return type;
+			}
+		}
 
 	internal ProxyObjectMessage Proxy
 	{
@@ -88,6 +107,7 @@ namespace BelnoRio.Messaging
 				{
 					formatter.Serialize(mem, value);
 					Proxy.BodyBytes = mem.ToArray();
+					content = null;
 				}
 				catch(Exception e)
 				{

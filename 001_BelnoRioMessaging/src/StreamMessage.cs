@@ -788,7 +788,6 @@ namespace BelnoRio.Messaging
                         }
                         return bytes;
                     case NULL_TYPE:
-                        Proxy.Stream.Position = fallbackPos;
                         return null;
 
                     default:
@@ -1071,12 +1070,15 @@ namespace BelnoRio.Messaging
         }
 
         /// <summary>
-        /// Ends writing and rewinds to the first entry, so the body is read from the start.
+        /// Ends writing and rewinds to the first entry, so the body is read from the start; a
+        /// byte-array entry left partly read is closed.
         /// </summary>
         public void Reset()
         {
             Proxy.BodyWritable = false;
             Proxy.Stream.Position = 0;
+            this.readingByteArray = false;
+            this.availableBytes = 0;
         }
 	}
 }

@@ -157,6 +157,33 @@ namespace MixForward.Tests
             Assert.Equal(new[] { 3, 4 }, parcel.Sizes);
         }
 
+        /// <summary>A received stream reads on past a null entry and again from the start after Reset; an object reads back as last set.</summary>
+        [Fact]
+        public void BodiesReadOnPastNullsAndAgainAfterResetOrANewObject()
+        {
+            ISession session = Session();
+            IQueue queue = session.CreateQueue("bodies");
+            IStreamMessage stream = session.CreateStreamMessage();
+            stream.WriteObject(null);
+            stream.WriteBytes(new byte[] { 1, 2, 3 });
+            stream.WriteString("end");
+            session.CreateProducer(queue).Send(stream);
+            var got = (IStreamMessage)session.CreateConsumer(queue).Receive(5000);
+            Assert.Null(got.ReadObject());
+            Assert.Equal(2, got.ReadBytes(new byte[2]));
+            got.Reset();
+            Assert.Null(got.ReadObject());
+            var buffer = new byte[4];
+            Assert.Equal(3, got.ReadBytes(buffer));
+            Assert.Equal(new byte[] { 1, 2, 3, 0 }, buffer);
+            Assert.Equal("end", got.ReadString());
+
+            IObjectMessage parcel = session.CreateObjectMessage(new Parcel { Label = "first" });
+            Assert.Equal("first", ((Parcel)parcel.Object).Label);
+            parcel.Object = new Parcel { Label = "second" };
+            Assert.Equal("second", ((Parcel)parcel.Object).Label);
+        }
+
         /// <summary>Messages wait on the queue for consumers, which take them in turn, each once.</summary>
         [Fact]
         public void QueueKeepsMessagesUntilTakenAndGivesEachToOneConsumerInOrder()
