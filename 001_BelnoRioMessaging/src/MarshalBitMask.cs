@@ -47,6 +47,10 @@ namespace BelnoRio.Messaging
 		
         public void SetBit(int value)
 		{
+			if (value < 1)
+			{
+				throw new ArgumentOutOfRangeException("value", "Mask bits start at 1; bit " + value + " would fall in the version byte");
+			}
 			int index = GetIndex(value);
 
 			if (index >= masks.Length)
@@ -73,8 +77,9 @@ namespace BelnoRio.Messaging
 		}
 		
         /// <summary>
-        /// Bits are shifted by 7 to skip the version byte. Each word holds 31 usable bits, the top
-        /// one being the extension flag. For example, bit 25 gives index 1 and position 1.
+        /// Bits start at 1 and are shifted by 7 to skip the version byte. Each word holds 31 usable
+        /// bits, the top one being the extension flag. For example, bit 25 gives index 1 and
+        /// position 1.
         /// </summary>
         private int GetIndex(int bit)
 		{
@@ -98,7 +103,7 @@ namespace BelnoRio.Messaging
 				newmasks[i] = masks[i];
 			}
 			newmasks[masks.Length - 1] = masks[masks.Length - 1] | HAS_EXTENSION;
-			for (int i = masks.Length; i < index - 1; i++)
+			for (int i = masks.Length; i < index; i++)
 			{
 				newmasks[i] = HAS_EXTENSION;
 			}
