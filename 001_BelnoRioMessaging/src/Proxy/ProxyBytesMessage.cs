@@ -74,10 +74,11 @@ namespace BelnoRio.Messaging.Proxy{
                 byte [] buffer = new byte [Math.Min(l, 8192)];
                 int remaining = l;
                 while (remaining > 0) {
-                    int n = Math.Min(remaining, buffer.Length);
-                    // The count returned by Read is not checked, so a short read leaves stale
-                    // buffer bytes in the stream.
-                    mr.Read(buffer, 0, n);
+                    // Only the bytes that Read returns are kept; a body that ends early fails.
+                    int n = mr.Read(buffer, 0, Math.Min(remaining, buffer.Length));
+                    if (n <= 0) {
+                        throw new IllegalStateException("Bytes message body ends " + remaining + " bytes early");
+                    }
                     stream.Write(buffer, 0, n);
                     remaining -= n;
                 }

@@ -202,10 +202,12 @@ namespace BelnoRio.Messaging.Proxy
                 int remaining = length;
                 while (remaining > 0)
                 {
-                    int n = Math.Min(remaining, chunk.Length);
-                    // The count returned by Read is ignored; each pass assumes exactly n bytes
-                    // were filled.
-                    mr.Read(chunk, 0, n);
+                    // Only the bytes that Read returns are kept; data that ends early fails.
+                    int n = mr.Read(chunk, 0, Math.Min(remaining, chunk.Length));
+                    if (n <= 0)
+                    {
+                        throw new IllegalStateException("Destination data ends " + remaining + " bytes early");
+                    }
                     ms.Write(chunk, 0, n);
                     remaining -= n;
                 }

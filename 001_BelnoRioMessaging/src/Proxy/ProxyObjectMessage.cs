@@ -94,7 +94,13 @@ namespace BelnoRio.Messaging.Proxy
 					throw new IllegalStateException("Invalid object message body length: " + length);
 				}
 				bodyBytes = new byte[length];
-				mr.Read(bodyBytes, 0, length);
+				for (int n, read = 0; read < length; read += n)
+				{
+					if ((n = mr.Read(bodyBytes, read, length - read)) <= 0)
+					{
+						throw new IllegalStateException("Object message body ends " + (length - read) + " bytes early");
+					}
+				}
 			}
 		}
 

@@ -110,8 +110,10 @@ namespace BelnoRio.Messaging.Proxy
                 int remaining = length;
                 while (remaining > 0)
                 {
-                    int count = Math.Min(remaining, data.Length);
-                    mr.Read(data, 0, count);
+                    int count = mr.Read(data, 0, Math.Min(remaining, data.Length));
+                    if (count <= 0)
+                        throw new IllegalStateException(
+                            "Stream message body ends " + remaining + " bytes early");
                     stream.Write(data, 0, count);
                     remaining -= count;
                 }
