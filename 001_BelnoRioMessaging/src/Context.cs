@@ -230,7 +230,7 @@ namespace BelnoRio.Messaging
 	      (ConnectionPhysical) connection.Physical;
 	    connPhysical.OnException(connection,
 	      new ExceptionEventArgs (new MessageException (
-	        "Disconnect detected", disconnectException)));
+	        "Disconnect detected", this.disconnectException)));
           }
         }
       }

@@ -342,11 +342,11 @@ namespace BelnoRio.Messaging
 
     internal Physical.PhysicalBase Physical 
     { 
-      get { return physical; } set { this.Physical = value; }
+      get { return physical; } set { this.physical = value; }
     }
     internal Exclusive StateLock { get { return stateLock; } }
     internal readonly System.Collections.Generic.IDictionary<long, LogicalBase> children;
-    private readonly Physical.PhysicalBase physical;
+    private Physical.PhysicalBase physical;
     private readonly Exclusive stateLock;
     internal StateLevel rawState = StateLevel.LargestIndex;
 

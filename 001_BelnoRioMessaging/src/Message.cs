@@ -283,6 +283,10 @@ namespace BelnoRio.Messaging
                 {
                     proxyMsg.Destination = ((Destination)value).ProxyDestination;
                 }
+                else
+                {
+                    proxyMsg.Destination = null;
+                }
             }
         }
 

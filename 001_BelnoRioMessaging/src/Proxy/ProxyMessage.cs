@@ -189,6 +189,10 @@ namespace BelnoRio.Messaging.Proxy{
             message.clientResponsibleForAcknowledge = this.clientResponsibleForAcknowledge;
             message.connectionId = this.connectionId;
             message.messageId = this.messageId;
+            message.hasWLMessageId = this.hasWLMessageId;
+            message.seed = this.seed;
+            message.counter = this.counter;
+            message.timestamp = this.timestamp;
             if (this.properties != null) {
                 message.properties = new PrimitiveMap((IDictionary<String, Object>) this.properties);
             }
@@ -301,9 +305,9 @@ namespace BelnoRio.Messaging.Proxy{
                     col = new List<String>(properties.Keys);
                 }
 
-                // JMSXDeliveryCount is added only when properties are read-only, as they are after
-                // Unmarshal.
-                if (deliveryCount > 0 && !propertiesWritable) {
+                // JMSXDeliveryCount is added only when properties are read-only and the map does
+                // not already hold it, as it does after Unmarshal.
+                if (deliveryCount > 0 && !propertiesWritable && !col.Contains("JMSXDeliveryCount")) {
                     col.Add ("JMSXDeliveryCount");
                 }
                 
