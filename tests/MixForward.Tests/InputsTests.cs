@@ -213,16 +213,12 @@ namespace MixForward.Tests
         public void HttpStreamingClientGetsThePluginOutputForItsTerminal()
         {
             int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
-            string config = string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>test</ProtocolName>" +
-                "<HttpStreaming use=\"true\" ip=\"http://127.0.0.1\" port=\"{1}\"/>", port, httpPort);
-            using (var program = new MixForwardProcess(config))
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
             {
                 program.WaitForLog("start listeninig...OK");
-                using (var http = new TcpClient("127.0.0.1", httpPort))
+                using (var http = httpGet(httpPort, "/transactions?terminalId=1"))
                 {
                     var stream = http.GetStream();
-                    var get = Encoding.ASCII.GetBytes("GET /transactions?terminalId=1 HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
-                    stream.Write(get, 0, get.Length);
                     program.WaitForLog("Http client connected: terminalId=1");
                     foreach (var text in new[] { "one", "two" })
                     {
@@ -231,6 +227,44 @@ namespace MixForward.Tests
                         readUntil(stream, "data: <A>" + text + "</A>\r\n\r\n");
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void HttpStreamingTerminalThatReconnectsKeepsItsNewStreamWhenTheOldOneFails()
+        {
+            int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                TcpClient renewed;
+                using (httpGet(httpPort, "/transactions?terminalId=1"))
+                {
+                    program.WaitForLog("Http client connected: terminalId=1");
+                    renewed = httpGet(httpPort, "/transactions?terminalId=1");
+                    program.WaitForLog("Http client connected: terminalId=1, remoteAddress=127.0.0.1:" + ((IPEndPoint)renewed.Client.LocalEndPoint).Port);
+                }
+                using (renewed)
+                {
+                    // The old stream's next keep-alive finds it closed.
+                    program.WaitForLog("Client disconnected: terminalId=1");
+                    using (var pos = new TcpClient("127.0.0.1", port))
+                        pos.GetStream().Write(Encoding.ASCII.GetBytes("text"), 0, 4);
+                    readUntil(renewed.GetStream(), "data: <A>text</A>\r\n\r\n");
+                }
+            }
+        }
+
+        [Fact]
+        public void HttpStreamingAnswersRequestsWithoutATerminalOrOnAnotherPath()
+        {
+            int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                foreach (var path in new[] { "/transactions", "/transactions/other" })
+                    using (var http = httpGet(httpPort, path))
+                        Assert.StartsWith("HTTP/1.1 ", readUntil(http.GetStream(), "\r\n\r\n"));
             }
         }
 
@@ -275,6 +309,21 @@ namespace MixForward.Tests
             }
         }
 
+
+        private static string httpConfig(int port, int httpPort)
+        {
+            return string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>test</ProtocolName>" +
+                "<HttpStreaming use=\"true\" ip=\"http://127.0.0.1\" port=\"{1}\"/>", port, httpPort);
+        }
+
+        /// <summary>Opens a connection to the HTTP streaming server and sends a GET of the path on it.</summary>
+        private static TcpClient httpGet(int httpPort, string path)
+        {
+            var http = new TcpClient("127.0.0.1", httpPort);
+            var get = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            http.GetStream().Write(get, 0, get.Length);
+            return http;
+        }
 
         private static string post(int port, string path, string body)
         {

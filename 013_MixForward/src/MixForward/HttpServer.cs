@@ -127,6 +127,7 @@ namespace MixForward
                     var token = new CancellationTokenSource(new TimeSpan(0, 3, 0));
                     Task.Factory.StartNew(() =>
                     {
+                        WaitingQueueTransactions queueTransactions = null;
                         try
                         { //Обработка пришедшего запроса
                             string absolutePath = context.Request.Url.AbsolutePath.ToLower();
@@ -140,7 +141,6 @@ namespace MixForward
                                 }
 
                                 terminalId = context.Request.QueryString[terminalId];
-                                WaitingQueueTransactions queueTransactions;
                                 lock (m_transactions)
                                 {
                                     queueTransactions = new WaitingQueueTransactions(token, 5);
@@ -148,12 +148,22 @@ namespace MixForward
                                 }
                                 OnClientConnected(remoteClientEndPoint, terminalId);
                                 createResponse(context, queueTransactions);
-                                closeConnection(remoteClientEndPoint, terminalId, "Timeout connection");
+                                closeConnection(remoteClientEndPoint, terminalId, queueTransactions, "Timeout connection");
                             }
                         }
                         catch (Exception ex)
                         {
-                            closeConnection(remoteClientEndPoint, terminalId, ex.Message);
+                            closeConnection(remoteClientEndPoint, terminalId, queueTransactions, ex.Message);
+                        }
+                        finally
+                        {
+                            // Every request ends here: its response is closed, whatever its path or end.
+                            try
+                            {
+                                context.Response.Close();
+                            }
+                            catch
+                            { }
                         }
                     });
                 }
@@ -164,14 +174,16 @@ namespace MixForward
             }
         }
 
-        void closeConnection(IPEndPoint remoteEndPoint, string terminalId, string exMessage)
+        void closeConnection(IPEndPoint remoteEndPoint, string terminalId, WaitingQueueTransactions queue, string exMessage)
         {
             lock (m_transactions)
             {
-                if (!string.IsNullOrEmpty(terminalId) && m_transactions.ContainsKey(terminalId))
+                // A terminal that reconnected holds a newer queue under its id: only this request's own queue goes.
+                Tuple<HttpListenerContext, WaitingQueueTransactions> tuple;
+                if (queue != null)
                 {
-                    var queue = m_transactions[terminalId].Item2;
-                    m_transactions.Remove(terminalId);
+                    if (m_transactions.TryGetValue(terminalId, out tuple) && tuple.Item2 == queue)
+                        m_transactions.Remove(terminalId);
                     queue.Dispose();
                 }
                 OnClientDisconnected(remoteEndPoint, terminalId, exMessage);
