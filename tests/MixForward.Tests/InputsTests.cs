@@ -309,6 +309,42 @@ namespace MixForward.Tests
             }
         }
 
+        [Fact]
+        public void InputLogThatCannotBeOpenedIsTriedAgainAndItsClientStillServes()
+        {
+            int port = MixForwardProcess.FreePort(), first = MixForwardProcess.FreePort(), second = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port, "<LogInput>true</LogInput>")))
+            {
+                program.WaitForLog("start listeninig...OK");
+                // A folder in the place of a client's log: the file cannot be opened while it stands.
+                Func<int, string> blockLog = clientPort =>
+                    Directory.CreateDirectory(Path.Combine(program.Folder, "MixForward.exe.Client.TCP.127.0.0.1_" + clientPort + ".LOG")).FullName;
+                Func<int, TcpClient> connectFrom = clientPort =>
+                {
+                    var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, clientPort));
+                    client.Connect("127.0.0.1", port);
+                    return client;
+                };
+                blockLog(first);
+                using (var pos = connectFrom(first))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("one"), 0, 3);
+                    device.WaitFor("<A>one</A>");
+                }
+                string log = blockLog(second);
+                using (var pos = connectFrom(second))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("two"), 0, 3);
+                    device.WaitFor("<A>two</A>");
+                    Directory.Delete(log);
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("xyz"), 0, 3);
+                    device.WaitFor("<A>xyz</A>");
+                }
+                Assert.True(MixForwardProcess.Wait(() => MixForwardProcess.ReadShared(log) == "xyz", 20), "LOG holds: " + MixForwardProcess.ReadShared(log));
+            }
+        }
+
 
         private static string httpConfig(int port, int httpPort)
         {

@@ -418,8 +418,8 @@ namespace MixForward
 
         private string CreateServerLog(string logGuid)
         {
-            // An empty return tells logInput not to write anything, since input logging is
-            // switched off in the configuration.
+            // An empty return tells logInput not to write anything: input logging is switched
+            // off in the configuration, or the client's log cannot be opened now.
             if (!_enabledLogInput)
                 return string.Empty;
 
@@ -430,10 +430,13 @@ namespace MixForward
             lock (m_dicClientLoggers)
             {
                 szLogger = GetFullLogGUID(logGuid);
-                if (!m_dicClientLoggers.ContainsKey(szLogger))
+                // A log that could not be opened is tried again on the client's next data.
+                if (!m_dicClientLoggers.ContainsKey(szLogger) || m_dicClientLoggers[szLogger] == null)
                 {
                     m_dicClientLoggers[szLogger] = CreateStream(szLogger);
                 }
+                if (m_dicClientLoggers[szLogger] == null)
+                    return string.Empty;
             }
             // unlock
 
@@ -449,7 +452,8 @@ namespace MixForward
                 szLogger = GetFullLogGUID(logGuid);
                 if (m_dicClientLoggers.ContainsKey(szLogger))
                 {
-                    m_dicClientLoggers[szLogger].Close();
+                    if (m_dicClientLoggers[szLogger] != null)
+                        m_dicClientLoggers[szLogger].Close();
                     m_dicClientLoggers.Remove(szLogger);
                 }
             }
@@ -810,7 +814,11 @@ namespace MixForward
             if (!string.IsNullOrEmpty(clientId) && data != null)
             {
                 writeLog(LogWindow.RU, string.Format("Send binary data to device <{0}> {1}", clientId, Environment.NewLine));
-                m_Clients.Send(clientId, data);
+                // HTTP clients take text: the bytes are read in the code page that sendData writes text in.
+                if (IsUseHttpStreaming)
+                    m_httpServer.PushMessage(clientId, Encoding.Default.GetString(data));
+                else
+                    m_Clients.Send(clientId, data);
             }
             else
             {
