@@ -75,6 +75,25 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void TcpClosesItsEndOfAConnectionThatTheClientClosed()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                using (var pos = new TcpClient("127.0.0.1", port))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("text"), 0, 4);
+                    device.WaitFor("<A>text</A>");
+                    pos.Client.Shutdown(SocketShutdown.Send);
+                    pos.GetStream().ReadTimeout = 20000;
+                    Assert.Equal(0, pos.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+        }
+
+        [Fact]
         public void WebServicePosEventReachesThePluginAndAnswersTheStatus()
         {
             int port = MixForwardProcess.FreePort();

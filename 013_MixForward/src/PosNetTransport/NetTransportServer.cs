@@ -146,13 +146,15 @@ namespace PosNetTransport
         private void OnClientConnect(IAsyncResult asyn)
         {
             // Stop clears the main socket, so a callback arriving after Stop returns without
-            // calling EndAccept.
-            if (m_mainSocket == null)
+            // calling EndAccept. It is read once, since Stop may clear it while this runs.
+            Socket mainSocket = m_mainSocket;
+            if (mainSocket == null)
             { return; }
 
+            Socket workerSocket = null;
             try
             {
-                Socket workerSocket = m_mainSocket.EndAccept(asyn);
+                workerSocket = mainSocket.EndAccept(asyn);
 
                 System.Net.IPEndPoint ipLocal = (IPEndPoint)workerSocket.RemoteEndPoint;
                 if (m_onClientConnected != null)
@@ -169,11 +171,19 @@ namespace PosNetTransport
             }
             catch (SocketException se)
             {
+                // A client that reset before it was set up is not kept: its socket is closed.
+                if (workerSocket != null) { workerSocket.Close(); }
                 if(m_onTransportError!=null){m_onTransportError(se);}
             }
             // Only one accept is outstanding at a time, so the next one is posted only after
-            // this client is set up or has failed.
-            m_mainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
+            // this client is set up or has failed; a main socket that Stop closed meanwhile ends the loop.
+            try
+            {
+                mainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
         /// <summary>
         /// Posts one asynchronous receive with a fresh 8192-byte buffer per call. A handler must
@@ -293,6 +303,7 @@ namespace PosNetTransport
                                 m_workerSocketMap.Remove(theSockId.m_currentSocket);
                             }
                         }
+                        theSockId.m_currentSocket.Close();
                     }
                     else
                     {
