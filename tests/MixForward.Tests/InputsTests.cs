@@ -229,6 +229,27 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void ForwardDeliveredToOneOfTwoDevicesReportsOnlyTheOneNotConnected()
+        {
+            int port = MixForwardProcess.FreePort(), deadPort = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort>", port) +
+                string.Format(Forward, device.Port).Replace("</forwards>", string.Format("<forward ip=\"127.0.0.1\" port=\"{0}\" id=\"*\"/></forwards>", deadPort))))
+            {
+                program.WaitForLog("Client connected to 127.0.0.1:" + device.Port);
+                foreach (var text in new[] { "one", "two" })
+                {
+                    using (var pos = new TcpClient("127.0.0.1", port))
+                        pos.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, 3);
+                    device.WaitFor("<A>" + text + "</A>");
+                }
+                // The second send's error follows all of the first send's.
+                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(program.Log, "No connection with 127.0.0.1:" + deadPort).Count == 2, 20), program.Log);
+                Assert.DoesNotContain("don't have destination", program.Log);
+            }
+        }
+
+        [Fact]
         public void HttpStreamingClientGetsThePluginOutputForItsTerminal()
         {
             int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();

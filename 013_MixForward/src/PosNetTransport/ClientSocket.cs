@@ -393,6 +393,9 @@ namespace PosNetTransport
 
                         lock (this)
                         {
+                            // Close may have run since the loop's check: no new socket is made then.
+                            if (Interlocked.Read(ref m_ExitThread) != 0)
+                                break;
                             try
                             {
                                 // A socket that failed once cannot be reused for Connect, so it is

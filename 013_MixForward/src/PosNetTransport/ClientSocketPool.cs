@@ -191,8 +191,7 @@ namespace PosNetTransport
 
         /// <summary>
         /// Sends to every connection that claims the terminal. Each failing connection raises its
-        /// own error. Any single success makes the whole result true, but a later failure resets
-        /// the flag.
+        /// own error. Any single success makes the whole result true.
         /// </summary>
         public bool Send(string id, Byte[] value)
         {
@@ -206,21 +205,16 @@ namespace PosNetTransport
                 ClientSocket csocket = item.Value;
                 if (csocket != null && csocket.IsSuppoortTerminal(id))
                 {
+                    bool sent = false;
                     if (item.Value.IsConnected)
                     {
-                        if (item.Value.Send(value))
+                        sent = item.Value.Send(value);
+                        if (sent)
                         {
                             flag = true;
                         }
                     }
-                    else
-                    {
-                        // A disconnected match forces the flag to false even if an earlier
-                        // connection succeeded. It is not set back to true unless a later send
-                        // succeeds.
-                        flag = false;
-                    }
-                    if (!flag)
+                    if (!sent)
                     {
                         string str = string.Format("No connection with {0}:{1} for terminal '{2}'", item.Value.IpAddress, item.Value.Port, id);
                         if (m_onSendError != null)
