@@ -247,6 +247,16 @@ namespace MixForward.Server
                     {
                         try
                         {
+                            // Stop may have come after the exit check above, before this socket
+                            // was made: the connection is then left as a dropped one.
+                            lock (this)
+                            {
+                                if (_exitThread)
+                                {
+                                    closeSocket();
+                                    throw new Exception();
+                                }
+                            }
                             if (!String.IsNullOrEmpty(_message))
                             {
                                 // The request is terminated with a carriage return and resent on
