@@ -54,6 +54,7 @@ namespace JMS
 
         private Timer _timer;
 
+        private IContext _context;
         private IConnectionFactory _connectionFactory;
         private IConnection _connection;
         private ISession _session;
@@ -166,6 +167,9 @@ namespace JMS
 
         public void init(IContext context, string topicName)
         {
+            // What an earlier try left, failed or dropped, is closed before it is replaced.
+            closeContext();
+            _context = context;
             _connectionFactory = context.LookupConnectionFactory(CONN_FACTORY);
             _topic = (ITopic)context.LookupDestination(topicName);
             _connection = _connectionFactory.CreateConnection();
@@ -235,20 +239,29 @@ namespace JMS
                 _timer = null;
             }
 
-            if (_connection != null)
+            closeContext();
+        }
+
+        /// <summary>
+        /// Closes the context with the connection, session and consumer made through it, and its
+        /// link to the broker.
+        /// </summary>
+        private void closeContext()
+        {
+            if (_context != null)
             {
                 try
                 {
-                    _connection.Stop();
+                    _context.CloseAll();
                 }
                 catch
                 {
                     // Ignore errors on close
                 }
 
+                _context = null;
                 _connection = null;
             }
-
         }
 
         public enum EClientState
