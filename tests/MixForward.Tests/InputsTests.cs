@@ -75,6 +75,25 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void TcpClosesItsEndOfAConnectionThatTheClientClosed()
+        {
+            int port = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                using (var pos = new TcpClient("127.0.0.1", port))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("text"), 0, 4);
+                    device.WaitFor("<A>text</A>");
+                    pos.Client.Shutdown(SocketShutdown.Send);
+                    pos.GetStream().ReadTimeout = 20000;
+                    Assert.Equal(0, pos.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+        }
+
+        [Fact]
         public void WebServicePosEventReachesThePluginAndAnswersTheStatus()
         {
             int port = MixForwardProcess.FreePort();
@@ -210,19 +229,36 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void ForwardDeliveredToOneOfTwoDevicesReportsOnlyTheOneNotConnected()
+        {
+            int port = MixForwardProcess.FreePort(), deadPort = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort>", port) +
+                string.Format(Forward, device.Port).Replace("</forwards>", string.Format("<forward ip=\"127.0.0.1\" port=\"{0}\" id=\"*\"/></forwards>", deadPort))))
+            {
+                program.WaitForLog("Client connected to 127.0.0.1:" + device.Port);
+                foreach (var text in new[] { "one", "two" })
+                {
+                    using (var pos = new TcpClient("127.0.0.1", port))
+                        pos.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, 3);
+                    device.WaitFor("<A>" + text + "</A>");
+                }
+                // The second send's error follows all of the first send's.
+                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(program.Log, "No connection with 127.0.0.1:" + deadPort).Count == 2, 20), program.Log);
+                Assert.DoesNotContain("don't have destination", program.Log);
+            }
+        }
+
+        [Fact]
         public void HttpStreamingClientGetsThePluginOutputForItsTerminal()
         {
             int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
-            string config = string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>test</ProtocolName>" +
-                "<HttpStreaming use=\"true\" ip=\"http://127.0.0.1\" port=\"{1}\"/>", port, httpPort);
-            using (var program = new MixForwardProcess(config))
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
             {
                 program.WaitForLog("start listeninig...OK");
-                using (var http = new TcpClient("127.0.0.1", httpPort))
+                using (var http = httpGet(httpPort, "/transactions?terminalId=1"))
                 {
                     var stream = http.GetStream();
-                    var get = Encoding.ASCII.GetBytes("GET /transactions?terminalId=1 HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
-                    stream.Write(get, 0, get.Length);
                     program.WaitForLog("Http client connected: terminalId=1");
                     foreach (var text in new[] { "one", "two" })
                     {
@@ -231,6 +267,44 @@ namespace MixForward.Tests
                         readUntil(stream, "data: <A>" + text + "</A>\r\n\r\n");
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void HttpStreamingTerminalThatReconnectsKeepsItsNewStreamWhenTheOldOneFails()
+        {
+            int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                TcpClient renewed;
+                using (httpGet(httpPort, "/transactions?terminalId=1"))
+                {
+                    program.WaitForLog("Http client connected: terminalId=1");
+                    renewed = httpGet(httpPort, "/transactions?terminalId=1");
+                    program.WaitForLog("Http client connected: terminalId=1, remoteAddress=127.0.0.1:" + ((IPEndPoint)renewed.Client.LocalEndPoint).Port);
+                }
+                using (renewed)
+                {
+                    // The old stream's next keep-alive finds it closed.
+                    program.WaitForLog("Client disconnected: terminalId=1");
+                    using (var pos = new TcpClient("127.0.0.1", port))
+                        pos.GetStream().Write(Encoding.ASCII.GetBytes("text"), 0, 4);
+                    readUntil(renewed.GetStream(), "data: <A>text</A>\r\n\r\n");
+                }
+            }
+        }
+
+        [Fact]
+        public void HttpStreamingAnswersRequestsWithoutATerminalOrOnAnotherPath()
+        {
+            int port = MixForwardProcess.FreePort(), httpPort = MixForwardProcess.FreePort();
+            using (var program = new MixForwardProcess(httpConfig(port, httpPort)))
+            {
+                program.WaitForLog("start listeninig...OK");
+                foreach (var path in new[] { "/transactions", "/transactions/other" })
+                    using (var http = httpGet(httpPort, path))
+                        Assert.StartsWith("HTTP/1.1 ", readUntil(http.GetStream(), "\r\n\r\n"));
             }
         }
 
@@ -275,6 +349,57 @@ namespace MixForward.Tests
             }
         }
 
+        [Fact]
+        public void InputLogThatCannotBeOpenedIsTriedAgainAndItsClientStillServes()
+        {
+            int port = MixForwardProcess.FreePort(), first = MixForwardProcess.FreePort(), second = MixForwardProcess.FreePort();
+            using (var device = new ForwardDevice())
+            using (var program = new MixForwardProcess(MixForwardProcess.TcpConfig(port, "test", device.Port, "<LogInput>true</LogInput>")))
+            {
+                program.WaitForLog("start listeninig...OK");
+                // A folder in the place of a client's log: the file cannot be opened while it stands.
+                Func<int, string> blockLog = clientPort =>
+                    Directory.CreateDirectory(Path.Combine(program.Folder, "MixForward.exe.Client.TCP.127.0.0.1_" + clientPort + ".LOG")).FullName;
+                Func<int, TcpClient> connectFrom = clientPort =>
+                {
+                    var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, clientPort));
+                    client.Connect("127.0.0.1", port);
+                    return client;
+                };
+                blockLog(first);
+                using (var pos = connectFrom(first))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("one"), 0, 3);
+                    device.WaitFor("<A>one</A>");
+                }
+                string log = blockLog(second);
+                using (var pos = connectFrom(second))
+                {
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("two"), 0, 3);
+                    device.WaitFor("<A>two</A>");
+                    Directory.Delete(log);
+                    pos.GetStream().Write(Encoding.ASCII.GetBytes("xyz"), 0, 3);
+                    device.WaitFor("<A>xyz</A>");
+                }
+                Assert.True(MixForwardProcess.Wait(() => MixForwardProcess.ReadShared(log) == "xyz", 20), "LOG holds: " + MixForwardProcess.ReadShared(log));
+            }
+        }
+
+
+        private static string httpConfig(int port, int httpPort)
+        {
+            return string.Format("<InputPortType>TCP</InputPortType><ServerPort>{0}</ServerPort><ProtocolName>test</ProtocolName>" +
+                "<HttpStreaming use=\"true\" ip=\"http://127.0.0.1\" port=\"{1}\"/>", port, httpPort);
+        }
+
+        /// <summary>Opens a connection to the HTTP streaming server and sends a GET of the path on it.</summary>
+        private static TcpClient httpGet(int httpPort, string path)
+        {
+            var http = new TcpClient("127.0.0.1", httpPort);
+            var get = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            http.GetStream().Write(get, 0, get.Length);
+            return http;
+        }
 
         private static string post(int port, string path, string body)
         {
