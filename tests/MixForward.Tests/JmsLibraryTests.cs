@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using BelnoRio.Messaging;
+using BelnoRio.Messaging.Transport;
 using Xunit;
 
 namespace MixForward.Tests
@@ -285,6 +287,30 @@ namespace MixForward.Tests
             Assert.Equal(new[] { "new5False", "foreign" }, Drain(cheap).Select(Text));
             Assert.Equal(new[] { "foreign" }, Drain(notOwn).Select(Text));
             Assert.Throws<InvalidSelectorException>(() => own.CreateConsumer(topic, "kind LIKE 'o%'"));
+        }
+
+        /// <summary>What the transport's writer puts on the wire its reader takes back, and what follows stays in step.</summary>
+        [Fact]
+        public void MarshalReaderTakesBackCharsLongUtfStringsAndTransportErrorsAsWritten()
+        {
+            var stream = new MemoryStream();
+            var writer = new MarshalWriter(stream, null);
+            char[] chars = { 'A', 'é', 'Ж' };
+            writer.Write(chars);
+            writer.WriteSTDJavaUTF8String(new string('x', 40000));
+            new TransportError(new InvalidOperationException("boom")).Marshal(writer);
+            writer.WriteInt(7);
+            Assert.Equal(new byte[] { 0, 0x41, 0, 0xE9, 0x04, 0x16 }, stream.ToArray().Take(6));
+
+            stream.Position = 0;
+            var reader = new MarshalReader(stream, null);
+            Assert.Equal(chars, reader.ReadChars(3));
+            Assert.Equal(40000, reader.ReadSTDJavaUTF8StringAsBytes().Length);
+            var error = new TransportError();
+            error.Unmarshal(reader);
+            Assert.Equal(new[] { "InvalidOperationException" }, error.ExceptionNames.Cast<string>());
+            Assert.Contains("boom", error.Exception.Message);
+            Assert.Equal(7, reader.ReadInt());
         }
     }
 }

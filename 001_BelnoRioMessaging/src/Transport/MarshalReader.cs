@@ -7,7 +7,6 @@ namespace BelnoRio.Messaging.Transport
 {
 	public sealed class MarshalReader : BinaryReader, IMarshalReader {
 		ITransport transport;
-		IMarshalReadableFactory mrFactory;
 
 		public MarshalReader( Stream input, ITransport transport)
 			: base(input)
@@ -20,20 +19,17 @@ namespace BelnoRio.Messaging.Transport
 		}
 
 		public override int Read( char[] buffer, int index, int count) {
-			int rc = base.Read( buffer, index, count);
+			byte[] bytes = base.ReadBytes( count * 2);
+			int rc = bytes.Length / 2;
 			for (int i = 0; i < rc; i++) {
-				buffer[index+i] = EndianConverter.SwitchEndian( buffer[index+i]);
+				buffer[index+i] = (char) (bytes[2*i] << 8 | bytes[2*i+1]);
 			}
 			return rc;
 		}
 		
 		public override char[] ReadChars( int count) {
-			char[] buffer = base.ReadChars( count);
-			if (buffer != null) {
-				for (int i = 0; i < buffer.Length; i++) {
-					buffer[i] = EndianConverter.SwitchEndian( buffer[i]);
-				}
-			}
+			char[] buffer = new char[count];
+			Array.Resize( ref buffer, Read( buffer, 0, count));
 	 		return buffer;
 		}
 		public override short ReadInt16() {
@@ -155,7 +151,7 @@ namespace BelnoRio.Messaging.Transport
 					"Stream does not have enough bytes for reading entire MarshalReadable object" +
 					"(Marshal type code=" + typeCode + ")");
 			}
-			IMarshalReadable mr = mrFactory.CreateMarshalReadable( typeCode);
+			IMarshalReadable mr = transport.CreateMarshalReadable( typeCode);
 			mr.Unmarshal(this);
 
 			if (BaseStream.Position < pos) {
@@ -201,7 +197,7 @@ namespace BelnoRio.Messaging.Transport
 		}
 
 		public byte[] ReadSTDJavaUTF8StringAsBytes() {
-			short length = ReadInt16();
+			int length = ReadUInt16();
 			if ( length > -1) {
 				byte[] bytearr = new byte[length];
 				int phyLength = 0;

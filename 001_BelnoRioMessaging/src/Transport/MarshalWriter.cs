@@ -29,11 +29,9 @@ namespace BelnoRio.Messaging.Transport
 		}
 
 		public override void Write( char[] chars, int index, int count) {
-			char[] buff = new Char[count];
 			for (int i = 0; i < count; i++) {
-				buff[i] = EndianConverter.SwitchEndian( chars[index+i]);
+				Write( chars[index+i]);
 			}
-			base.Write( buff);
 		}
 
 		public override void Write( char[] chars) {

@@ -99,7 +99,6 @@ namespace BelnoRio.Messaging.Transport
                     String name = (String)names[index];
                     mw.WriteString(name);
                 }
-                mw.WriteBoolean(false);
                 mw.WriteString(throwable.ToString());
             }
             else
