@@ -134,7 +134,7 @@ namespace BelnoRio.Messaging.Transport.Socketplugin
 			int i;
 			for( i = 0 ; i < 4; i++){
 				temp[i] = istrm.ReadByte();
-				size += temp[i] << i * 8;
+				size = size << 8 | temp[i]; // big-endian, as Send's WriteInt writes it
 			}
 
 			if (size < lenPayloadHeader) {
@@ -147,8 +147,8 @@ namespace BelnoRio.Messaging.Transport.Socketplugin
 			Array.Copy( temp, 0, ucontext.MemBuf, 0, temp.Length);
 
 			int restOfTheData = size - lenPayloadHeader;
- 			while ((restOfTheData - amount + lenPayloadHeader) > 0) {
-				int read = istrm.Read(ucontext.MemBuf, amount, restOfTheData - amount + lenPayloadHeader);
+ 			while ((restOfTheData - amount) > 0) {
+				int read = istrm.Read(ucontext.MemBuf, lenPayloadHeader + amount, restOfTheData - amount);
 				if (read <= 0) {
 					throw new EndOfStreamException("premature end of stream");
 				}
