@@ -69,10 +69,14 @@ namespace BelnoRio.Messaging.Transport
         /// </summary>
         internal void CheckAlreadySent()
         {
-            // The check and the send are separate steps, so two threads calling Send at once can
-            // both pass this test.
-            if (sentFlag.Value)
-                throw new Exception("duplicate send");
+            // The test and the mark are one step, so of two threads calling Send at once only one
+            // passes.
+            lock (sentFlag)
+            {
+                if (sentFlag.Value)
+                    throw new Exception("duplicate send");
+                sentFlag.Value = true;
+            }
         }
 
         /// <summary>
@@ -102,8 +106,6 @@ namespace BelnoRio.Messaging.Transport
                 return;
             }
 
-            // Nothing here sets sentFlag, so this handler itself never marks the send as done; a
-            // repeat Send is rejected only once the flag is set elsewhere.
             transportImpl.SendInternalOneWay(this, mw);
         }
 

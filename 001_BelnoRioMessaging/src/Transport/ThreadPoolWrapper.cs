@@ -247,7 +247,12 @@ namespace BelnoRio.Messaging.Transport {
                     if (ew == null) {
                         return;
                     }
-                    ew.Task.Execute();
+                    try {
+                        ew.Task.Execute();
+                    } catch (System.Exception e) {
+                        // Reported as the pool reports it; the tasks queued behind it still run.
+                        System.Console.Error.WriteLine(e);
+                    }
                     if (Empty) {
                         // Race: it could have become non-empty before we locked
                         lock (poolWrapper.Lock) {

@@ -27,8 +27,8 @@ namespace BelnoRio.Messaging.Util {
 		internal object becomeExclusiveThread(LogicalBase.StateLevel stateLevel, ReturnMode returnMode, LogicalBase logicalBase) {
 			bool needToDecrementStateChangeCount = false;
 			Thread myThread = Thread.CurrentThread;
-			try {
-				lock (this) {
+			lock (this) {
+				try {
 					while (true) {
 						thowOnCloseOrDisconnectCases(stateLevel, logicalBase);
 						if (exclusiveThread == myThread) {
@@ -55,12 +55,13 @@ namespace BelnoRio.Messaging.Util {
 						// wait
 						System.Threading.Monitor.Wait(this);
 					}
-				}
-			} finally {
-				if (needToDecrementStateChangeCount) {
-					stateChangeWaitingThreadCount[(int)stateLevel]--;
-					totalExclusiveWaiters--;
-					needToDecrementStateChangeCount = false;
+				} finally {
+					// Inside the lock, as the increments are, so no count is lost.
+					if (needToDecrementStateChangeCount) {
+						stateChangeWaitingThreadCount[(int)stateLevel]--;
+						totalExclusiveWaiters--;
+						needToDecrementStateChangeCount = false;
+					}
 				}
 			}
 		}
