@@ -257,7 +257,7 @@ namespace BelnoRio.Messaging.Physical
             if (toBeEncrypted == null) return toBeEncrypted;
 
 			byte[] toBeEncryptedBytes =
-				System.Text.ASCIIEncoding.ASCII.GetBytes(toBeEncrypted);
+				System.Text.Encoding.UTF8.GetBytes(toBeEncrypted);
 			int plainTextLen = toBeEncryptedBytes.Length;
 
 			int fullPlainTextLen = PREFIX_LEN + plainTextLen + SUFFIX_LEN;

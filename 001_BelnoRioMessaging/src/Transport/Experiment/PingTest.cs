@@ -139,9 +139,8 @@ public class PingTest : IMarshalReadableFactory {
       {
         if (method.Equals("multi"))
         {
-          // Pads the thread count toward a multiple of 4: 6 becomes 8, but 5 becomes 6, which the
-          // division by 4 below rounds down to one socket.
-          threads += threads % 4;
+          // Rounds the thread count up to a multiple of 4: 5 and 6 become 8, two sockets.
+          threads += (4 - threads % 4) % 4;
           System.Console.Out.WriteLine("Running a mix of one-way, two-way, and two-way async with " + (threads / 4) + " sockets, each socket with 4 threads,  for " + testMillis + " millis.");
           for (int i = 0; i < threads / 4; i++) {
             ITransport transport = pt.CreateTransport();
