@@ -75,6 +75,16 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void AriusPutsAZeroBeforeTheCommaOfValuesUnderOne()
+        {
+            string item = "000001003004" + "0000000000124" + "Sugar".PadRight(25) + "00000500" + "KG" + "0000000099" + "-000000050";
+            Assert.Equal(new[]
+            {
+                "* TransactionBlock: FunctionNumber=3004;FunctionName=Item inclusion;CashierNumber=000001;Code=0000000000124;Description=Sugar;Quantity=0,500;Unit=KG;UnitaryValue=0,99;TotalValue=-0,50",
+            }, decode("AriusPlugin", null, item + "\0"));
+        }
+
+        [Fact]
         public void VelreRioStartsEachLineAtItsDollar()
         {
             Assert.Equal(new[]
@@ -100,6 +110,19 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void GaapReportsAShortReceiptAndSendsTheOthers()
+        {
+            var plugin = load("GAAPPlugin");
+            plugin.ProcessData(Encoding.ASCII.GetBytes("Table   12\r\nAnna Smith   Tea      1.50\r\nSubTotal      1.50\r\nTender  2\r\n" +
+                "Table    7\r\nBob Lee      Soup     4.20\r\nSubTotal      4.20\r\nCREDIT CARD             4.20\r\nTable    3\r\n"), null);
+            plugin.ProcessData(Encoding.ASCII.GetBytes("Ann Lee      Cake     2.00\r\nSubTotal      2.00\r\nTable    4\r\n"), null);
+
+            Assert.StartsWith("Incorrect data. Not GAAP format data", Assert.Single(_errors));
+            _errors.Clear();
+            Assert.Equal(new[] { "Table=Table    7;Staff=Bob Lee", "Table=Table    3;Staff=Ann Lee" }, blocks().Select(b => string.Join(";", b.Split(';').Skip(2).Take(2))));
+        }
+
+        [Fact]
         public void LbvSendsMarkedLines()
         {
             Assert.Equal(new[]
@@ -117,6 +140,15 @@ namespace MixForward.Tests
                 "42 TransactionBlock: FunctionNumber=1;FunctionName=Info;Value=Tea 1.50 showt Total 1.50 showt",
                 "43 TransactionBlock: FunctionNumber=1;FunctionName=Info;Value=Cake 2.00 s h o w t",
             }, decode("LOCPlugin", null, "D,0042,Tea 1.50 showt Total 1.50 showt cls D,0043,Cake 2.00 s h o w t cls"));
+        }
+
+        [Fact]
+        public void LocReportsAFailedDelivery()
+        {
+            var plugin = load("LOCPlugin");
+            plugin.OnDataReady += (s, e) => { throw new InvalidOperationException("forward down"); };
+            plugin.ProcessData(Encoding.ASCII.GetBytes("D,0042,Tea 1.50 showt cls"), null);
+            Assert.Equal(new[] { "forward down" }, _errors);
         }
 
         [Fact]

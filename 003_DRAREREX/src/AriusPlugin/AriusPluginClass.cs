@@ -180,8 +180,9 @@ namespace AriusPlugin
 	        	        quantity = quantity.TrimStart(new char[]{'0'});
 	        	        if (!string.IsNullOrEmpty(quantity))
 						{
-							// A decimal comma goes in only when more digits than the precision
-							// remain, so 1500 becomes 1,500 but 500 stays 500.
+							// Padded to one digit before the decimal comma, so 1500 becomes 1,500
+							// and 500 becomes 0,500.
+							quantity = quantity.PadLeft(PRECISION_QUANTITY + 1, '0');
 							if (quantity.Length > PRECISION_QUANTITY)
 	        	            {
 	        	                quantity = quantity.Insert(quantity.Length - PRECISION_QUANTITY, ",");
@@ -199,6 +200,7 @@ namespace AriusPlugin
 	        	        unitaryValue = unitaryValue.TrimStart(new char[]{'0'});
 	        	        if (!string.IsNullOrEmpty(unitaryValue))
 						{
+							unitaryValue = unitaryValue.PadLeft(PRECISION_UNITARY_TOTAL_VALUE + 1, '0');
 							if (unitaryValue.Length > PRECISION_UNITARY_TOTAL_VALUE)
 	        	            {
 	        	                // With two decimals, 0000012345 trims to 12345 and becomes 123,45.
@@ -224,6 +226,7 @@ namespace AriusPlugin
 	        	        // fields, which fall back to 0.
 	        	        if (!string.IsNullOrEmpty(totalValue))
 	        	        {
+	        	        	totalValue = totalValue.PadLeft(PRECISION_UNITARY_TOTAL_VALUE + 1, '0');
 	        	        	if (totalValue.Length > PRECISION_UNITARY_TOTAL_VALUE)
 		        	        {
 		        	            totalValue = totalValue.Insert(totalValue.Length - PRECISION_UNITARY_TOTAL_VALUE, ",");

@@ -103,19 +103,28 @@ namespace GAAPPlugin
                         // Segments of 15 characters or fewer are dropped without any event.
                         if(line.Length>15)
                         {
-                            block = new TransactionBlock(FUNCTION_NUMBER,FUNCTION_NAME);
-                            GetInfoFromLine(ref line);
-                            // OnDataReady is invoked directly, so with no subscriber this throws
-                            // and the catch turns it into a format error.
-                            OnDataReady(this, new DataReadyEventArgs("*", block.Xml, null));
+                            // A malformed receipt is reported and skipped; the receipts after it
+                            // and the carried-over tail are still handled.
+                            try
+                            {
+                                block = new TransactionBlock(FUNCTION_NUMBER,FUNCTION_NAME);
+                                GetInfoFromLine(ref line);
+                                // OnDataReady is invoked directly, so with no subscriber this
+                                // throws and the catch turns it into a format error.
+                                OnDataReady(this, new DataReadyEventArgs("*", block.Xml, null));
+                            }
+                            catch(Exception ex)
+                            {
+                                onError(new Exception("Incorrect data. Not GAAP format data " + ex.Message));
+                            }
                         }
 
                     }
                 }
                 catch(Exception ex)
                 {
-                    // Any out-of-range Substring from a malformed receipt ends parsing of the rest
-                    // of this chunk and is reported through OnPosError.
+                    // Failures outside a single receipt end parsing of the rest of this chunk and
+                    // are reported through OnPosError.
                     onError(new Exception("Incorrect data. Not GAAP format data " + ex.Message));
                 }
             }

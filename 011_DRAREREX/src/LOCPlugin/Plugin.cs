@@ -102,8 +102,8 @@ namespace LOCPlugin
                             TransactionBlock trBlock = new TransactionBlock(FUNCTION_NUMBER, FUNCTION_NAME);
                             trBlock.AddValue(VALUE_PARAM, sbuTemp.ToString());
                             // Raised without a null check; if there is no subscriber, the
-                            // exception is swallowed by the catch below and the rest of this data
-                            // chunk is lost.
+                            // exception goes to OnPosError from the catch below and the rest of
+                            // this data chunk is lost.
                             OnDataReady(this, new DataReadyEventArgs(_terminal, trBlock.Xml, null));
                         }
 
@@ -116,9 +116,9 @@ namespace LOCPlugin
                 }
 
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                
+                onError(ex);
             }
         }
 
