@@ -35,6 +35,7 @@ namespace IikoRESTPlugin
         private const string TERMINAL_NODE = "terminal";
 
         private const char NUMBER_SEPARATOR = '.';
+        private static readonly CultureInfo NUMBER_CULTURE = CultureInfo.GetCultureInfo("ru-RU");
         /// <summary>
         /// 10 MiB (10 * 1024 * 1024) limit on a single WCF response.
         /// </summary>
@@ -46,6 +47,7 @@ namespace IikoRESTPlugin
         private Timer _timer;
         private string _token;
         private bool _connected;
+        private bool _stopped;
         //Позиция обработки, пока не храню в настройках
         private int _revision;
         private XslCompiledTransform _transform = new XslCompiledTransform();
@@ -118,6 +120,7 @@ namespace IikoRESTPlugin
         public bool Start()
         {
             Stop();
+            _stopped = false;
             // One-shot timer: the period is Infinite, and onTimer re-arms it after each run so
             // polls never overlap.
             _timer.Change(_settings.RequestInterval, Timeout.Infinite);
@@ -126,11 +129,15 @@ namespace IikoRESTPlugin
 
         public void Stop()
         {
-            _timer.Change(Timeout.Infinite, Timeout.Infinite);
-            // Logs out only while a session is held; LogOut's response is not read.
-            if(_connected)
-                _service.LogOut(_token);
-            disconnected();
+            lock(_timer)
+            {
+                _stopped = true;
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+                // Logs out only while a session is held; LogOut's response is not read.
+                if(_connected)
+                    _service.LogOut(_token);
+                disconnected();
+            }
         }
 
         public string GetPluginType() { return "IikoREST"; }
@@ -142,59 +149,68 @@ namespace IikoRESTPlugin
         /// </summary>
         private void onTimer(object state)
         {
-            try
+            // Stop waits for a running poll, and a poll that was due when Stop ran does nothing.
+            lock(_timer)
             {
-                if(checkConnection())
+                if(_stopped)
+                    return;
+                try
                 {
-                    // Events are requested from the fixed start time _receiveTime and from the
-                    // next unread revision.
-                    var doc1 = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
+                    if(checkConnection())
+                    {
+                        // Events are requested from the fixed start time _receiveTime and from the
+                        // next unread revision.
+                        var doc1 = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
+                        int revision = _revision;
 
-                    try
-                    {
-                        // The next request starts just after the last revision seen; if parsing
-                        // fails, _revision stays and the same events may come again.
-                        _revision = doc1.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
-                    }
-                    catch(Exception e)
-                    {
-                        onError(e);
-                    }
-                    var doc2 = new XmlDocument();
-                    using(var writer = doc2.CreateNavigator().AppendChild())
-                        _transform.Transform(doc1, null, writer);
-
-                    // Expects the transformed root element to be the document's first child, each
-                    // child being one event.
-                    foreach(XmlNode e in doc2.FirstChild.ChildNodes)
-                    {
-                        var t = e[TERMINAL_NODE];
-                        // Events whose terminal is not a grouped terminal loaded by getTerminals
-                        // are dropped.
-                        if(t != null && _terminals.Contains(t.InnerText))
+                        try
                         {
-                            XmlDocument from = new XmlDocument();
-                            //Добавление дополнительных полей
-                            addAdditionalChilds(e, doc2);
-                            //Изменение формата полей с числом
-                            listEditNode(e);
-
-                            from.AppendChild(from.ImportNode(e, true));
-                            // Throws NullReferenceException if no handler is attached; the outer
-                            // catch then disconnects.
-                            OnDataReady(this, new DataReadyEventArgs(t.InnerText, from, null));
+                            // The next request starts just after the last revision seen, once these
+                            // events are delivered; if parsing or delivery fails, _revision stays and
+                            // the same events come again.
+                            revision = doc1.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
                         }
+                        catch(Exception e)
+                        {
+                            onError(e);
+                        }
+                        var doc2 = new XmlDocument();
+                        using(var writer = doc2.CreateNavigator().AppendChild())
+                            _transform.Transform(doc1, null, writer);
+
+                        // Expects the transformed root element to be the document's first child, each
+                        // child being one event.
+                        foreach(XmlNode e in doc2.FirstChild.ChildNodes)
+                        {
+                            var t = e[TERMINAL_NODE];
+                            // Events whose terminal is not a grouped terminal loaded by getTerminals
+                            // are dropped.
+                            if(t != null && _terminals.Contains(t.InnerText))
+                            {
+                                XmlDocument from = new XmlDocument();
+                                //Добавление дополнительных полей
+                                addAdditionalChilds(e, doc2);
+                                //Изменение формата полей с числом
+                                listEditNode(e);
+
+                                from.AppendChild(from.ImportNode(e, true));
+                                // Throws NullReferenceException if no handler is attached; the outer
+                                // catch then disconnects.
+                                OnDataReady(this, new DataReadyEventArgs(t.InnerText, from, null));
+                            }
+                        }
+                        _revision = revision;
                     }
                 }
+                catch(Exception err)
+                {
+                    onError(err);
+                    // Any failure drops the session, so the next tick authorises again.
+                    disconnected();
+                }
+                // Re-armed even after errors, so polling continues until Stop.
+                _timer.Change(_settings.RequestInterval, Timeout.Infinite);
             }
-            catch(Exception err)
-            {
-                onError(err);
-                // Any failure drops the session, so the next tick authorises again.
-                disconnected();
-            }
-            // Re-armed even after errors, so polling continues.
-            _timer.Change(_settings.RequestInterval, Timeout.Infinite);
         }
 
         //Добавление новых полей из запроса
@@ -274,10 +290,10 @@ namespace IikoRESTPlugin
                 string strVal = e.InnerText;
                 try
                 {
-                    // Replacing '.' with ',' assumes a comma-decimal culture; "F" keeps the
-                    // culture's default decimals (usually 2), e.g. "12.5" becomes "12,50", then
-                    // "12.50".
-                    newValue = decimal.Parse(strVal.Replace(NUMBER_SEPARATOR, ','), NumberStyles.Any).ToString("F");
+                    // Replacing '.' with ',' needs the comma-decimal culture the server's numbers
+                    // are read in, whatever the process's; "F" keeps its 2 decimals, e.g. "12.5"
+                    // becomes "12,50", then "12.50".
+                    newValue = decimal.Parse(strVal.Replace(NUMBER_SEPARATOR, ','), NumberStyles.Any, NUMBER_CULTURE).ToString("F", NUMBER_CULTURE);
                 }
                 catch(Exception)
                 {
@@ -520,16 +536,16 @@ namespace IikoRESTPlugin
 
         /// <summary>
         /// Clearing the token forces a fresh login; clearing USERS lets the reload avoid duplicate
-        /// keys.
+        /// keys. Both are cleared also when a login failed before connected() was reached.
         /// </summary>
         private void disconnected()
         {
+            _token = null;
+            //Clear the dictionary
+            USERS.Clear();
             if(_connected)
             {
                 _connected = false;
-                _token = null;
-                //Clear the dictionary
-                USERS.Clear();
                 CSU.Call(this, OnDisconnected);
             }
         }
