@@ -1,6 +1,13 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using ForwardContracts;
 using Xunit;
 
 namespace MixForward.Tests
@@ -18,6 +25,72 @@ namespace MixForward.Tests
                 device.WaitFor("<purchase_id>P2</purchase_id>");
                 Assert.Matches("(?s)<FunctionName>Purchase</FunctionName>\\s*<purchase_id>P1</purchase_id>.*<payment_amount>12.5</payment_amount>.*" +
                     "<FunctionName>Purchase</FunctionName>\\s*<purchase_id>P2</purchase_id>", device.Received);
+            }
+        }
+
+        [Fact]
+        public void SelvaVelAsksAgainForTheWindowOfFailedPolls()
+        {
+            using (var device = new ForwardDevice())
+            using (var run = new PollingRun("SelvaVel", "secret", Forward(device, "*")))
+            {
+                run.Program.WaitForLog("SelvaVel server: Connected client at SelvaVel");
+                run.StopService();
+                // Purchases made while the service is down, and polls that fail meanwhile.
+                run.GiveData();
+                Thread.Sleep(2000);
+                run.StartService();
+                device.WaitFor("<purchase_id>P2</purchase_id>");
+            }
+        }
+
+        [Fact]
+        public void SelvaVelStoppedDuringAPollPollsNoMore()
+        {
+            var service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            var loader = new PluginLoader();
+            loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
+            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("SelvaVel");
+            string error = null;
+            Assert.True(plugin.Setup(string.Format("<SelvaVelSettings><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token>" +
+                "<RequestInterval>100</RequestInterval></SelvaVelSettings>", ((IPEndPoint)service.LocalEndpoint).Port), false, ref error));
+            plugin.Start();
+            // The poll waits for its answer while Stop is called, then fails.
+            using (service.AcceptTcpClient())
+                plugin.Stop();
+            Assert.False(MixForwardProcess.Wait(() => service.Pending(), 2));
+            service.Stop();
+        }
+
+        [Fact]
+        public void SelvaVelRequesterSendsWithoutHeadersOrLogHandler()
+        {
+            var url = string.Format("http://127.0.0.1:{0}/", MixForwardProcess.FreePort());
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                var body = Encoding.UTF8.GetBytes("pong " + context.Request.Url.AbsolutePath);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            var http = Assembly.LoadFrom(Path.Combine(MixForwardProcess.Bin, "Protocols", "SelvaVel.dll"));
+            var parameters = Activator.CreateInstance(http.GetType("HttpHelper.HttpBaseParams"));
+            parameters.GetType().GetProperty("baseUrl").SetValue(parameters, url);
+            var requester = Activator.CreateInstance(http.GetType("HttpHelper.SimpleHttpRequester"), parameters);
+            var request = Activator.CreateInstance(http.GetType("HttpHelper.RequestParams"));
+            request.GetType().GetProperty("method").SetValue(request, "GET");
+
+            try
+            {
+                Assert.Equal("pong /ping", requester.GetType().GetMethod("SendRequest").Invoke(requester, new[] { "ping", request }));
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 
@@ -76,14 +149,16 @@ namespace MixForward.Tests
         private readonly string _type;
         private readonly bool _selvaVel;
         private readonly string _data = Path.GetTempFileName();
-        private readonly StandIn _service;
+        private readonly string _arguments;
+        private StandIn _service;
 
         public PollingRun(string type, string token, string forwards)
         {
             _selvaVel = type == "SelvaVel";
             File.WriteAllText(_data, _selvaVel ? "[]" : Kkts + "]}");
             int port = MixForwardProcess.FreePort();
-            _service = new StandIn("PollingServices", string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data), "Listening");
+            _arguments = string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data);
+            StartService();
 
             Program = new MixForwardProcess(string.Format("<InputPortType>PLUGIN</InputPortType><ProtocolName>{0}</ProtocolName><PluginSettings>" +
                 "<{1}><BaseUrl>http://127.0.0.1:{2}/</BaseUrl><Token>{3}</Token><RequestInterval>500</RequestInterval></{1}></PluginSettings>" +
@@ -105,6 +180,17 @@ namespace MixForward.Tests
                 : Kkts + receipt("0001", "11", now, "Milk", "Bread") + "," + receipt("0002", "21", now, "Tea", "Salt") + "]}";
             File.WriteAllText(_data + ".new", data);
             File.Replace(_data + ".new", _data, null);
+        }
+
+        /// <summary>Stops the stand-in, as when the service goes down; StartService brings it back on the same port.</summary>
+        public void StopService()
+        {
+            _service.Dispose();
+        }
+
+        public void StartService()
+        {
+            _service = new StandIn("PollingServices", _arguments, "Listening");
         }
 
         private static string purchase(string id, string amount, string time)

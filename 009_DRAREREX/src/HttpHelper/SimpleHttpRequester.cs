@@ -37,9 +37,8 @@ namespace HttpHelper
         {
             m_params = _params;
 
-            // additionalHeaders is read without a null check, so parameters must carry a
-            // dictionary even if empty.
-            if(m_params != null && _params.additionalHeaders.Count > 0)
+            // Parameters without a headers dictionary send no additional headers.
+            if(m_params != null && _params.additionalHeaders != null && _params.additionalHeaders.Count > 0)
             {
                 m_headers = new WebHeaderCollection();
                 foreach (KeyValuePair<string, string> header in _params.additionalHeaders)
@@ -111,6 +110,6 @@ namespace HttpHelper
         }
 
         public delegate void OnMessageLog(string logStr);
-        public event OnMessageLog onEventLog;
+        public event OnMessageLog onEventLog = delegate { };
     }
 }

@@ -127,6 +127,7 @@ namespace SelvaVel
         public bool Start()
         {
             Stop();
+            m_stopped = false;
             // One-shot timer: the period is -1 and each callback re-arms it, so polls never
             // overlap.
             m_timer.Change(m_settings.RequestInterval, -1);
@@ -135,8 +136,12 @@ namespace SelvaVel
 
         public void Stop()
         {
-            // Disarms the timer; a callback already running still finishes and re-arms it.
-            m_timer.Change(-1, -1);
+            // Disarms the timer; a callback already running still finishes but does not re-arm it.
+            lock (m_timer)
+            {
+                m_stopped = true;
+                m_timer.Change(-1, -1);
+            }
             disconnected();
         }
 
@@ -160,15 +165,20 @@ namespace SelvaVel
 
 
 
-            // The window moves forward even when the request failed, so a failed poll's interval
-            // is not requested again.
-            m_dateFrom = dateTo;
+            // The window moves forward only when the request got a reply, so a failed poll's
+            // interval is requested again with the next one.
+            if (!string.IsNullOrEmpty(response))
+                m_dateFrom = dateTo;
             // Reported as connected after every poll, whether or not the request succeeded.
             connected();
             // An empty reply from a failed request reaches here, and its parse error goes to
             // OnPosError.
             processResponse(response);
-            m_timer.Change(m_settings.RequestInterval, -1);
+            lock (m_timer)
+            {
+                if (!m_stopped)
+                    m_timer.Change(m_settings.RequestInterval, -1);
+            }
         }
 
         const string XSLT = "SelvaVel.xslt";
@@ -274,6 +284,7 @@ namespace SelvaVel
         private Timer m_timer;
         private PLogger m_logger;
         private bool m_connected;
+        private bool m_stopped;
 
         #endregion
     }
