@@ -126,8 +126,8 @@ namespace DataMan
             // Waits one second before connecting, off the calling thread.
             System.Threading.Thread.Sleep(1000);
 
-            // A missing Devices element leaves the array null, which throws here.
-            foreach (Device settingsDevice in _settings.Devices)
+            // A missing Devices element leaves the array null: no devices to connect to.
+            foreach (Device settingsDevice in _settings.Devices ?? new Device[0])
             {
                 // A bad ip or port is reported through OnPosError and the loop goes on to the next
                 // device.
@@ -180,6 +180,10 @@ namespace DataMan
                 catch (Exception ex)
                 {
                     CSU.Call(this, OnPosError, new PosErrorEventArgs(ex));
+                }
+                finally
+                {
+                    image.Dispose();
                 }
             };
             m_dataManSystem.OnLog += (message) =>

@@ -55,8 +55,8 @@ namespace ForwardCommon.StreamProcessor
                 _buffer.AddRange(_startFinder.GetPattern());
             }
 
-            // An end marker with no open start still emits whatever remains in the buffer from the
-            // last block.
+            // The buffer is emptied once its block is emitted, so an end marker with no open
+            // start emits nothing.
             if (found_end)
             {
                 _writing = false;
@@ -71,6 +71,7 @@ namespace ForwardCommon.StreamProcessor
                         OnDataReady(this, new DataReadyArgs(data));
                     }
                 }
+                _buffer.Clear();
             }
         }
     }

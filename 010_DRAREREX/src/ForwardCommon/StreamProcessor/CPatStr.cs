@@ -47,8 +47,8 @@ namespace ForwardCommon.StreamProcessor
         {
             if (_length > 0)
             {
-                // Can equal _length - 1 at most, since a full match resets the state.
-                int currentMax = _maxMatch + 1;
+                // Capped at the last index, which a one-byte pattern has at 0.
+                int currentMax = Math.Min(_maxMatch + 1, _length - 1);
 
                 _maxMatch = 0;
 
@@ -62,9 +62,9 @@ namespace ForwardCommon.StreamProcessor
                         {
                             if (i == _length - 1)
                             {
-                                // Initialize does nothing on a bool array, so partial matches
-                                // survive a hit and overlapping repeats can still match.
-                                _matches.Initialize();
+                                // After a full match all partial state is dropped, so overlapping
+                                // occurrences are not reported.
+                                Array.Clear(_matches, 0, _matches.Length);
                                 return true;
                             }
                             _matches[i] = true;

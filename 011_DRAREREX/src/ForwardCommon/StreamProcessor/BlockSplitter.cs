@@ -42,8 +42,8 @@ namespace ForwardCommon.StreamProcessor
             if (end)
             {
                 _writing = false;
-                // The buffer is not cleared here. It is reset only at the next start, so an end
-                // seen without a new start re-sends the old block.
+                // The buffer is emptied once its block is emitted, so an end seen without a new
+                // start emits nothing.
                 if (OnDataReady != null)
                 {
                     int n = _buffer.Count;
@@ -56,6 +56,7 @@ namespace ForwardCommon.StreamProcessor
                         OnDataReady(this, new DataReadyArgs(b1));
                     }
                 }
+                _buffer.Clear();
             }
         }
 

@@ -45,7 +45,7 @@ namespace ForwardCommon.StreamProcessor
                             {
                                 // After a full match all partial state is dropped, so overlapping
                                 // occurrences are not reported; "aa" in "aaa" matches once.
-                                _matches.Initialize();
+                                Array.Clear(_matches, 0, _matches.Length);
                                 return true;
                             }
                             else
