@@ -75,9 +75,13 @@ namespace MixForward.Tests
                 File.WriteAllLines(csv = Path.Combine(folder, "csv", "day.csv"), lines);
             }))
             {
-                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(device.Received, "</TransactionBlock>").Count == 12, 90), device.Received + program.Log);
-                Assert.Matches(@"<FunctionName>Handover</FunctionName>\s*<c15>r2c15</c15>\s*<c16>r2c16</c16>\s*" +
-                    @"<TransactionTimestamp>2024-05-02T10:17:00.000</TransactionTimestamp>\s*<c17_timestamp>2024-05-02 10:17:00</c17_timestamp>\s*<c18>r2c18</c18>\s*</TransactionBlock>", device.Received);
+                // Stage blocks only: a forward may also get a keep-alive block before them.
+                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(device.Received, "</FunctionName>").Count == 12, 90), device.Received + program.Log);
+                // The stages take the columns in their order: ready to load 15-17, handover 18-21.
+                Assert.Matches(@"<FunctionName>Container ready to load</FunctionName>\s*<c15>r2c15</c15>\s*<c16>r2c16</c16>\s*" +
+                    @"<TransactionTimestamp>2024-05-02T10:17:00.000</TransactionTimestamp>\s*<c17_timestamp>2024-05-02 10:17:00</c17_timestamp>\s*</TransactionBlock>", device.Received);
+                Assert.Matches(@"<FunctionName>Handover</FunctionName>\s*<c18>r2c18</c18>\s*<c19>r2c19</c19>\s*<c20>r2c20</c20>\s*" +
+                    @"<TransactionTimestamp>2024-05-02T10:21:00.000</TransactionTimestamp>\s*<c21_timestamp>2024-05-02 10:21:00</c21_timestamp>\s*</TransactionBlock>", device.Received);
                 Assert.Equal(new[] { "AWB is generated", "AWBs are associated to a container", "Container is sealed", "Container is placed near a gate",
                     "Container ready to load", "Handover" }, Regex.Matches(device.Received, "<FunctionName>(.*?)</FunctionName>").Cast<Match>().Select(m => m.Groups[1].Value).Distinct());
                 Assert.True(MixForwardProcess.Wait(() => !File.Exists(csv), 10));

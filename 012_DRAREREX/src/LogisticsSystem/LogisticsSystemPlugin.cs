@@ -59,8 +59,8 @@ namespace LogisticsSystem {
 				new DataTransactionStep("AWBs are associated to a container",                        COUNT_STEP * 1, COUNT_STEP - 2),
 				new DataTransactionStep("Container is sealed",                                       COUNT_STEP * 1 + 4, COUNT_STEP - (COUNT_STEP - 2)),
 				new DataTransactionStep("Container is placed near a gate", COUNT_STEP * 1 + 6, COUNT_STEP - (COUNT_STEP - 3)),
-				new DataTransactionStep("Container ready to load",                                   COUNT_STEP * 2 + 7, COUNT_STEP - (COUNT_STEP - 3)),
-				new DataTransactionStep("Handover",                                                  COUNT_STEP * 2 + 3, COUNT_STEP - (COUNT_STEP - 4))
+				new DataTransactionStep("Container ready to load",                                   COUNT_STEP * 2 + 3, COUNT_STEP - (COUNT_STEP - 3)),
+				new DataTransactionStep("Handover",                                                  COUNT_STEP * 3, COUNT_STEP - (COUNT_STEP - 4))
 			};
 		}
 
@@ -212,7 +212,7 @@ namespace LogisticsSystem {
 						// An empty timestamp becomes the current local time; a value that does not
 						// parse throws and ends processing of the file.
 						DateTime dateTime = string.IsNullOrEmpty(value) ? DateTime.Now : DateTime.Parse(value);
-						trBlock.AddValue(TIMESTAMP, dateTime.ToString(TIME_FORMAT));
+						trBlock.AddValue(TIMESTAMP, dateTime.ToString(TIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture));
 						trBlock.AddValue(header, value);
 					} else {
 						trBlock.AddValue(header, value);
