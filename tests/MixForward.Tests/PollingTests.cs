@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading;
+using ForwardContracts;
 using Xunit;
 
 namespace MixForward.Tests
@@ -33,6 +37,44 @@ namespace MixForward.Tests
                 waitForReceipt(till2, "21", "0002", "Tea", "Salt");
                 Assert.DoesNotContain("Tea", till1.Received);
             }
+        }
+
+        [Fact]
+        public void OfdReceiptsMadeWhileTheServiceIsDownComeWithTheNextPoll()
+        {
+            using (var till = new ForwardDevice())
+            using (var run = new PollingRun("OFDPlatform", "secret", Forward(till, "*")))
+            {
+                run.Program.WaitForLog("Connected client at OFDPlatform");
+                run.WhileServiceDown(() =>
+                {
+                    run.GiveData();
+                    run.Program.WaitForLog("Error processing receipts");
+                    Thread.Sleep(2000);
+                });
+                waitForReceipt(till, "11", "0001", "Milk", "Bread");
+            }
+        }
+
+        [Fact]
+        public void OfdStoppedDuringAPollPollsNoMore()
+        {
+            var service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            var loader = new PluginLoader();
+            loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
+            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("OFDPlatform");
+            string error = null;
+            Assert.True(plugin.Setup(string.Format("<OFDSettings><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token><RequestInterval>100</RequestInterval></OFDSettings>",
+                ((IPEndPoint)service.LocalEndpoint).Port), false, ref error), error);
+            plugin.Start();
+            // Stop comes while the first poll waits for its answer, which then fails.
+            var poll = service.AcceptTcpClientAsync();
+            Assert.True(poll.Wait(20000), "the plugin did not poll");
+            plugin.Stop();
+            poll.Result.Close();
+            Assert.False(service.AcceptTcpClientAsync().Wait(3000), "the plugin polled after Stop");
+            service.Stop();
         }
 
         [Theory]
@@ -76,14 +118,16 @@ namespace MixForward.Tests
         private readonly string _type;
         private readonly bool _selvaVel;
         private readonly string _data = Path.GetTempFileName();
-        private readonly StandIn _service;
+        private readonly string _arguments;
+        private StandIn _service;
 
         public PollingRun(string type, string token, string forwards)
         {
             _selvaVel = type == "SelvaVel";
             File.WriteAllText(_data, _selvaVel ? "[]" : Kkts + "]}");
             int port = MixForwardProcess.FreePort();
-            _service = new StandIn("PollingServices", string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data), "Listening");
+            _arguments = string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data);
+            _service = new StandIn("PollingServices", _arguments, "Listening");
 
             Program = new MixForwardProcess(string.Format("<InputPortType>PLUGIN</InputPortType><ProtocolName>{0}</ProtocolName><PluginSettings>" +
                 "<{1}><BaseUrl>http://127.0.0.1:{2}/</BaseUrl><Token>{3}</Token><RequestInterval>500</RequestInterval></{1}></PluginSettings>" +
@@ -105,6 +149,14 @@ namespace MixForward.Tests
                 : Kkts + receipt("0001", "11", now, "Milk", "Bread") + "," + receipt("0002", "21", now, "Tea", "Salt") + "]}";
             File.WriteAllText(_data + ".new", data);
             File.Replace(_data + ".new", _data, null);
+        }
+
+        /// <summary>Stops the stand-in, runs the action while it is down, then starts it again on the same port and data file.</summary>
+        public void WhileServiceDown(Action action)
+        {
+            _service.Dispose();
+            action();
+            _service = new StandIn("PollingServices", _arguments, "Listening");
         }
 
         private static string purchase(string id, string amount, string time)

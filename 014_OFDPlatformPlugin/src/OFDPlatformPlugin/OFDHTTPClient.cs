@@ -39,12 +39,13 @@ namespace OFDPlatformPlugin
 		public string GetReceipts(string kktRegNumber, DateTime dateTo)
 		{
 			string request = string.Format("{0}/receipts?dateFrom={1}&dateTo={2}&dataType=1", kktRegNumber,
-				m_dateFrom.GetOrAdd(kktRegNumber, m_created).ToLocalTime().ToString(TIME_ISO),
-				dateTo.ToLocalTime().ToString(TIME_ISO));
+				m_dateFrom.GetOrAdd(kktRegNumber, m_created).ToLocalTime().ToString(TIME_ISO, System.Globalization.CultureInfo.InvariantCulture),
+				dateTo.ToLocalTime().ToString(TIME_ISO, System.Globalization.CultureInfo.InvariantCulture));
 			// Each call starts where the same register's previous one ended, so its receipt windows
-			// never overlap; the window advances even if the request below throws.
+			// never overlap; a request that throws leaves the window where it was, for the next call.
+			string response = sendRequest(request);
 			m_dateFrom[kktRegNumber] = dateTo;
-			return sendRequest(request);
+			return response;
 		}
 
 		string sendRequest(string requestUri)

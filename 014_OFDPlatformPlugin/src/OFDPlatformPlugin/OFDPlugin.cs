@@ -47,6 +47,10 @@ namespace OFDPlatformPlugin
         /// </summary>
         private Boolean m_connected;
         /// <summary>
+        /// Set by Stop, so a poll still running does not arm the timer again
+        /// </summary>
+        private Boolean m_stopped;
+        /// <summary>
         /// Логгер
         /// </summary>
         private PLogger m_logger;
@@ -130,6 +134,7 @@ namespace OFDPlatformPlugin
             // Stops any running cycle and raises OnDisconnected when connected, so a restart
             // always connects again.
             Stop();
+            m_stopped = false;
 
             // The period of -1 makes the timer fire once; onCheckReceipts re-arms it after each
             // run, so runs never overlap.
@@ -139,7 +144,11 @@ namespace OFDPlatformPlugin
 
         public void Stop()
         {
-            m_timer.Change(-1, -1);
+            lock (m_timer)
+            {
+                m_stopped = true;
+                m_timer.Change(-1, -1);
+            }
             disconnected();
         }
 
@@ -233,8 +242,12 @@ namespace OFDPlatformPlugin
                 onError(ex);
             }
 
-            // Runs after errors too, so polling continues after a failed cycle.
-            m_timer.Change(m_settings.RequestInterval, -1);
+            // Runs after errors too, so polling continues after a failed cycle, until Stop.
+            lock (m_timer)
+            {
+                if (!m_stopped)
+                    m_timer.Change(m_settings.RequestInterval, -1);
+            }
         }
 
         /// <summary>
