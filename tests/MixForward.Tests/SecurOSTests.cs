@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using ForwardContracts;
 using Xunit;
 
 namespace MixForward.Tests
@@ -21,9 +23,7 @@ namespace MixForward.Tests
             var events = Path.GetTempFileName();
             File.WriteAllText(events, EVENTS);
             // Only MATCH of the face server: its DETECTION, though SecurOS posts it, is dropped by the plugin.
-            var settings = string.Format("<PluginSettings><SecurOSSettings><BaseApiURL>http://127.0.0.1:{0}/api/v1/</BaseApiURL><Login>securos</Login><Password>secret</Password>" +
-                "<Subscribtions><CallbackUrl>http://127.0.0.1:{1}/</CallbackUrl><ObjectInfo Type=\"FACE_X_SERVER\" id=\"1\"><SubscribeEvent Name=\"MATCH\"/></ObjectInfo>" +
-                "<ObjectInfo Type=\"CAM\" idTerminal=\"7\"><SubscribeEvent Name=\"VCA_EVENT\"/></ObjectInfo></Subscribtions></SecurOSSettings></PluginSettings>", apiPort, callbackPort);
+            var settings = "<PluginSettings>" + securOSSettings(apiPort, callbackPort) + "</PluginSettings>";
             try
             {
                 using (var securOS = new StandIn("SecurOSServer", string.Format("http://127.0.0.1:{0}/api/v1/ securos secret", apiPort), "SecurOS stand-in at"))
@@ -51,6 +51,46 @@ namespace MixForward.Tests
             {
                 File.Delete(events);
             }
+        }
+
+        [Fact]
+        public void EventsAfterARequestWhoseHandlerThrowsStillArrive()
+        {
+            int apiPort = MixForwardProcess.FreePort(), callbackPort = MixForwardProcess.FreePort();
+            var events = Path.GetTempFileName();
+            File.WriteAllText(events, EVENTS);
+            var loader = new PluginLoader();
+            loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
+            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("SecurOS");
+            var blocks = new List<string>();
+            // The host's handler throws; the plugin calls it once, on the first request (the MATCH of the first subscription).
+            plugin.OnConnected += (s, e) => { throw new InvalidOperationException("host busy"); };
+            plugin.OnDataReady += (s, e) => { lock (blocks) blocks.Add(e.XML.DocumentElement["FunctionName"].InnerText); };
+            try
+            {
+                using (var securOS = new StandIn("SecurOSServer", string.Format("http://127.0.0.1:{0}/api/v1/ securos secret", apiPort), "SecurOS stand-in at"))
+                {
+                    string error = null;
+                    Assert.True(plugin.Setup(securOSSettings(apiPort, callbackPort), false, ref error), error);
+                    plugin.Start();
+                    securOS.WaitFor("subscribed 2:");
+                    securOS.WriteLine(events);
+                    Assert.True(MixForwardProcess.Wait(() => { lock (blocks) return blocks.Contains("CAM.VCA_EVENT"); }, 20), securOS.Output);
+                    plugin.Stop();
+                }
+            }
+            finally
+            {
+                File.Delete(events);
+            }
+        }
+
+        /// <summary>The face server's MATCH events, and the VCA events of the cameras for terminal 7.</summary>
+        private static string securOSSettings(int apiPort, int callbackPort)
+        {
+            return string.Format("<SecurOSSettings><BaseApiURL>http://127.0.0.1:{0}/api/v1/</BaseApiURL><Login>securos</Login><Password>secret</Password>" +
+                "<Subscribtions><CallbackUrl>http://127.0.0.1:{1}/</CallbackUrl><ObjectInfo Type=\"FACE_X_SERVER\" id=\"1\"><SubscribeEvent Name=\"MATCH\"/></ObjectInfo>" +
+                "<ObjectInfo Type=\"CAM\" idTerminal=\"7\"><SubscribeEvent Name=\"VCA_EVENT\"/></ObjectInfo></Subscribtions></SecurOSSettings>", apiPort, callbackPort);
         }
     }
 }

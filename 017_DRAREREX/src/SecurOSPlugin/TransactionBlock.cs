@@ -24,7 +24,7 @@ namespace SecurOSPlugin
             AddValue(FUNCTION_NUMBER, functionNumber.ToString());
             AddValue(FUNCTION_NAME, functionName);
             // The timestamp shows when the block was created, not when it is sent.
-            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT));
+            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public void AddValue(string name, string value)

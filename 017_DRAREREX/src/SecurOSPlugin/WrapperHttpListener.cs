@@ -60,29 +60,37 @@ namespace SecurOSPlugin
                 while (isListening)
                 {
                     context = await _listener.GetContextAsync();
-                    request = context.Request;
-                    response = context.Response;
-
-                    if (!request.HasEntityBody)
+                    // A request that fails, or finds no subscriber, is logged and the next one is served.
+                    try
                     {
-                        onLog("Request has not entity body", logType.Warning);
+                        request = context.Request;
+                        response = context.Response;
+
+                        if (!request.HasEntityBody)
+                        {
+                            onLog("Request has not entity body", logType.Warning);
+                        }
+
+                        System.IO.Stream body = request.InputStream;
+                        System.Text.Encoding encoding = request.ContentEncoding;
+
+                        System.IO.StreamReader reader = new System.IO.StreamReader(body, encoding);
+                        string s = reader.ReadToEnd();
+
+                        response.Headers.Clear();
+                        response.SendChunked = false;
+                        response.StatusCode = (int)HttpStatusCode.OK;
+                        response.Headers.Add("Server", string.Empty);
+                        response.Headers.Add("Date", string.Empty);
+
+                        response.Close();
+
+                        onEventData(s);
                     }
-
-                    System.IO.Stream body = request.InputStream;
-                    System.Text.Encoding encoding = request.ContentEncoding;
-
-                    System.IO.StreamReader reader = new System.IO.StreamReader(body, encoding);
-                    string s = reader.ReadToEnd();
-
-                    response.Headers.Clear();
-                    response.SendChunked = false;
-                    response.StatusCode = (int)HttpStatusCode.OK;
-                    response.Headers.Add("Server", string.Empty);
-                    response.Headers.Add("Date", string.Empty);
-
-                    response.Close();
-
-                    onEventData(s);
+                    catch (Exception ex)
+                    {
+                        onLog("Request processing failed " + ex.Message, logType.Error);
+                    }
                 }
 
             }
