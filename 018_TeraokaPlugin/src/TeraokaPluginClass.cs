@@ -58,11 +58,11 @@ namespace TeraokaPlugin
                     //производим парсинг данных
                     string parseString = _parserData.ToString();
                     // Matching waits until a full CRLF-terminated line is buffered. The regex then
-                    // runs over the whole buffer, which is cleared through the end of the line that matched.
-                    int posStop = parseString.IndexOf(TeraokaXmlConst.ENDOFSTRING);
+                    // runs over the complete lines only, which are cleared through the end of the line that matched.
+                    int posStop = parseString.LastIndexOf(TeraokaXmlConst.ENDOFSTRING);
                     if (posStop != -1)
                     {
-                        Match product = _rgx.Match(parseString);
+                        Match product = _rgx.Match(parseString, 0, posStop);
                         if (product.Success)
                         {
                             XmlDocument xmlDoc = new XmlDocument();

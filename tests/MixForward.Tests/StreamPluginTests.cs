@@ -137,6 +137,14 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void LanleNixSendsAReportOnceWhenTheNextLacksItsDeclaration()
+        {
+            Assert.Equal(new[] { "7 TransactionBlock: FunctionNumber=1;FunctionName=Info;Terminal=7;date=2024-01-05;time=12:00:00" }, decode("LanleNix", null,
+                "<?xml version=\"1.0\"?><host id=\"h1\"><detector id=\"7\"><date value=\"2024-01-05\"/><time value=\"12:00:00\"/></detector></host>\r\n" +
+                "<host id=\"h1\"><detector id=\"8\"><date value=\"2024-01-05\"/><time value=\"12:00:01\"/></detector></host>\r\n"));
+        }
+
+        [Fact]
         public void ReceiveSendTestEchoesToTheForwardAndBack()
         {
             var plugin = load("ReceiveSendTest");
@@ -169,6 +177,13 @@ namespace MixForward.Tests
         }
 
         [Fact]
+        public void TeraokaSendsAScaleLineSplitAcrossReadsOnce()
+        {
+            Assert.Equal(new[] { "item_name=Plums" }, decode("TeraokaPlugin", new PluginAdditionalInfo { Address = IPAddress.Loopback },
+                "GARBAGE LINE\r\nP2000789,Plums,2,000,30,00,15,00,0,", "3\r\n").Select(b => b.Split(';')[2]));
+        }
+
+        [Fact]
         public void TransformXmlRunsEachBlockThroughTheShippedXslt()
         {
             Assert.Equal(new[]
@@ -177,6 +192,23 @@ namespace MixForward.Tests
                 "6 TransactionBlock: TerminalId=6;Item=Cake",
             }, decode("TransformXmlPlugin", null, "<?xml version=\"1.0\"?><Transactions><Transaction><TerminalId>5</TerminalId><Item>Tea</Item>",
                 "<Price>1.50</Price></Transaction>\r\n<Transaction><TerminalId>6</TerminalId><Item>Cake</Item></Transaction></Transactions>"));
+        }
+
+        [Fact]
+        public void TransformXmlSendsABlockOnceWhenTheNextStartTagHasAttributes()
+        {
+            Assert.Equal(new[] { "5 TransactionBlock: TerminalId=5;Item=Tea" }, decode("TransformXmlPlugin", null,
+                "<Transaction><TerminalId>5</TerminalId><Item>Tea</Item></Transaction><Transaction id=\"8\"><TerminalId>8</TerminalId></Transaction>"));
+        }
+
+        [Fact]
+        public void TransformXmlReportsABlockThatIsNotXmlAndGoesOnWithTheNext()
+        {
+            load("TransformXmlPlugin").ProcessData(Encoding.UTF8.GetBytes("<Transaction><TerminalId>6</TerminalId><Item>Fish & Chips</Item></Transaction>" +
+                "<Transaction><TerminalId>7</TerminalId><Item>Cake</Item></Transaction>"), null);
+            Assert.Single(_errors);
+            _errors.Clear();
+            Assert.Equal(new[] { "7 TransactionBlock: TerminalId=7;Item=Cake" }, blocks());
         }
 
         [Fact]

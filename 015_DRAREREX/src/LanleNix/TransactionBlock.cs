@@ -24,9 +24,8 @@ namespace LanleNix
 			Xml.AppendChild(Xml.CreateElement(TRANSACTION_BLOCK));
 			AddValue(FUNCTION_NUMBER, functionNumber.ToString());
 			AddValue(FUNCTION_NAME, functionName);
-			// Example: 2024-01-05T14:03:07.250. The format uses the current culture, so the
-			// separators may differ.
-			AddValue(TIMESTAMP, dateTime.ToString(TIME_FORMAT));
+			// Example: 2024-01-05T14:03:07.250, in the invariant culture whatever the process's.
+			AddValue(TIMESTAMP, dateTime.ToString(TIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture));
 			AddValue(TERMINAL, terminal);
 		}
 

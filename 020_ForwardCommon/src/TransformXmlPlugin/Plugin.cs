@@ -132,34 +132,43 @@ namespace TransformXmlPlugin
         }
 
         /// <summary>
-        /// Runs synchronously inside AddBytes for every completed block.
+        /// Runs synchronously inside AddBytes for every completed block; a block that fails is
+        /// reported on its own.
         /// </summary>
         private void onDataReady(object sender, DataReadyArgs e)
         {
-            using (var xml = new MemoryStream(e.Data))
+            try
             {
-                using (var sr = new StreamReader(xml, ENCODING))
+                using (var xml = new MemoryStream(e.Data))
                 {
-                    XPathDocument xData = new XPathDocument(sr);
-                    XmlDocument result = new XmlDocument();                    
-                    using (XmlWriter wr = result.CreateNavigator().AppendChild())
+                    using (var sr = new StreamReader(xml, ENCODING))
                     {
-                        _transform.Transform(xData, wr);
-                    }                    
-                    // The transform output must have a TransactionBlock root; otherwise root is
-                    // null and the next line throws.
-                    XmlNode root = result.SelectSingleNode(XROOT_NODE);
-                    XmlNode terminalId = root.SelectSingleNode(XPATH_TERMINAL_NODE);
-                    string terminalIdText = terminalId == null ? string.Empty : terminalId.InnerText;
-                    // A missing or empty TerminalId means the result is sent to all terminals
-                    // ("*").
-                    if (string.IsNullOrEmpty(terminalIdText))
-                    {
-                        terminalIdText = ALL_POS_ID;
+                        XPathDocument xData = new XPathDocument(sr);
+                        XmlDocument result = new XmlDocument();                    
+                        using (XmlWriter wr = result.CreateNavigator().AppendChild())
+                        {
+                            _transform.Transform(xData, wr);
+                        }                    
+                        // The transform output must have a TransactionBlock root; otherwise root is
+                        // null and the next line throws.
+                        XmlNode root = result.SelectSingleNode(XROOT_NODE);
+                        XmlNode terminalId = root.SelectSingleNode(XPATH_TERMINAL_NODE);
+                        string terminalIdText = terminalId == null ? string.Empty : terminalId.InnerText;
+                        // A missing or empty TerminalId means the result is sent to all terminals
+                        // ("*").
+                        if (string.IsNullOrEmpty(terminalIdText))
+                        {
+                            terminalIdText = ALL_POS_ID;
+                        }
+                        // Throws if no one has subscribed to OnDataReady.
+                        OnDataReady(this, new DataReadyEventArgs(terminalIdText, result, null));
                     }
-                    // Throws if no one has subscribed to OnDataReady.
-                    OnDataReady(this, new DataReadyEventArgs(terminalIdText, result, null));
                 }
+            }
+            catch (Exception ex)
+            {
+                // Reported, and the blocks after it in the same chunk still go on.
+                this.onError(ex);
             }
         }
 

@@ -31,7 +31,7 @@ namespace TruckScale1Plugin
             AddValue(FUNCTION_NAME, functionName);
             // Local time with millisecond precision and no zone offset, e.g.
             // 2024-03-05T14:07:09.123.
-            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT));
+            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture));
         }                
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace TruckScalesPlugin
             Xml.AppendChild(Xml.CreateElement(TRANSACTION_BLOCK));
             AddValue(FUNCTION_NUMBER, functionNumber.ToString());
             AddValue(FUNCTION_NAME, functionName);
-            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT)); 
+            AddValue(TIMESTAMP, DateTime.Now.ToString(TIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture)); 
         }
 
         public void AddValue(string name, string value)

@@ -49,8 +49,8 @@ namespace ForwardCommon.StreamProcessor
 				_buffer.Clear();
 				_buffer.AddRange(_startFinder.GetPattern());
 			}
-			// An end pattern with no start before it still fires, but only when bytes have been
-			// buffered; the buffer is not cleared here.
+			// An end pattern with no start before it raises nothing: the buffer is emptied with each
+			// block, so a block is never raised twice.
 			if (endFound) {
 				_writing = false;
 				if (OnDataReady != null) {
@@ -58,6 +58,7 @@ namespace ForwardCommon.StreamProcessor
 					if (size > 0) {
 						byte[] data = new byte[size];
 						_buffer.CopyTo(0, data, 0, size);
+						_buffer.Clear();
 						OnDataReady(this, new DataReadyArgs(data));
 					}
 				}

@@ -35,9 +35,8 @@ namespace ForwardCommon.StreamProcessor
 					if (i == 0 || _matches[i - 1]) {
 						if (b == _pattern[i]) {
 							if (i == _length - 1) {
-								// Initialize on a bool array leaves its values as they are; only
-								// _maxMatch is reset by the loop.
-								_matches.Initialize();
+								// All partial matches are dropped, so none is left over for the next byte.
+								Array.Clear(_matches, 0, _matches.Length);
 								return true;
 							}
 							_matches[i] = true;

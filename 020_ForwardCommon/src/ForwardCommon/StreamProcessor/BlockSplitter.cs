@@ -60,12 +60,13 @@ namespace ForwardCommon.StreamProcessor
                 if (OnDataReady != null)
                 {
                     int buffCnt = _buffer.Count;
-                    // An end tag seen outside a block still raises nothing unless earlier bytes
-                    // remain buffered.
+                    // An end tag seen outside a block raises nothing: the buffer is emptied with
+                    // each block.
                     if (buffCnt > 0)
                     {
                         byte[] data = new byte[buffCnt];
                         _buffer.CopyTo(0, data, 0, buffCnt);
+                        _buffer.Clear();
                         OnDataReady(this, new DataReadyArgs(data));
                     }
                 }

@@ -51,7 +51,7 @@ namespace ForwardCommon.StreamProcessor
                 _buffer.AddRange(_startFinder.GetPattern());
             }
             // The end pattern closes a block even when no start was seen. In that case the buffer
-            // holds what is left of the last block, or nothing.
+            // is empty, since it is emptied with each block, and nothing is raised.
             if (found_end)
             {
                 _writing = false;
@@ -65,6 +65,7 @@ namespace ForwardCommon.StreamProcessor
                         // has already received.
                         byte[] data = new byte[buff_cout];
                         _buffer.CopyTo(0, data, 0, buff_cout);
+                        _buffer.Clear();
                         OnDataReady(this, new DataReadyArgs(data));
                     }
                 }

@@ -32,7 +32,8 @@ namespace ForwardCommon.StreamProcessor
             // An empty pattern never matches.
             if (_length > 0)
             {
-                int n = _maxMatch + 1;
+                // Never past the pattern's last byte, which a one-byte pattern would reach.
+                int n = Math.Min(_maxMatch + 1, _length - 1);
                 _maxMatch = 0;
                 // Goes from the longest possible partial match down to zero, so each _matches
                 // entry is read before this byte overwrites it.
@@ -42,10 +43,10 @@ namespace ForwardCommon.StreamProcessor
                         if (b == _pattern[i])
                         {
                             // The last pattern byte completes a match and Find returns true at
-                            // once.
+                            // once, with all partial matches dropped.
                             if (i == _length - 1)
                             {
-                                _matches.Initialize();
+                                Array.Clear(_matches, 0, _matches.Length);
                                 return true;
                             }
                             else

@@ -37,9 +37,9 @@ namespace DRAREREX.Misc.Array
 			if (array2 == null) {
 				array2 = new T[0];
 			}
-			T[] resultArray = array1;
-			// Array.Resize allocates a fresh array and copies array1 into it, so array1 itself is
-			// left unchanged.
+			// Resizing a copy, since Array.Resize keeps the same array when the length does not
+			// change; array1 itself is never returned or changed.
+			T[] resultArray = (T[])array1.Clone();
 			System.Array.Resize(ref resultArray, (array1.Length + array2.Length));
 			System.Array.Copy(array2, 0, resultArray, array1.Length, array2.Length);
 			return resultArray;

@@ -34,9 +34,9 @@ namespace DRAREREX.Misc.Array
             // Null inputs count as empty, so Add(null, null) returns an empty array.
             if (array1 == null) array1 = new T[0];
             if (array2 == null) array2 = new T[0];
-            // Array.Resize puts a new array into the local variable, so the caller's array1 is not
-            // changed.
-            T[] array = array1;
+            // Resizing a copy, since Array.Resize keeps the same array when the length does not
+            // change; the caller's array1 is never returned or changed.
+            T[] array = (T[])array1.Clone();
             System.Array.Resize(ref array, array1.Length + array2.Length);
             System.Array.Copy(array2, 0, array, array1.Length, array2.Length);
             return array;
