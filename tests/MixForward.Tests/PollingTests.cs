@@ -35,11 +35,12 @@ namespace MixForward.Tests
             using (var run = new PollingRun("SelvaVel", "secret", Forward(device, "*")))
             {
                 run.Program.WaitForLog("SelvaVel server: Connected client at SelvaVel");
-                run.StopService();
                 // Purchases made while the service is down, and polls that fail meanwhile.
-                run.GiveData();
-                Thread.Sleep(2000);
-                run.StartService();
+                run.WhileServiceDown(() =>
+                {
+                    run.GiveData();
+                    Thread.Sleep(2000);
+                });
                 device.WaitFor("<purchase_id>P2</purchase_id>");
             }
         }
@@ -108,6 +109,44 @@ namespace MixForward.Tests
             }
         }
 
+        [Fact]
+        public void OfdReceiptsMadeWhileTheServiceIsDownComeWithTheNextPoll()
+        {
+            using (var till = new ForwardDevice())
+            using (var run = new PollingRun("OFDPlatform", "secret", Forward(till, "*")))
+            {
+                run.Program.WaitForLog("Connected client at OFDPlatform");
+                run.WhileServiceDown(() =>
+                {
+                    run.GiveData();
+                    run.Program.WaitForLog("Error processing receipts");
+                    Thread.Sleep(2000);
+                });
+                waitForReceipt(till, "11", "0001", "Milk", "Bread");
+            }
+        }
+
+        [Fact]
+        public void OfdStoppedDuringAPollPollsNoMore()
+        {
+            var service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            var loader = new PluginLoader();
+            loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
+            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("OFDPlatform");
+            string error = null;
+            Assert.True(plugin.Setup(string.Format("<OFDSettings><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token><RequestInterval>100</RequestInterval></OFDSettings>",
+                ((IPEndPoint)service.LocalEndpoint).Port), false, ref error), error);
+            plugin.Start();
+            // Stop comes while the first poll waits for its answer, which then fails.
+            var poll = service.AcceptTcpClientAsync();
+            Assert.True(poll.Wait(20000), "the plugin did not poll");
+            plugin.Stop();
+            poll.Result.Close();
+            Assert.False(service.AcceptTcpClientAsync().Wait(3000), "the plugin polled after Stop");
+            service.Stop();
+        }
+
         [Theory]
         [InlineData("SelvaVel", "Error parsing xml response")]
         [InlineData("OFDPlatform", "Incorrect organization kkts obtaining process: The remote server returned an error: (401) Unauthorized")]
@@ -158,7 +197,7 @@ namespace MixForward.Tests
             File.WriteAllText(_data, _selvaVel ? "[]" : Kkts + "]}");
             int port = MixForwardProcess.FreePort();
             _arguments = string.Format("{0} http://127.0.0.1:{1}/ secret \"{2}\"", _selvaVel ? "selvavel" : "ofd", port, _data);
-            StartService();
+            _service = new StandIn("PollingServices", _arguments, "Listening");
 
             Program = new MixForwardProcess(string.Format("<InputPortType>PLUGIN</InputPortType><ProtocolName>{0}</ProtocolName><PluginSettings>" +
                 "<{1}><BaseUrl>http://127.0.0.1:{2}/</BaseUrl><Token>{3}</Token><RequestInterval>500</RequestInterval></{1}></PluginSettings>" +
@@ -182,14 +221,11 @@ namespace MixForward.Tests
             File.Replace(_data + ".new", _data, null);
         }
 
-        /// <summary>Stops the stand-in, as when the service goes down; StartService brings it back on the same port.</summary>
-        public void StopService()
+        /// <summary>Stops the stand-in, runs the action while it is down, then starts it again on the same port and data file.</summary>
+        public void WhileServiceDown(Action action)
         {
             _service.Dispose();
-        }
-
-        public void StartService()
-        {
+            action();
             _service = new StandIn("PollingServices", _arguments, "Listening");
         }
 
