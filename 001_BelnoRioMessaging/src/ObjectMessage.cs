@@ -15,7 +15,8 @@ namespace BelnoRio.Messaging
 
 		/// <summary>
 		/// The body comes from a remote sender, so only the application's own types are made from
-		/// it: framework types other than primitives, and delegates, are refused.
+		/// it, with the framework's value types and generic collections: other framework types, and
+		/// delegates, are refused.
 		/// </summary>
 		private sealed class ApplicationTypesBinder : SerializationBinder
 		{
@@ -23,7 +24,7 @@ namespace BelnoRio.Messaging
 			{
 				Type type = Type.GetType(typeName + ", " + assemblyName, true);
 				Assembly assembly = type.Assembly;
-				if (((assembly.GlobalAssemblyCache || assembly == typeof(object).Assembly) && !type.IsPrimitive) || typeof(Delegate).IsAssignableFrom(type))
+				if (((assembly.GlobalAssemblyCache || assembly == typeof(object).Assembly) && !type.IsValueType && type.Namespace != "System.Collections.Generic") || typeof(Delegate).IsAssignableFrom(type))
 				{
 					throw new SerializationException("Type " + type + " is not accepted in an object message");
 				}

@@ -75,8 +75,7 @@ namespace MixForward.Tests
                 File.WriteAllLines(csv = Path.Combine(folder, "csv", "day.csv"), lines);
             }))
             {
-                // Stage blocks only: a forward may also get a keep-alive block before them.
-                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(device.Received, "</FunctionName>").Count == 12, 90), device.Received + program.Log);
+                Assert.True(MixForwardProcess.Wait(() => Regex.Matches(device.Received, "</TransactionBlock>").Count == 12, 90), device.Received + program.Log);
                 // The stages take the columns in their order: ready to load 15-17, handover 18-21.
                 Assert.Matches(@"<FunctionName>Container ready to load</FunctionName>\s*<c15>r2c15</c15>\s*<c16>r2c16</c16>\s*" +
                     @"<TransactionTimestamp>2024-05-02T10:17:00.000</TransactionTimestamp>\s*<c17_timestamp>2024-05-02 10:17:00</c17_timestamp>\s*</TransactionBlock>", device.Received);

@@ -46,8 +46,8 @@ namespace PosNetTransport
 
         private int _pingTime;
         /// <summary>
-        /// The setter pushes the value to connections that already exist. Connections created later
-        /// are not given it here.
+        /// The setter pushes the value to connections that already exist; connections created later
+        /// are given it in getSocket.
         /// </summary>
         public int PingTime
         {
@@ -77,6 +77,7 @@ namespace PosNetTransport
             if (!m_socks.TryGetValue(key, out sock))
             {
                 sock = new ClientSocket(_ip, _port);
+                sock.PingTime = _pingTime;
                 sock.OnBeginConnect += OnBeginConnect_Sock;
                 sock.OnConnected += OnConnected_Sock;
                 sock.OnDisconnected += OnDisconnected_Sock;
