@@ -7,6 +7,7 @@ namespace BelnoRio.Messaging.Transport
 {
 	public sealed class MarshalReader : BinaryReader, IMarshalReader {
 		ITransport transport;
+		IMarshalReadableFactory mrFactory;
 
 		public MarshalReader( Stream input, ITransport transport)
 			: base(input)

@@ -182,7 +182,7 @@ namespace MixForward
                 Tuple<HttpListenerContext, WaitingQueueTransactions> tuple;
                 if (queue != null)
                 {
-                    if (m_transactions.TryGetValue(terminalId, out tuple) && tuple.Item2 == queue)
+                    if (terminalId != null && m_transactions.TryGetValue(terminalId, out tuple) && tuple.Item2 == queue)
                         m_transactions.Remove(terminalId);
                     queue.Dispose();
                 }
