@@ -442,7 +442,13 @@ namespace BelnoRio.Messaging.Util
                 case TYPEBYTEARRAY:
                     int ba_len = mr.ReadInt();
                     byte[] buf = new byte[ba_len];
-                    mr.Read(buf, 0, ba_len);
+                    for (int n, read = 0; read < ba_len; read += n)
+                    {
+                        if ((n = mr.Read(buf, read, ba_len - read)) <= 0)
+                        {
+                            throw new IllegalStateException("Byte array ends " + (ba_len - read) + " bytes early");
+                        }
+                    }
                     return buf;
                 case TYPESHORT:
                     return mr.ReadShort();
