@@ -46,25 +46,6 @@ namespace MixForward.Tests
         }
 
         [Fact]
-        public void SelvaVelStoppedDuringAPollPollsNoMore()
-        {
-            var service = new TcpListener(IPAddress.Loopback, 0);
-            service.Start();
-            var loader = new PluginLoader();
-            loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
-            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("SelvaVel");
-            string error = null;
-            Assert.True(plugin.Setup(string.Format("<SelvaVelSettings><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token>" +
-                "<RequestInterval>100</RequestInterval></SelvaVelSettings>", ((IPEndPoint)service.LocalEndpoint).Port), false, ref error));
-            plugin.Start();
-            // The poll waits for its answer while Stop is called, then fails.
-            using (service.AcceptTcpClient())
-                plugin.Stop();
-            Assert.False(MixForwardProcess.Wait(() => service.Pending(), 2));
-            service.Stop();
-        }
-
-        [Fact]
         public void SelvaVelRequesterSendsWithoutHeadersOrLogHandler()
         {
             var url = string.Format("http://127.0.0.1:{0}/", MixForwardProcess.FreePort());
@@ -126,17 +107,19 @@ namespace MixForward.Tests
             }
         }
 
-        [Fact]
-        public void OfdStoppedDuringAPollPollsNoMore()
+        [Theory]
+        [InlineData("SelvaVel", "SelvaVelSettings")]
+        [InlineData("OFDPlatform", "OFDSettings")]
+        public void StoppedDuringAPollPollsNoMore(string type, string settings)
         {
             var service = new TcpListener(IPAddress.Loopback, 0);
             service.Start();
             var loader = new PluginLoader();
             loader.LoadPlugins(MixForwardProcess.Bin + "/Protocols");
-            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator("OFDPlatform");
+            var plugin = (IAutonomousPosPlugin)loader.GetPosTranslator(type);
             string error = null;
-            Assert.True(plugin.Setup(string.Format("<OFDSettings><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token><RequestInterval>100</RequestInterval></OFDSettings>",
-                ((IPEndPoint)service.LocalEndpoint).Port), false, ref error), error);
+            Assert.True(plugin.Setup(string.Format("<{1}><BaseUrl>http://127.0.0.1:{0}/</BaseUrl><Token>secret</Token><RequestInterval>100</RequestInterval></{1}>",
+                ((IPEndPoint)service.LocalEndpoint).Port, settings), false, ref error), error);
             plugin.Start();
             // Stop comes while the first poll waits for its answer, which then fails.
             var poll = service.AcceptTcpClientAsync();
