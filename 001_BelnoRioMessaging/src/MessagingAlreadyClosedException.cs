@@ -1,5 +1,4 @@
 using System;
-using BelnoRio.Messaging.Exceptions;
 
 namespace BelnoRio.Messaging
 {

@@ -1,7 +1,6 @@
 using System;
 
 using BelnoRio.Messaging;
-using BelnoRio.Messaging.Exceptions;
 using BelnoRio.Messaging.Transport;
 using BelnoRio.Messaging.Proxy;
 using BelnoRio.Messaging.Util;

@@ -2,9 +2,7 @@ using System;
 using System.Timers;
 
 using BelnoRio.Messaging.Util;
-using BelnoRio.Messaging.Util.StatePattern;
 using BelnoRio.Messaging.Transport.Socketplugin;
-using BelnoRio.Messaging.Transport.T3Server;
 
 namespace BelnoRio.Messaging.Transport
 {

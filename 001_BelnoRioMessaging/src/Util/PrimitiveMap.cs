@@ -5,7 +5,6 @@ namespace BelnoRio.Messaging.Util
     using System.Collections.Generic;
     using System.IO;
 
-    using BelnoRio.Messaging.Extensibility;
     using BelnoRio.Messaging.Transport;
 
     /// <summary>

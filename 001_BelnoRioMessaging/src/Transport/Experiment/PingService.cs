@@ -1,6 +1,5 @@
 using System;
 using BelnoRio.Messaging.Util;
-using BelnoRio.Messaging.Util.StatePattern;
 using BelnoRio.Messaging.Transport;
 
 namespace BelnoRio.Messaging.Transport.Experiment
