@@ -46,11 +46,11 @@ namespace BelnoRio.Messaging.Physical
 
 			switch (responseTypeCode)
 			{
-				case 42:
+				case MarshalReadableFactory.PROXY_BOOTSTRAP_RESPONSE:
                     transport.BootstrapServiceId = ((ProxyBootstrapResponse)response).BootStrapServiceId;
 					return transport;
 
-				case 20001:
+				case TransportError.TYPE_CODE:
                     transport.Shutdown((TransportError) response);
                     throw new TransportException("Connected to server, but unable to start server session", ((TransportError) response).Exception);
 			}

@@ -167,7 +167,7 @@ namespace BelnoRio.Messaging.Proxy
 		/// </summary>
 		public int GetMarshalTypeCode ()
 		{
-			return 50;
+			return MarshalReadableFactory.PROXY_CONNECTION_METADATA_IMPL;
 		}
 
 		/// <summary>

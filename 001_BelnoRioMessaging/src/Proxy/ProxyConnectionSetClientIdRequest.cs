@@ -56,7 +56,7 @@ internal sealed class ProxyConnectionSetClientIdRequest
 
 		public int GetMarshalTypeCode()
 		{
-			return 11;
+			return MarshalReadableFactory.PROXY_CONNECTION_SET_CLIENT_ID_REQUEST;
 		}
 
 		/// <summary>

@@ -31,7 +31,7 @@ internal sealed class ProxyConsumerCloseRequest
 
 		public int GetMarshalTypeCode()
 		{
-			return 12;
+			return MarshalReadableFactory.PROXY_CONSUMER_CLOSE_REQUEST;
 		}
 
 		/// <summary>

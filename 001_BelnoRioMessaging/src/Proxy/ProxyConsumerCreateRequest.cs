@@ -139,7 +139,7 @@ internal sealed class ProxyConsumerCreateRequest
 
 		public int GetMarshalTypeCode()
 		{
-			return 13;
+			return MarshalReadableFactory.PROXY_CONSUMER_CREATE_REQUEST;
 		}
 
 		/// <summary>

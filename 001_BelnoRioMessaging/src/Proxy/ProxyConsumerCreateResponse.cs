@@ -30,7 +30,7 @@ namespace BelnoRio.Messaging.Proxy {
 
 		public int GetMarshalTypeCode()
 		{
-			return 14;
+			return MarshalReadableFactory.PROXY_CONSUMER_CREATE_RESPONSE;
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace BelnoRio.Messaging.Proxy {
 
 		public int GetMarshalTypeCode()
 		{
-			return 16;
+			return MarshalReadableFactory.PROXY_CONSUMER_RECEIVE_REQEUST;
 		}
 
 		/// <summary>

@@ -49,7 +49,7 @@ namespace BelnoRio.Messaging.Proxy {
 
 		public int GetMarshalTypeCode()
 		{
-			return 17;
+			return MarshalReadableFactory.PROXY_CONSUMER_RECEIVE_RESPONSE;
 		}
 
 		public void Unmarshal(IMarshalReader mr)

@@ -74,7 +74,7 @@ internal sealed class ProxyConsumerSetListenerRequest
 
 		public int GetMarshalTypeCode()
 		{
-			return 18;
+			return MarshalReadableFactory.PROXY_CONSUMER_SET_LISTENER_REQUEST;
 		}
 
 		public void Marshal(IMarshalWriter mw)

@@ -19,7 +19,7 @@ namespace BelnoRio.Messaging.Proxy {
 
 		public int GetMarshalTypeCode()
 		{
-			return 19;
+			return MarshalReadableFactory.PROXY_CONSUMER_SET_LISTENER_RESPONSE;
 		}
 
 		/// <summary>

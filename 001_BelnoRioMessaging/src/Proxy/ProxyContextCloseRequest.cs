@@ -48,7 +48,7 @@ namespace BelnoRio.Messaging.Proxy {
 
         public int GetMarshalTypeCode()
 		{
-			return 7;
+			return MarshalReadableFactory.PROXY_CONTEXT_CLOSE_REQUEST;
 		}
 
 		public void Marshal(IMarshalWriter mw)

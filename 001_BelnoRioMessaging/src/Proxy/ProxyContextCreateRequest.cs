@@ -41,7 +41,7 @@ namespace BelnoRio.Messaging.Proxy {
 		
 		public int GetMarshalTypeCode()
         {
-			return 1;
+			return MarshalReadableFactory.PROXY_CONTEXT_CREATE_REQUEST;
 		}
 	
 	    public void Marshal (IMarshalWriter mw)

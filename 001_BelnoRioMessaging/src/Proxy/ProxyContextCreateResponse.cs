@@ -29,7 +29,7 @@ namespace BelnoRio.Messaging.Proxy {
 
 		public int GetMarshalTypeCode()
 		{
-			return 2;
+			return MarshalReadableFactory.PROXY_CONTEXT_CREATE_RESPONSE;
 		}
 	
 		/// <summary>

@@ -44,7 +44,7 @@ internal sealed class ProxyContextLookupConnectionFactoryRequest
 
 		public int GetMarshalTypeCode()
 		{
-			return 3;
+			return MarshalReadableFactory.PROXY_CONTEXT_LOOKUP_CONNECTION_FACTORY_REQUEST;
 		}
 		
 		/// <summary>

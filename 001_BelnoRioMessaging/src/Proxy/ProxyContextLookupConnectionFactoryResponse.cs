@@ -29,7 +29,7 @@ internal sealed class ProxyContextLookupConnectionFactoryResponse
 
 		public int GetMarshalTypeCode()
 		{
-			return 4;
+			return MarshalReadableFactory.PROXY_CONTEXT_LOOKUP_CONNECTION_FACTORY_RESPONSE;
 		}
 
 		/// <summary>

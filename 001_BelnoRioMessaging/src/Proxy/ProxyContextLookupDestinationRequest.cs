@@ -27,7 +27,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public ProxyContextLookupDestinationRequest(String jndiName)
         {
-            marshalTypeCode = 5;
+            marshalTypeCode = MarshalReadableFactory.PROXY_CONTEXT_LOOKUP_DESTINATION_REQUEST;
             this.jndiName = jndiName;
         }
 

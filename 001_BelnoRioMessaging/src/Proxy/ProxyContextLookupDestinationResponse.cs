@@ -40,7 +40,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 6;
+            return MarshalReadableFactory.PROXY_CONTEXT_LOOKUP_DESTINATION_RESPONSE;
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 41;
+            return MarshalReadableFactory.PROXY_DESTINATION_IMPL;
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace BelnoRio.Messaging.Proxy
         /// </summary>
         public int GetMarshalTypeCode()
         {
-            return 20;
+            return MarshalReadableFactory.PROXY_DESTINATION_CREATE_REQUEST;
         }
 
         #endregion

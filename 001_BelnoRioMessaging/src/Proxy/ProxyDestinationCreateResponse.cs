@@ -23,7 +23,7 @@ namespace BelnoRio.Messaging.Proxy
 		
 		public int GetMarshalTypeCode()
 		{
-			return 21;
+			return MarshalReadableFactory.PROXY_DESTINATION_CREATE_RESPONSE;
 		}
 		
 		#endregion

@@ -55,7 +55,7 @@ namespace BelnoRio.Messaging.Proxy
 
 		public override int GetMarshalTypeCode()
 		{
-			return 48;
+			return MarshalReadableFactory.PROXY_HDR_MESSAGE_IMPL;
 		}
 
 		#endregion

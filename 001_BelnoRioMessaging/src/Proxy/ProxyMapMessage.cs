@@ -97,7 +97,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public override int GetMarshalTypeCode()
         {
-            return 37;
+            return MarshalReadableFactory.PROXY_MAP_MESSAGE_IMPL;
         }
 
         #endregion

@@ -69,7 +69,7 @@ namespace BelnoRio.Messaging.Proxy
 
 		public override int GetMarshalTypeCode()
 		{
-			return 39;
+			return MarshalReadableFactory.PROXY_OBJECT_MESSAGE_IMPL;
 		}
 
 		#endregion

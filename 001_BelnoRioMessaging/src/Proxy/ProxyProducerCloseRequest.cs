@@ -14,7 +14,7 @@ namespace BelnoRio.Messaging.Proxy
 		
 		public int GetMarshalTypeCode()
 		{
-			return 22;
+			return MarshalReadableFactory.PROXY_PRODUCER_CLOSE_REQUEST;
 		}
 		
 		#endregion

@@ -41,7 +41,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 23;
+            return MarshalReadableFactory.PROXY_PRODUCER_CREATE_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

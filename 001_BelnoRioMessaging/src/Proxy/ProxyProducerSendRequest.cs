@@ -87,7 +87,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 25;
+            return MarshalReadableFactory.PROXY_PRODUCER_SEND_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

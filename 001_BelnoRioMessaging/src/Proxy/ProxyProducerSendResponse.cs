@@ -125,7 +125,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 26;
+            return MarshalReadableFactory.PROXY_PRODUCER_SEND_RESPONSE;
         }
 
         public void Unmarshal(IMarshalReader mr)

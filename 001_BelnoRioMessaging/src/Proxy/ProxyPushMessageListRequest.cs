@@ -135,7 +135,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 51;
+            return MarshalReadableFactory.PROXY_PUSH_MESSAGE_LIST_REQUEST;
         }
 
         public void Unmarshal(IMarshalReader mr)

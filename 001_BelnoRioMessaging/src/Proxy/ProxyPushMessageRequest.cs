@@ -58,7 +58,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 44;
+            return MarshalReadableFactory.PROXY_PUSH_MESSAGE_REQUEST;
         }
 
         public void Unmarshal(IMarshalReader mr)

@@ -15,7 +15,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 45;
+            return MarshalReadableFactory.PROXY_PUSH_MESSAGE_RESPONSE;
         }
 
         public void Marshal(IMarshalWriter mw)

@@ -30,7 +30,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 27;
+            return MarshalReadableFactory.PROXY_REMOVE_SUBSCRIPTION_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

@@ -48,7 +48,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 28;
+            return MarshalReadableFactory.PROXY_SESSION_ACKNOWLEDGE_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

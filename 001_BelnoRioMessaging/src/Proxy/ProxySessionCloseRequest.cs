@@ -28,7 +28,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 29;
+            return MarshalReadableFactory.PROXY_SESSION_CLOSE_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

@@ -66,7 +66,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 30;
+            return MarshalReadableFactory.PROXY_SESSION_CREATE_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

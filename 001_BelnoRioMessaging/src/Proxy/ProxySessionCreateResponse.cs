@@ -66,7 +66,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 31;
+            return MarshalReadableFactory.PROXY_SESSION_CREATE_RESPONSE;
         }
 
         public void Unmarshal(IMarshalReader mr)

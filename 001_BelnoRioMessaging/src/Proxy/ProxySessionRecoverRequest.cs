@@ -54,7 +54,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 32;
+            return MarshalReadableFactory.PROXY_SESSION_RECOVER_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

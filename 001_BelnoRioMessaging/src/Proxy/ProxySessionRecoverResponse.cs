@@ -26,7 +26,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 33;
+            return MarshalReadableFactory.PROXY_SESSION_RECOVER_RESPONSE;
         }
 
         public void Unmarshal(IMarshalReader mr)

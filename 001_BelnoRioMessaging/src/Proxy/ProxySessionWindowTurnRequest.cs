@@ -30,7 +30,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 49;
+            return MarshalReadableFactory.PROXY_SESSION_WINDOW_TURN_REQUEST;
         }
 
         public void Marshal(IMarshalWriter mw)

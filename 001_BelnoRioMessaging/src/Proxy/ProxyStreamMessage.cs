@@ -83,7 +83,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public override int GetMarshalTypeCode()
         {
-            return 38;
+            return MarshalReadableFactory.PROXY_STREAM_MESSAGE_IMPL;
         }
 
         public override void Unmarshal(IMarshalReader mr)

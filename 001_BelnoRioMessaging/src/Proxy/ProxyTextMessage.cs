@@ -87,7 +87,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public override int GetMarshalTypeCode()
         {
-            return 35;
+            return MarshalReadableFactory.PROXY_TEXT_MESSAGE_IMPL;
         }
 
         public override void Unmarshal(IMarshalReader mr)

@@ -11,7 +11,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public int GetMarshalTypeCode()
         {
-            return 46;
+            return MarshalReadableFactory.PROXY_VOID_RESPONSE;
         }
 
         public void Unmarshal(IMarshalReader mr)

@@ -8,7 +8,7 @@ namespace BelnoRio.Messaging.Transport
 					return new BootstrapRequest();
 				case 20003:
 					return new HeartBeatRequest();
-				case 20001:
+				case TransportError.TYPE_CODE:
 			  	  	return new TransportError();			  
 			}
 			return null;
