@@ -9,7 +9,7 @@ namespace BelnoRio.Messaging
   {
     private ProxyHdrMessage Proxy { get { return (ProxyHdrMessage) this.proxyMsg; } }
 
-    public HeaderMessage() : base (ProxyMessage.CreateMessage(2)) { }
+    public HeaderMessage() : base (ProxyMessage.CreateMessage(ProxyMessage.HDRMESSAGEIMPL)) { }
 
     internal HeaderMessage(ProxyHdrMessage proxyMessage) : base(proxyMessage) {}
 

@@ -14,7 +14,7 @@ namespace BelnoRio.Messaging
   {
     internal ProxyMapMessage Proxy { get { return (ProxyMapMessage) this.proxyMsg; } }
 
-    public MapMessage () : base (ProxyMessage.CreateMessage(3)) {}
+    public MapMessage () : base (ProxyMessage.CreateMessage(ProxyMessage.MAPMESSAGEIMPL)) {}
 
     internal MapMessage (ProxyMapMessage proxyMessage) : base(proxyMessage) {}
 

@@ -38,7 +38,7 @@ namespace BelnoRio.Messaging
 	}
 
 
-		public ObjectMessage() : base (ProxyMessage.CreateMessage(4))
+		public ObjectMessage() : base (ProxyMessage.CreateMessage(ProxyMessage.OBJECTMESSAGEIMPL))
 		{
 		}
 

@@ -79,10 +79,10 @@ namespace BelnoRio.Messaging
         }
 
         /// <summary>
-        /// ProxyMessage.CreateMessage(5) has to yield a ProxyStreamMessage, because Proxy casts to
+        /// CreateMessage(STREAMMESSAGEIMPL) has to yield a ProxyStreamMessage, because Proxy casts to
         /// that type.
         /// </summary>
-        public StreamMessage() : base(ProxyMessage.CreateMessage(5))
+        public StreamMessage() : base(ProxyMessage.CreateMessage(ProxyMessage.STREAMMESSAGEIMPL))
         {
             reader = new MarshalReader(Proxy.Stream, null);
             writer = new MarshalWriter(Proxy.Stream, null);

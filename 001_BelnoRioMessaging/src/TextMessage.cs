@@ -17,10 +17,10 @@ namespace BelnoRio.Messaging
         }
 
         /// <summary>
-        /// ProxyMessage.CreateMessage(6) has to yield a ProxyTextMessage, because Proxy casts to
+        /// CreateMessage(TEXTMESSAGEIMPL) has to yield a ProxyTextMessage, because Proxy casts to
         /// that type.
         /// </summary>
-        public TextMessage() : base(ProxyMessage.CreateMessage(6))
+        public TextMessage() : base(ProxyMessage.CreateMessage(ProxyMessage.TEXTMESSAGEIMPL))
         {
         }
 

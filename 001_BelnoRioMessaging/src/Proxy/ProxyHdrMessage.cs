@@ -14,7 +14,7 @@ namespace BelnoRio.Messaging.Proxy
 		/// </summary>
 		public override sbyte Type
 		{
-			get { return 2; }
+			get { return ProxyMessage.HDRMESSAGEIMPL; }
 		}
 
 		#region public methods

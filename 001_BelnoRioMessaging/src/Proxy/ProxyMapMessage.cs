@@ -57,7 +57,7 @@ namespace BelnoRio.Messaging.Proxy
 
         public override sbyte Type
         {
-            get { return 3; }
+            get { return ProxyMessage.MAPMESSAGEIMPL; }
         }
 
         #region public methods

@@ -108,7 +108,7 @@ namespace BelnoRio.Messaging.Proxy
 
 		public override sbyte Type
 		{
-			get { return 4; }
+			get { return ProxyMessage.OBJECTMESSAGEIMPL; }
 		}
 
 		public override void NullBody()
