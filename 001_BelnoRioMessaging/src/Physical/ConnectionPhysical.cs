@@ -227,8 +227,8 @@ namespace BelnoRio.Messaging.Physical
         public void Start()
         {
             ISendHandlerTwoWay sender = transport.CreateTwoWay(RemoteServiceId);
-            // Command 1 starts, 2 stops and 3 closes; each waits for the server's void reply.
-            sender.Send( new ProxyConnectionCommandRequest(1) );
+            // Each command waits for the server's void reply.
+            sender.Send( new ProxyConnectionCommandRequest(ProxyConnectionCommandRequest.COMMAND_START) );
 
             ProxyVoidResponse response =
                 (ProxyVoidResponse) GetResponse(
@@ -245,7 +245,7 @@ namespace BelnoRio.Messaging.Physical
         public void Stop()
         {
             ISendHandlerTwoWay sender = transport.CreateTwoWay(RemoteServiceId);
-            sender.Send( new ProxyConnectionCommandRequest(2) );
+            sender.Send( new ProxyConnectionCommandRequest(ProxyConnectionCommandRequest.COMMAND_STOP) );
             
             ProxyVoidResponse response =
                 (ProxyVoidResponse) GetResponse(
@@ -262,7 +262,7 @@ namespace BelnoRio.Messaging.Physical
         public void Close()
         {
             ISendHandlerTwoWay sender = transport.CreateTwoWay(RemoteServiceId);
-            sender.Send( new ProxyConnectionCommandRequest(3) );
+            sender.Send( new ProxyConnectionCommandRequest(ProxyConnectionCommandRequest.COMMAND_CLOSE) );
             
             ProxyVoidResponse response =
                 (ProxyVoidResponse)GetResponse(

@@ -734,8 +734,7 @@ namespace BelnoRio.Messaging.Physical
 		public IQueue CreateQueue(String queueName)
 		{
 			ISendHandlerTwoWay handler = this.transport.CreateTwoWay(RemoteServiceId);
-			// Type 1 matches ProxyDestinationCreateRequest.TYPE_QUEUE; 2 below matches TYPE_TOPIC.
-			handler.Send(new ProxyDestinationCreateRequest(queueName, 1, false));
+			handler.Send(new ProxyDestinationCreateRequest(queueName, ProxyDestinationCreateRequest.TYPE_QUEUE, false));
 			ProxyDestinationCreateResponse response = (ProxyDestinationCreateResponse)GetResponse(QUEUE_CREATE_ERROR, handler, true);
 			return new Queue(response.Destination);
 		}
@@ -743,7 +742,7 @@ namespace BelnoRio.Messaging.Physical
 		public ITopic CreateTopic(String topicName)
 		{
 			ISendHandlerTwoWay handler = this.transport.CreateTwoWay(RemoteServiceId);
-			handler.Send(new ProxyDestinationCreateRequest(topicName, 2, false));
+			handler.Send(new ProxyDestinationCreateRequest(topicName, ProxyDestinationCreateRequest.TYPE_TOPIC, false));
 			ProxyDestinationCreateResponse response = (ProxyDestinationCreateResponse)GetResponse(TOPIC_CREATE_ERROR, handler, true);
 			return new Topic(response.Destination);
 		}

@@ -23,7 +23,7 @@ namespace BelnoRio.Messaging.Util {
 		private Thread processMessageThread;
 		// waiting for thread to release it
 		private int waitingForNoProcessMessage;
-		private readonly int[] stateChangeWaitingThreadCount = new int[6];
+		private readonly int[] stateChangeWaitingThreadCount = new int[(int)LogicalBase.StateLevel.LargestIndex];
 		internal object becomeExclusiveThread(LogicalBase.StateLevel stateLevel, ReturnMode returnMode, LogicalBase logicalBase) {
 			bool needToDecrementStateChangeCount = false;
 			Thread myThread = Thread.CurrentThread;
