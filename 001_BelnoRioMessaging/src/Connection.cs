@@ -111,24 +111,24 @@ namespace BelnoRio.Messaging
     // ======= changeStateWork =========
     internal override void changeStateWork(StateLevel stateLevel)
     {
-      switch ((int) stateLevel)
+      switch (stateLevel)
       {
 	// Create, Disconnect and DataTransfer need no physical work at this level.
 	default :
 	  return;
 
-	case (int) StateLevel.Stop :
+	case StateLevel.Stop :
 	{
 	  ((IConnection) getPhysical()).Stop();
 	  break;
 	}
 
-	case (int) StateLevel.Close :
+	case StateLevel.Close :
 	{
 	  ((IConnection) getPhysical()).Close();
 	  break;
 	}
-	case (int) StateLevel.Start :
+	case StateLevel.Start :
 	{
 	  ((IConnection) getPhysical()).Start();
 	  break;

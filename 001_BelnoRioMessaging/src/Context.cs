@@ -152,9 +152,9 @@ namespace BelnoRio.Messaging
     //======= LogicalBase Implementation ========
     internal override void changeStateWork(StateLevel statelevel)
     {
-      switch((int) statelevel)
+      switch(statelevel)
       {
-         case (int) StateLevel.Close :
+         case StateLevel.Close :
          {
 	   // CloseAll closes the physical context together with its children; otherwise only the
 	   // context itself is closed.

@@ -285,7 +285,7 @@ namespace BelnoRio.Messaging
       if (rawState == StateLevel.Disconnect)
       {
 	System.String reason = "Application socket has disconnected";
-        System.Exception dEx = (System.Exception) ((Context) root).disconnectException ;
+        System.Exception dEx = ((Context) root).disconnectException ;
 	if(dEx != null)
 	{
 	  throw new MessagingAlreadyClosedException (reason, reason, dEx);

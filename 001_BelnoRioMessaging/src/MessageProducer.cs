@@ -63,9 +63,9 @@ namespace BelnoRio.Messaging
     //======== changeStateWork ========
     internal override void changeStateWork(StateLevel stateLevel)
     {
-      switch((int) stateLevel)
+      switch(stateLevel)
       {
-	case (int) StateLevel.Close :
+	case StateLevel.Close :
 	{
 	  ((IMessageProducer) getPhysical()).Close();
 	  break;

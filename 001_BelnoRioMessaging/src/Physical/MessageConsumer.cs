@@ -38,9 +38,9 @@ namespace BelnoRio.Messaging.Physical
     //======== Logical Base Implementation ========
     internal override void changeStateWork(StateLevel statelevel)
     {
-      switch((int) statelevel)
+      switch(statelevel)
       {
-	case (int) StateLevel.Close :
+	case StateLevel.Close :
 	{
 	  ((IMessageConsumer) getPhysical()).Close();
 	  break;

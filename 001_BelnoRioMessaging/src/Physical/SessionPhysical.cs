@@ -74,7 +74,7 @@ namespace BelnoRio.Messaging.Physical
 		/// both fields are then brought into line.
 		/// </summary>
 		internal SessionPhysical(ConnectionPhysical physicalConnection, ProxySessionCreateResponse response, Constants.SessionMode acknowledgeMode, bool transacted, long serviceId)
-			: base(physicalConnection.transport, physicalConnection, (long)response.RemoteSessionId)
+			: base(physicalConnection.transport, physicalConnection, response.RemoteSessionId)
 		{
 			maximumMessages = response.MaximumMessages;
 			redeliveryDelay = response.RedeliveryDelay;

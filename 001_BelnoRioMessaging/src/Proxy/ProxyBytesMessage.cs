@@ -128,7 +128,7 @@ namespace BelnoRio.Messaging.Proxy{
         /// </summary>
         public override ProxyMessage Copy(){
             ProxyBytesMessage message = new ProxyBytesMessage();
-            Copy((ProxyMessage) message);
+            Copy(message);
             message.BodyBytes = this.BodyBytes;
             return message;
         }

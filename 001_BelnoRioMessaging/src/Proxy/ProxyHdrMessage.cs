@@ -24,7 +24,7 @@ namespace BelnoRio.Messaging.Proxy
 		}
 
 		public ProxyHdrMessage(HeaderMessage message)
-			: base((Message)message)
+			: base(message)
 		{
 		}
 

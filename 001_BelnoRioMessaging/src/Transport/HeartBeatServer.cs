@@ -37,7 +37,7 @@ namespace BelnoRio.Messaging.Transport
 
             // The timer fires again and again until it is stopped; its callbacks run on
             // thread-pool threads.
-            heatBeatTimer = new System.Timers.Timer((double)heartBeatInterval);
+            heatBeatTimer = new System.Timers.Timer(heartBeatInterval);
             heatBeatTimer.Elapsed +=new ElapsedEventHandler(OnTimeOutEvent);
             heatBeatTimer.AutoReset = true;
         }

@@ -107,11 +107,11 @@ namespace BelnoRio.Messaging.Transport
         }
 
 		public ISendHandlerOneWay CreateOneWay(long remoteServiceID) {
-            return new SendHandlerOneWayImpl((TransportImpl)this, remoteServiceID, UNUSED);
+            return new SendHandlerOneWayImpl(this, remoteServiceID, UNUSED);
 	    }
 
     	public ISendHandlerOneWay CreateOneWay(long remoteServiceID, long remoteOrderingID) {
-            return new SendHandlerOneWayImpl((TransportImpl)this, remoteServiceID, remoteOrderingID);
+            return new SendHandlerOneWayImpl(this, remoteServiceID, remoteOrderingID);
 	    }
 
 		public ISendHandlerTwoWay CreateTwoWay(long remoteServiceID) {
@@ -123,7 +123,7 @@ namespace BelnoRio.Messaging.Transport
 	    }
 
 		public ISendHandlerTwoWay CreateTwoWay(long remoteServiceID, long remoteOrderingID, long responseOrderingID) {
-			return new SendHandlerTwoWayImpl((TransportImpl)this, remoteServiceID, remoteOrderingID, responseOrderingID);
+			return new SendHandlerTwoWayImpl(this, remoteServiceID, remoteOrderingID, responseOrderingID);
 	    }
 
 

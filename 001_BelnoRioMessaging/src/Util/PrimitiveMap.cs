@@ -89,7 +89,7 @@ namespace BelnoRio.Messaging.Util
                     ret += ", ";
                 }
                 first = false;
-                String key = (String)e.Key;
+                String key = e.Key;
                 object value = e.Value;
                 ret = ret + key + "=" + value;
             }

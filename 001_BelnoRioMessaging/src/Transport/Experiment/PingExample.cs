@@ -80,7 +80,7 @@ namespace BelnoRio.Messaging.Transport.Experiment
 				switch (mr.GetMarshalTypeCode())
 				{
 					case TransportError.TYPE_CODE:
-						throw new System.ApplicationException(((System.Object) mr).ToString());
+						throw new System.ApplicationException(mr.ToString());
 					
 					case PingRequest.TYPE_CODE:
 						if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))

@@ -69,7 +69,7 @@ public class PingService : IServiceOneWay, IServiceTwoWay {
           // clients check for.
           pingResponse.Text = "Ping Response " + ping.Text;
           long count = Inc();
-          pingResponse.Count = (long) count;
+          pingResponse.Count = count;
           rr.Send(pingResponse);
           return;
       }

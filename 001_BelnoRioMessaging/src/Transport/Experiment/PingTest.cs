@@ -184,7 +184,7 @@ public class PingTest : IMarshalReadableFactory {
       isLoopBack = mode.Equals("loopback");
 
       if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))
-        Logger.LogLn("PingTest  mode=" + mode + " host=" + host + " port=" + port + " duration_ms= " + (long) (testMillis));
+        Logger.LogLn("PingTest  mode=" + mode + " host=" + host + " port=" + port + " duration_ms= " + testMillis);
 
       pool = new TransportThreadPoolImpl();
       if (isLoopBack)
@@ -471,7 +471,7 @@ public class PingTest : IMarshalReadableFactory {
   	public void Run() {
 
       DateTime now = DateTime.Now;
-      long prev = (long)(now.Ticks / TimeSpan.TicksPerMillisecond);
+      long prev = now.Ticks / TimeSpan.TicksPerMillisecond;
       for (;;) {
 				long n = 0;
 
@@ -494,7 +494,7 @@ public class PingTest : IMarshalReadableFactory {
           }
         }
         now = DateTime.Now;
-        long curr = (long)(now.Ticks / TimeSpan.TicksPerMillisecond);
+        long curr = now.Ticks / TimeSpan.TicksPerMillisecond;
 				long millis = curr - prev;
 				prev = curr;
 

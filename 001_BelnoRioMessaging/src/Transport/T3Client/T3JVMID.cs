@@ -203,6 +203,6 @@ namespace BelnoRio.Messaging.Transport.T3Client
 		private static byte TC_OBJECT = 0x73;
 		private static byte TC_BLOCKDATA = 0x77;
 		private static byte TC_ENDBLOCKDATA = 0x78;
-		private static short STREAM_MAGIC = unchecked((short)(short) 0xACED);
+		private static short STREAM_MAGIC = unchecked((short) 0xACED);
 	}
 }

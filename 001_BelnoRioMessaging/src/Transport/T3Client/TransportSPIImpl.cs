@@ -61,7 +61,7 @@ namespace BelnoRio.Messaging.Transport.T3Client {
             ChunkOutputStream stream = (ChunkOutputStream)mw;
     
 		    try {
-                t3conn.SendOneWay((ChunkOutputStream)stream);
+                t3conn.SendOneWay(stream);
 		    }
 		    catch(System.ApplicationException e) { transport.Shutdown(new TransportError(e)); }
 		    catch(System.SystemException e)    { transport.Shutdown(new TransportError(e));  }
