@@ -116,9 +116,7 @@ namespace BelnoRio.Messaging
             CheckReadMode();
             try
             {
-                sbyte sbytePart = reader.ReadByte();
-                byte bytePart = (byte)sbytePart;
-                return bytePart;
+                return (byte)reader.ReadByte();
             }
             catch (EndOfStreamException e)
             {
@@ -152,8 +150,7 @@ namespace BelnoRio.Messaging
             CheckReadMode();
             try
             {
-                ushort retVal = (ushort)reader.ReadChar();
-                return retVal;
+                return (ushort)reader.ReadChar();
             }
             catch (EndOfStreamException e)
             {

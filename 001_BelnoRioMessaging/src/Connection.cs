@@ -39,8 +39,7 @@ namespace BelnoRio.Messaging
       {
         SessionPhysical sessionPhysical =
 	  (SessionPhysical) physical.CreateSession(sessionMode);
-        ISession session = sessionPhysical.LogicalSession;
-        return session;
+        return sessionPhysical.LogicalSession;
       }
       finally
       {

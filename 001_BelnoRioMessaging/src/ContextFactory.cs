@@ -19,18 +19,15 @@ namespace BelnoRio.Messaging
         public static IContext CreateContext(IDictionary<string,object> paramMap)
         {
             Type contextType = null;
-            IContext context = null;
             try
             {
                 // If the type is not found this is null. The call below then throws
                 // NullReferenceException, which the last handler wraps.
                 contextType = System.Type.GetType("BelnoRio.Messaging.Context");
-                 context = (IContext)contextType.InvokeMember("CreateContext", 
+                 return (IContext)contextType.InvokeMember("CreateContext", 
                     BindingFlags.InvokeMethod, 
                     null, 
                      null, new Object[] { paramMap });
-
-                 return context;
             }
             catch (TargetInvocationException e)
             {

@@ -206,8 +206,7 @@ namespace BelnoRio.Messaging
 
                 try
                 {
-                    byte[] correlationIdBytes = System.Text.Encoding.BigEndianUnicode.GetBytes(JMSCorrelationID);
-                    return correlationIdBytes;
+                    return System.Text.Encoding.BigEndianUnicode.GetBytes(JMSCorrelationID);
                 }
                 catch (Exception e)
                 {

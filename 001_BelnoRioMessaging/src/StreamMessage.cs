@@ -544,11 +544,9 @@ namespace BelnoRio.Messaging
         {
             long fallbackPos = Proxy.Stream.Position;
             sbyte typecode = ReadTypeCode();
-            String result;
 
             try
             {
-                result = null;
                 switch (typecode)
                 {
                     // Every primitive entry converts to text through JMSConvert. Byte-array
@@ -570,11 +568,9 @@ namespace BelnoRio.Messaging
                     case SHORT_TYPE:
                         return (string)JMSConvert.GetConverted(reader.ReadShort(), typeof(string));
                     case STRING_UTF_TYPE:
-                        result = ((MarshalReader)reader).ReadSTDJavaUTF8String();
-                        return result;
+                        return ((MarshalReader)reader).ReadSTDJavaUTF8String();
                     case STRING_UTF32_TYPE:
-                        result = ((MarshalReader)reader).ReadString();
-                        return result;
+                        return ((MarshalReader)reader).ReadString();
                     case NULL_TYPE:
                         // A null entry returns null with its code consumed, so the next read
                         // starts at the following entry.
@@ -616,10 +612,6 @@ namespace BelnoRio.Messaging
                 throw new ArgumentNullException("value", "byte[] where bytes are to be read is found null");
             }
             sbyte typecode = ReadTypeCode();
-            int size;
-            int count;
-            int countRead;
-            int minSize;
 
             try
             {
@@ -633,11 +625,9 @@ namespace BelnoRio.Messaging
                             {
                                 // The buffer holds the whole array, so the entry ends in this call
                                 // and the next read starts at the following type code.
-                                size = reader.Read(value, 0, this.availableBytes);
+                                result = reader.Read(value, 0, this.availableBytes);
                                 this.readingByteArray = false;
-                                this.availableBytes = size;
-
-                                result = size;
+                                this.availableBytes = result;
                             }
                             else
                             {
@@ -658,8 +648,7 @@ namespace BelnoRio.Messaging
                                 }
                                 else
                                 {
-                                    count = reader.Read(value, 0, value.Length);
-                                    result = count;
+                                    result = reader.Read(value, 0, value.Length);
                                 }
                             }
                         }
@@ -680,23 +669,20 @@ namespace BelnoRio.Messaging
                             }
                             else if (value.Length > this.availableBytes)
                             {
-                                countRead = reader.Read(value, 0, this.availableBytes);
+                                result = reader.Read(value, 0, this.availableBytes);
                                 this.availableBytes = 0;
                                 this.readingByteArray = false;
-                                result = countRead;
                             }
                             else
                             {
-                                minSize = reader.Read(value, 0, value.Length);
+                                result = reader.Read(value, 0, value.Length);
                                 // availableBytes drops by the count actually read, and the entry
                                 // closes once it reaches 0.
-                                this.availableBytes -= minSize;
+                                this.availableBytes -= result;
                                 if (this.availableBytes == 0)
                                 {
                                     this.readingByteArray = false;
                                 }
-
-                                result = minSize;
                             }
                         }
 
@@ -735,14 +721,12 @@ namespace BelnoRio.Messaging
         {
             long fallbackPos = Proxy.Stream.Position;
             sbyte typecode = ReadTypeCode();
-            String value;
             int size;
             byte[] bytes;
             int noOfBytesRead;
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     case BOOLEAN_TYPE:
@@ -762,11 +746,9 @@ namespace BelnoRio.Messaging
                     case SHORT_TYPE:
                         return reader.ReadShort();
                     case STRING_UTF_TYPE:
-                        value = ((MarshalReader)reader).ReadSTDJavaUTF8String();
-                        return value;
+                        return ((MarshalReader)reader).ReadSTDJavaUTF8String();
                     case STRING_UTF32_TYPE:
-                        value = ((MarshalReader)reader).ReadString();
-                        return value;
+                        return ((MarshalReader)reader).ReadString();
                     case BYTES_TYPE:
                         size = reader.ReadInt();
                         long remaining = Proxy.Stream.Length - Proxy.Stream.Position;

@@ -54,7 +54,6 @@ namespace BelnoRio.Messaging.Physical
 
 		private static Exception getException(string errorMsg, TransportError error)
 		{
-			Exception retException;
 			ArrayList exceptionList = error.ExceptionNames;
 			for (int i = 0; (exceptionList != null) && (i < exceptionList.Count); i++)
 			{
@@ -98,8 +97,7 @@ namespace BelnoRio.Messaging.Physical
 			{
 				errorMsg = errorMsg + ", " + error.Exception.Message;
 			}
-			retException = new MessageException(errorMsg);
-			return retException;
+			return new MessageException(errorMsg);
 		}
 
 		internal LogicalBase getLogical()

@@ -31,7 +31,6 @@ namespace BelnoRio.Messaging.Physical
 			ITransportThreadPool	threadPool	= new TransportThreadPoolImpl();
 			ITransport				transport	= null;
 
-            int                    socketTimeout  = paras.SocketTimeout;
             try
             {
                 transport = TransportSPIImpl.StartClient(host, port, paras, factory, threadPool);
@@ -277,15 +276,12 @@ namespace BelnoRio.Messaging.Physical
 				ctf.TransformFinalBlock(fullPlainTextByteArray, 0, fullPlainTextByteArray.Length);
 
 			//append prefix
-			String retString = AES_PREFIX + System.Convert.ToBase64String(encryptedBytes);
-
-			return retString;
+			return AES_PREFIX + System.Convert.ToBase64String(encryptedBytes);
 		}
 
         private static ICryptoTransform GetCryptoTransform(ITransport transport)
 		{
-			long scratchID = transport.GetScratchId();
-			return GetCryptoTransform(scratchID);
+			return GetCryptoTransform(transport.GetScratchId());
 		}
 
         private static ICryptoTransform GetCryptoTransform(long scratchID)
@@ -315,8 +311,7 @@ namespace BelnoRio.Messaging.Physical
 			rml.Key = key;
 			rml.IV = IV;
 
-			ICryptoTransform ctf = rml.CreateEncryptor();
-			return ctf;
+			return rml.CreateEncryptor();
 		}
 
 		// PREFIX plus the string

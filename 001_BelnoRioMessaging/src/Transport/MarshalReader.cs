@@ -52,9 +52,7 @@ namespace BelnoRio.Messaging.Transport
 			return EndianConverter.SwitchEndian(base.ReadUInt16());
 		}
 		public override int ReadInt32() {
-			int val = base.ReadInt32();
-			int swit = EndianConverter.SwitchEndian( val);
-			return swit;
+			return EndianConverter.SwitchEndian(base.ReadInt32());
 		}
 
 		public string ReadSTDJavaUTF8String() {

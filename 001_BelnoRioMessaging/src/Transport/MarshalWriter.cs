@@ -24,8 +24,7 @@ namespace BelnoRio.Messaging.Transport
 		}
 
 		public override void Write( int value) {
-			int val = EndianConverter.SwitchEndian( value);
-			base.Write( val);
+			base.Write( EndianConverter.SwitchEndian( value));
 		}
 
 		public override void Write( char[] chars, int index, int count) {

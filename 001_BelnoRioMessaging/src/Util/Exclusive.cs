@@ -72,8 +72,7 @@ namespace BelnoRio.Messaging.Util {
 			}
 		}
 		private object computeReturn(ReturnMode returnMode, LogicalBase logicalBase) {
-			ReturnMode l_returnMode = returnMode;
-			switch (l_returnMode) {
+			switch (returnMode) {
 				case ReturnMode.ChildEnumeration:
 					if (logicalBase.children != null) {
 					return logicalBase.children.Values;

@@ -458,8 +458,7 @@ namespace BelnoRio.Messaging.Util
                 case TYPECHARACTER:
                     return mr.ReadChar();
                 default:
-                    string msg = "Invalid value jmsType code " + type + " found";
-                    throw new InvalidDataException(msg);
+                    throw new InvalidDataException("Invalid value jmsType code " + type + " found");
             }
         }
     }

@@ -68,8 +68,7 @@ public class PingService : IServiceOneWay, IServiceTwoWay {
           // The request text already starts with a space, which gives the double space that the
           // clients check for.
           pingResponse.Text = "Ping Response " + ping.Text;
-          long count = Inc();
-          pingResponse.Count = count;
+          pingResponse.Count = Inc();
           rr.Send(pingResponse);
           return;
       }

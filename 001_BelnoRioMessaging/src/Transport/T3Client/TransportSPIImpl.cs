@@ -101,9 +101,7 @@ namespace BelnoRio.Messaging.Transport.T3Client {
             // Division binds before the mask, so this is ((n / 11) * 6) masked; multiplying by 6
             // makes the result even before masking, and the masks only clear bits, so the result
             // stays even and non-negative. For n = 22: 22 / 11 * 6 = 12, and both masks keep 12.
-            long lvalue = (uniqueNumber) / 11 * 6 & 4699868874176267647L & HALFLONG;
-
-            return lvalue;
+            return (uniqueNumber) / 11 * 6 & 4699868874176267647L & HALFLONG;
         }
     }
 
