@@ -1,4 +1,3 @@
-using com = BelnoRio.Messaging;
 namespace BelnoRio.Messaging
 {
    using System;
@@ -71,12 +70,12 @@ namespace BelnoRio.Messaging
          // on other threads.
          if ( Transacted )
          {
-            throw new com::MessageException( "transacted sessions must call ISession.Commit(), not IMessage.Acknowledge()" );
+            throw new MessageException( "transacted sessions must call ISession.Commit(), not IMessage.Acknowledge()" );
          }
          // A sequence number of -1 marks a message with nothing to acknowledge.
          if ( messageReceived.Proxy.SequenceNumber == -1 )
          {
-            throw new com::MessageException( "message has no acknowledge information" );
+            throw new MessageException( "message has no acknowledge information" );
          }
 
          // The lock is taken before the try, so a failed acquire never reaches a release it does
@@ -94,43 +93,43 @@ namespace BelnoRio.Messaging
 
       #region Methods Exposed in ISession
 
-      public com::IBytesMessage CreateBytesMessage(  )
+      public IBytesMessage CreateBytesMessage(  )
       {
          return UnlockedPhysical.CreateBytesMessage(  );
       }
 
-      public com::IMapMessage CreateMapMessage(  )
+      public IMapMessage CreateMapMessage(  )
       {
          return UnlockedPhysical.CreateMapMessage(  );
       }
 
-      public com::IMessage CreateMessage(  )
+      public IMessage CreateMessage(  )
       {
          return UnlockedPhysical.CreateMessage(  );
       }
 
-      public com::IObjectMessage CreateObjectMessage(  )
+      public IObjectMessage CreateObjectMessage(  )
       {
          return UnlockedPhysical.CreateObjectMessage(  );
 
       }
 
-      public com::IObjectMessage CreateObjectMessage( Object serializableObject )
+      public IObjectMessage CreateObjectMessage( Object serializableObject )
       {
          return UnlockedPhysical.CreateObjectMessage( serializableObject );
       }
 
-      public com::IStreamMessage CreateStreamMessage(  )
+      public IStreamMessage CreateStreamMessage(  )
       {
          return UnlockedPhysical.CreateStreamMessage(  );
       }
 
-      public com::ITextMessage CreateTextMessage(  )
+      public ITextMessage CreateTextMessage(  )
       {
          return UnlockedPhysical.CreateTextMessage(  );
       }
 
-      public com::ITextMessage CreateTextMessage( string text )
+      public ITextMessage CreateTextMessage( string text )
       {
          return UnlockedPhysical.CreateTextMessage( text );
       }
@@ -251,7 +250,7 @@ namespace BelnoRio.Messaging
       /// Producers and consumers are created under the Create level rather than DataTransfer. The
       /// physical result is mapped back to its logical wrapper before the lock is released.
       /// </summary>
-      public com::IMessageProducer CreateProducer( com::IDestination destination )
+      public IMessageProducer CreateProducer( IDestination destination )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
          try
@@ -266,13 +265,13 @@ namespace BelnoRio.Messaging
       }
 
 
-      public com::IMessageConsumer CreateConsumer( com::IDestination destination )
+      public IMessageConsumer CreateConsumer( IDestination destination )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
          try
          {
             MessageConsumerPhysical consumerPhysical = ( MessageConsumerPhysical ) exclSession.CreateConsumer( destination );
-            return ( com::IMessageConsumer ) consumerPhysical.getLogical();
+            return ( IMessageConsumer ) consumerPhysical.getLogical();
          }
          finally
          {
@@ -281,7 +280,7 @@ namespace BelnoRio.Messaging
       }
 
 
-      public com::IMessageConsumer CreateConsumer( com::IDestination destination, string messageSelector )
+      public IMessageConsumer CreateConsumer( IDestination destination, string messageSelector )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
          try
@@ -298,14 +297,14 @@ namespace BelnoRio.Messaging
       }
 
 
-      public com::IMessageConsumer CreateConsumer( com::IDestination destination, string messageSelector, bool noLocal )
+      public IMessageConsumer CreateConsumer( IDestination destination, string messageSelector, bool noLocal )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
          try
          {
             MessageConsumerPhysical consumerPhysical = ( MessageConsumerPhysical )
             exclSession.CreateConsumer( destination, messageSelector, noLocal );
-            return ( com::IMessageConsumer ) consumerPhysical.getLogical();
+            return ( IMessageConsumer ) consumerPhysical.getLogical();
          }
          finally
          {
@@ -318,7 +317,7 @@ namespace BelnoRio.Messaging
       /// <summary>
       /// A durable subscriber is returned as an ordinary message consumer.
       /// </summary>
-      public com::IMessageConsumer CreateDurableSubscriber( com::ITopic topic, string subscriptionName )
+      public IMessageConsumer CreateDurableSubscriber( ITopic topic, string subscriptionName )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
          try
@@ -334,7 +333,7 @@ namespace BelnoRio.Messaging
       }
 
 
-      public com::IMessageConsumer CreateDurableSubscriber( com::ITopic topic, string subscriptionName, string messageSelector,
+      public IMessageConsumer CreateDurableSubscriber( ITopic topic, string subscriptionName, string messageSelector,
          bool noLocal )
       {
          ISession exclSession = ( ISession ) ExclusivePhysical( StateLevel.Create );
@@ -351,12 +350,12 @@ namespace BelnoRio.Messaging
       }
 
 
-      public com::IQueue CreateQueue( string queueName )
+      public IQueue CreateQueue( string queueName )
       {
          return UnlockedPhysical.CreateQueue( queueName );
       }
 
-      public com::ITopic CreateTopic( string topicName )
+      public ITopic CreateTopic( string topicName )
       {
          return UnlockedPhysical.CreateTopic( topicName );
       }
