@@ -49,9 +49,9 @@ namespace BelnoRio.Messaging
       /// physical session. Each call must be matched by StateLock.releaseExclusiveThread, or other
       /// threads stay locked out.
       /// </summary>
-      private SessionPhysical ExclusivePhysical( StateLevel DataTransfer )
+      private SessionPhysical ExclusivePhysical( StateLevel stateLevel )
       {
-         return ( SessionPhysical ) StateLock.becomeExclusiveThread( DataTransfer, Exclusive.ReturnMode.GetPhysical, this );
+         return ( SessionPhysical ) StateLock.becomeExclusiveThread( stateLevel, Exclusive.ReturnMode.GetPhysical, this );
       }
 
       internal AcknowledgementHandler AcknowledgementHandler
