@@ -11,12 +11,12 @@ public class PingService : IServiceOneWay, IServiceTwoWay {
   }
 
   private long pingCount = 0;
-  private PingServiceLock lock_Renamed = new PingServiceLock();
+  private PingServiceLock countLock = new PingServiceLock();
 
   /// <summary>
   /// Returns the count before the increment, so the first two-way reply carries Count 0.
   /// </summary>
-  private long Inc() { lock (lock_Renamed) { return pingCount++; } }
+  private long Inc() { lock (countLock) { return pingCount++; } }
 
   public void OnPeerGone(TransportError te) {
   }

@@ -138,64 +138,64 @@ namespace BelnoRio.Messaging.Transport.T3Client
 		}
 
 		// Write this on an outputstream, not in our internal buf
-		private void Write2(ChunkOutputStream outStream)
+		private void WriteTo(ChunkOutputStream outStream)
 		{
 			outStream.Write(buf, 0, buf.Length);
 		}
 
-		private void Write(ChunkOutputStream out_Renamed)
+		private void Write(ChunkOutputStream output)
 		{
-			out_Renamed.WriteShort(STREAM_MAGIC);
-			out_Renamed.WriteShort(STREAM_VERSION);
+			output.WriteShort(STREAM_MAGIC);
+			output.WriteShort(STREAM_VERSION);
 
 			// TC_OBJECT is 0x73
-			out_Renamed.WriteUnsignedByte(TC_OBJECT);
-			out_Renamed.WriteUnsignedByte(TC_CLASSDESC); // object is a class
+			output.WriteUnsignedByte(TC_OBJECT);
+			output.WriteUnsignedByte(TC_CLASSDESC); // object is a class
 
 			// ObjectStreamClass.write
-			out_Renamed.WriteUTFString(className); // name
-			out_Renamed.WriteLong(serialVersionUID); // id
-			out_Renamed.WriteUnsignedByte(SC_BLOCK_DATA | SC_EXTERNALIZABLE); // flags
-			out_Renamed.WriteShort(0); // # fields
+			output.WriteUTFString(className); // name
+			output.WriteLong(serialVersionUID); // id
+			output.WriteUnsignedByte(SC_BLOCK_DATA | SC_EXTERNALIZABLE); // flags
+			output.WriteShort(0); // # fields
 
 			// Finish off by writing magic for end of class annotations
-			out_Renamed.WriteUnsignedByte(TC_ENDBLOCKDATA);
-			out_Renamed.WriteUnsignedByte(TC_NULL); // no super class
-			out_Renamed.WriteUnsignedByte(TC_BLOCKDATA); //start of blockdata
+			output.WriteUnsignedByte(TC_ENDBLOCKDATA);
+			output.WriteUnsignedByte(TC_NULL); // no super class
+			output.WriteUnsignedByte(TC_BLOCKDATA); //start of blockdata
 
-			int startPoint = (int) out_Renamed.OutMemStream.Position; // used to calculate blockdata length
+			int startPoint = (int) output.OutMemStream.Position; // used to calculate blockdata length
 
-			out_Renamed.Skip(1); //skip blockdata length
+			output.Skip(1); //skip blockdata length
 
-			out_Renamed.WriteUnsignedByte(flags);
-			out_Renamed.WriteLong(differentiator); // differentiator
-			out_Renamed.WriteUTFString(hostAddress);
+			output.WriteUnsignedByte(flags);
+			output.WriteLong(differentiator); // differentiator
+			output.WriteUTFString(hostAddress);
 			if (dnsName != null)
 			{
 				// property set
-				out_Renamed.WriteUTFString(dnsName);
+				output.WriteUTFString(dnsName);
 			}
-			out_Renamed.WriteInt(rawAddress);
+			output.WriteInt(rawAddress);
 
 			if (ports == null || ports.Length == 0)
 			{
-				out_Renamed.WriteInt(0);
+				output.WriteInt(0);
 			}
 			else
 			{
-				out_Renamed.WriteInt(ports.Length);
+				output.WriteInt(ports.Length);
 				for (int i = 0; i < ports.Length; ++i)
 				{
-					out_Renamed.WriteInt(ports[i]);
+					output.WriteInt(ports[i]);
 				}
 			}
 
-			int endPoint = (int) out_Renamed.OutMemStream.Position;
+			int endPoint = (int) output.OutMemStream.Position;
 			int blockLength = endPoint - startPoint - 1; // one byte for the length
-			out_Renamed.OutMemStream.Position = startPoint;
-			out_Renamed.WriteUnsignedByte(blockLength);
-			out_Renamed.OutMemStream.Position = endPoint;
-			out_Renamed.WriteUnsignedByte(TC_ENDBLOCKDATA);
+			output.OutMemStream.Position = startPoint;
+			output.WriteUnsignedByte(blockLength);
+			output.OutMemStream.Position = endPoint;
+			output.WriteUnsignedByte(TC_ENDBLOCKDATA);
 		}
 
 		private static byte TC_NULL = 0x70;
