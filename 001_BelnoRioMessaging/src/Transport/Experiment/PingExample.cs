@@ -53,7 +53,7 @@ namespace BelnoRio.Messaging.Transport.Experiment
 				
 				ISendHandlerTwoWay sendHandlerTwoWay = transport.CreateTwoWay(PingService.SERVICE_CODE);
 				
-				sendHandlerTwoWay.Send(pingRequest, new ResponseListener2());
+				sendHandlerTwoWay.Send(pingRequest, new AsyncResponseListener());
 				
 				ISendHandlerTwoWay sendHandlerTwoWay2 = transport.CreateTwoWay(PingService.SERVICE_CODE);
 				

@@ -3,7 +3,7 @@ namespace BelnoRio.Messaging.Transport.Experiment
     /// <summary>
     /// handle the result of a two way asynchronous subrequest
     /// </summary>
-    class ResponseListener2 : ITwoWayResponseListener
+    class AsyncResponseListener : ITwoWayResponseListener
     {
         public void OnResponse(IReceivedOneWay rr)
         {
