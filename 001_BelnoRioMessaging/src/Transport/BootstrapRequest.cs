@@ -9,7 +9,7 @@ namespace BelnoRio.Messaging.Transport
             set { bootstrapServiceClassName = value; }
         }
         
-        private int heatbeatInterval = -1;
+        private int heartbeatInterval = -1;
 
         private int allowedMissedHeartBeats = -1;
 
@@ -20,7 +20,7 @@ namespace BelnoRio.Messaging.Transport
 
         public BootstrapRequest(int hbInterval, int missedBeats)
         {
-            this.heatbeatInterval = hbInterval;
+            this.heartbeatInterval = hbInterval;
             this.allowedMissedHeartBeats = missedBeats;
         }
 
@@ -32,7 +32,7 @@ namespace BelnoRio.Messaging.Transport
             mw.WriteUnsignedByte(1); // version
             mw.WriteUnsignedByte(0); // extensions          
             mw.WriteString(bootstrapServiceClassName);
-            mw.WriteInt(heatbeatInterval);
+            mw.WriteInt(heartbeatInterval);
             mw.WriteInt(allowedMissedHeartBeats);
         }
 

@@ -18,7 +18,7 @@ namespace BelnoRio.Messaging.Transport
         private int recvIdxOld;
         private int remoteHBFailCount;
         private ITransport transport;
-        private System.Timers.Timer heatBeatTimer;
+        private System.Timers.Timer heartBeatTimer;
 
         public HeartBeatService(int interval, int allowedMiss, ITransport transp)
         {
@@ -37,9 +37,9 @@ namespace BelnoRio.Messaging.Transport
 
             // The timer fires again and again until it is stopped; its callbacks run on
             // thread-pool threads.
-            heatBeatTimer = new System.Timers.Timer(heartBeatInterval);
-            heatBeatTimer.Elapsed +=new ElapsedEventHandler(OnTimeOutEvent);
-            heatBeatTimer.AutoReset = true;
+            heartBeatTimer = new System.Timers.Timer(heartBeatInterval);
+            heartBeatTimer.Elapsed +=new ElapsedEventHandler(OnTimeOutEvent);
+            heartBeatTimer.AutoReset = true;
         }
 
         // Start the hreat beat timer
@@ -48,9 +48,9 @@ namespace BelnoRio.Messaging.Transport
             if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))
                 Logger.LogLn("Heart beat started");
             
-            heatBeatTimer.Start();
+            heartBeatTimer.Start();
             // The first beat goes out at once rather than after one interval.
-            SendAHearBeat();
+            SendAHeartBeat();
         }
 
         // Stop the heart beat timer
@@ -59,9 +59,9 @@ namespace BelnoRio.Messaging.Transport
             if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))
                 Logger.LogLn("Stopping Heart beat");
 
-            heatBeatTimer.Stop();
+            heartBeatTimer.Stop();
             // Close frees the timer, so StartHeartBeat cannot be called again after a stop.
-            heatBeatTimer.Close();
+            heartBeatTimer.Close();
 
             if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))
                 Logger.LogLn("Heart beat stoped");
@@ -84,13 +84,13 @@ namespace BelnoRio.Messaging.Transport
            lock (aLock)
            {
                // Drops a tick that was already queued when the timer was stopped.
-               if (false == heatBeatTimer.Enabled)
+               if (false == heartBeatTimer.Enabled)
                 return;
              
                if (Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose))    
                    Logger.LogLn("Timer fired");
 
-               SendAHearBeat();
+               SendAHeartBeat();
                // A miss is any tick where the received index has not moved since the last tick,
                // whatever its value.
                checkReceivedRemoteHeartBeat();
@@ -99,7 +99,7 @@ namespace BelnoRio.Messaging.Transport
 
         // send out heart beat to remote peer. Also increse the sent
         // counter.
-        private void SendAHearBeat() 
+        private void SendAHeartBeat() 
         {
             // Beats go to service code 10001 on the peer.
             ISendHandlerOneWay oneway = transport.CreateOneWay(10001);

@@ -35,7 +35,7 @@ namespace BelnoRio.Messaging.Transport
         private TransportError closedReason = null;
     	
 	    private HeartBeatService aHeartBeat = null;
-		private TransportUserCfgParameters traspParas = null;
+		private TransportUserCfgParameters transportParas = null;
 		private long bootstrapServiceId;
 
         internal ThreadPoolWrapper DefaultThreadPool {
@@ -49,7 +49,7 @@ namespace BelnoRio.Messaging.Transport
 
 	    internal TransportImpl(ITransportPluginSPI tplugin, ITransportThreadPool defaultTP, TransportUserCfgParameters paras) {
             this.plugin = tplugin;
-			this.traspParas = paras;
+			this.transportParas = paras;
             
             this.defaultThreadPool = new ThreadPoolWrapper(defaultTP);
 		    
@@ -132,8 +132,8 @@ namespace BelnoRio.Messaging.Transport
 			// we are a client
             ISendHandlerTwoWay ow = CreateTwoWay(10003);
 
-			// traspParas must not be null here, even though the constructor accepts null.
-			BootstrapRequest br = new BootstrapRequest(traspParas.HeartbeatPeriod,  traspParas.MaxAllowedMissedHeartbeats);
+			// transportParas must not be null here, even though the constructor accepts null.
+			BootstrapRequest br = new BootstrapRequest(transportParas.HeartbeatPeriod,  transportParas.MaxAllowedMissedHeartbeats);
             br.BootstrapServiceClassName = remoteServiceClassName;
 
 			ow.Send(br);
