@@ -42,12 +42,12 @@ namespace BelnoRio.Messaging.Physical
                     {
                         //user Syntax is invalid
                         //Uri needs a 2 or more segments, must have scheme:\\host
-                        String secheme = GetSechmeFromPrevious(newUris, i);
+                        String scheme = GetSchemeFromPrevious(newUris, i);
 
                         // newUris[i-1] is already set at this point, so the scheme comes from the
                         // converted previous entry.
-                        String UF = secheme + "://" + strUris[i];
-                        newUri = new NorrimexUri(UF);
+                        String uriText = scheme + "://" + strUris[i];
+                        newUri = new NorrimexUri(uriText);
                         newUri.HasOrigScheme = false;
                     }
                     else
@@ -59,12 +59,12 @@ namespace BelnoRio.Messaging.Physical
                 {
                     //user syntax is invalid, didn't specify method, just ip port
                     //Uri needs at least 2 segments, must have scheme:\\host
-                    String secheme = GetSechmeFromPrevious(newUris, i);
+                    String scheme = GetSchemeFromPrevious(newUris, i);
 
-                    String UF = secheme + "://" + strUris[i];
+                    String uriText = scheme + "://" + strUris[i];
                     // The rebuilt string is parsed outside any try, so an entry that still fails
                     // to parse throws from ConvertURIs.
-                    newUri = new NorrimexUri(UF);
+                    newUri = new NorrimexUri(uriText);
                     newUri.HasOrigScheme = false;
 
                 }
@@ -83,8 +83,8 @@ namespace BelnoRio.Messaging.Physical
                     bool origScheme = newUris[i].HasOrigScheme;
 
                     int port = GetPortFromNextUrl(newUris, i);
-                    String UF = newUris[i].Scheme + "://" + newUris[i].Host + ":" + port;
-                    newUris[i] = new NorrimexUri(UF);
+                    String uriText = newUris[i].Scheme + "://" + newUris[i].Host + ":" + port;
+                    newUris[i] = new NorrimexUri(uriText);
                     newUris[i].HasOrigPort = false;
                     // Building a new NorrimexUri resets both flags, so the scheme flag is copied over
                     // from the old instance.
@@ -112,7 +112,7 @@ namespace BelnoRio.Messaging.Physical
         /// Throws when curIdx is out of range or the previous entry is null. Index 0 always gets
         /// "t3".
         /// </summary>
-        internal static String GetSechmeFromPrevious(Uri[] urls, int curIdx)
+        internal static String GetSchemeFromPrevious(Uri[] urls, int curIdx)
         {
             int size = urls.Length;
             if (curIdx >= size)
@@ -160,8 +160,8 @@ namespace BelnoRio.Messaging.Physical
                     !urls[i].HasOrigScheme && urls[prevI].HasOrigPort)
                 {
                     bool origPort = urls[i].HasOrigPort;
-                    String UF = "t3://" + urls[i].Host + ":" + urls[i].Port;
-                    urls[i] = new NorrimexUri(UF);
+                    String uriText = "t3://" + urls[i].Host + ":" + urls[i].Port;
+                    urls[i] = new NorrimexUri(uriText);
                     urls[i].HasOrigScheme = false;
                     urls[i].HasOrigPort = origPort;
                 }
@@ -174,9 +174,9 @@ namespace BelnoRio.Messaging.Physical
                      !urls[i].HasOrigPort && urls[nextI].HasOrigScheme )
                 {
                     bool origScheme = urls[i].HasOrigScheme;
-                    String UF = urls[i].Scheme + "://" +  urls[i].Host +
+                    String uriText = urls[i].Scheme + "://" +  urls[i].Host +
                         ":" + DEF_PORT;
-                    urls[i] = new NorrimexUri(UF);
+                    urls[i] = new NorrimexUri(uriText);
                     urls[i].HasOrigPort = false;
                     urls[i].HasOrigScheme = origScheme;
                 }
