@@ -376,7 +376,7 @@ namespace BelnoRio.Messaging.Physical
 			int messageListSize = request.Size;
 			// A window turn is suggested halfway through the pipeline plus one, and again at the
 			// end of the list. For example, PipelineSize 10 gives 6.
-			int pipelineSize2 = (request.PipelineSize / 2) + 1;
+			int windowTurnAt = (request.PipelineSize / 2) + 1;
 			for (; ; )
 			{
 				Exclusive scope;
@@ -400,7 +400,7 @@ namespace BelnoRio.Messaging.Physical
 						return;
 					}
 					++count;
-					PushOne(singleRequest, (count == messageListSize || count == pipelineSize2));
+					PushOne(singleRequest, (count == messageListSize || count == windowTurnAt));
 				}
 				finally
 				{

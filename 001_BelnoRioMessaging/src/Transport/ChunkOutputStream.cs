@@ -73,13 +73,13 @@ namespace BelnoRio.Messaging.Transport
 
 		public void WriteMarshalable(IMarshalWritable mw) {
 			WriteInt( mw.GetMarshalTypeCode());
-			long prevSix = memStream.Position;
+			long lengthPosition = memStream.Position;
 			WriteInt( int.MinValue);
 			long prevOffset = memStream.Position;
 			mw.Marshal(this);
 			long postOffset = memStream.Position;
 			int len = (int)(postOffset - prevOffset);
-			memStream.Position = prevSix;
+			memStream.Position = lengthPosition;
 			WriteInt( len);
 
 			memStream.Position = postOffset;

@@ -135,13 +135,13 @@ namespace BelnoRio.Messaging.Transport
 
 		public void WriteMarshalable( IMarshalWritable mw) {
 			WriteInt( mw.GetMarshalTypeCode());
-	           long prevSix = BaseStream.Position;
+	           long lengthPosition = BaseStream.Position;
 			WriteInt( int.MinValue);
 			long prevOffset = BaseStream.Position;
 			mw.Marshal( this);
 			long postOffset = BaseStream.Position;
 			int len = (int)(postOffset - prevOffset);
-			BaseStream.Position = prevSix; 
+			BaseStream.Position = lengthPosition; 
 			WriteInt( len);
 			BaseStream.Position = postOffset; 
 		}

@@ -89,9 +89,9 @@ namespace BelnoRio.Messaging.Transport
             {
                 ArrayList names = new ArrayList(10);
                 names.Add(throwable.GetType().Name);
-                for (System.Exception t2 = throwable.InnerException; t2 != null; t2 = t2.InnerException)
+                for (System.Exception inner = throwable.InnerException; inner != null; inner = inner.InnerException)
                 {
-                    names.Add(t2.GetType().Name);
+                    names.Add(inner.GetType().Name);
                 }
                 mw.WriteInt(names.Count + 1); //to include stack trace
                 for (int index = 0; index < names.Count; index++)

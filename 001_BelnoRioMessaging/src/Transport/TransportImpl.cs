@@ -348,21 +348,21 @@ namespace BelnoRio.Messaging.Transport
             // Extension bytes are skipped, but the flags come only from the first byte.
             for (discriminator = head; (discriminator & FLAG_EXT) != 0; discriminator = mr.Read()) { };
 
-            long senderDifferentiator = mr.ReadLong();
+            long serviceID = mr.ReadLong();
 
             ServiceWrapper wrapper = null;
 
             // Lookup service by ID
             lock (sLock)
             {
-                if (services.ContainsKey(senderDifferentiator))
-                    wrapper = services[senderDifferentiator];
+                if (services.ContainsKey(serviceID))
+                    wrapper = services[serviceID];
             }
 
             // Shutdown in progress or not yet registered or unknown ID
 		    if (wrapper == null) {
 				if(Logger.IsLoggable(Logger.Category.Transport, Logger.Level.Verbose)) 
-					Logger.LogWarning("SERVICEID NOT FOUND " + senderDifferentiator);
+					Logger.LogWarning("SERVICEID NOT FOUND " + serviceID);
 
 		        // A message for an unknown or already removed id is closed and dropped, without an
 		        // error.
@@ -382,7 +382,7 @@ namespace BelnoRio.Messaging.Transport
 
 		    if ((head & FLAG_ISONEWAY) != 0) {
 
-                ReceivedOneWayImpl rtor = new ReceivedOneWayImpl(this, senderDifferentiator, mr, ordering);
+                ReceivedOneWayImpl rtor = new ReceivedOneWayImpl(this, serviceID, mr, ordering);
                 wrapper.Invoke(rtor, ordering);
 		    }
 		    else if ((head & FLAG_ISTWOWAY) != 0) {
@@ -397,7 +397,7 @@ namespace BelnoRio.Messaging.Transport
 		        }
 								
 				SendHandlerOneWayImpl sh1way = (SendHandlerOneWayImpl)CreateOneWay(replyServiceID, replyOrdering);
-				ReceivedTwoWayImpl rtow = new ReceivedTwoWayImpl(this, senderDifferentiator, mr, sh1way);
+				ReceivedTwoWayImpl rtow = new ReceivedTwoWayImpl(this, serviceID, mr, sh1way);
                 wrapper.Invoke(rtow, ordering);
 		    }
 		    else {
