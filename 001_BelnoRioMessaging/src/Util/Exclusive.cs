@@ -30,7 +30,7 @@ namespace BelnoRio.Messaging.Util {
 			lock (this) {
 				try {
 					while (true) {
-						thowOnCloseOrDisconnectCases(stateLevel, logicalBase);
+						throwOnCloseOrDisconnectCases(stateLevel, logicalBase);
 						if (exclusiveThread == myThread) {
 							nestedCount++;
 							return computeReturn(returnMode, logicalBase);
@@ -65,7 +65,7 @@ namespace BelnoRio.Messaging.Util {
 				}
 			}
 		}
-		private void thowOnCloseOrDisconnectCases(LogicalBase.StateLevel newStateLevel, LogicalBase logicalBase) {
+		private void throwOnCloseOrDisconnectCases(LogicalBase.StateLevel newStateLevel, LogicalBase logicalBase) {
 			if (newStateLevel != LogicalBase.StateLevel.Close && newStateLevel != LogicalBase.StateLevel.Disconnect) {
 				logicalBase.throwIfDisconnected();
 				logicalBase.throwIfClosed();
