@@ -131,10 +131,10 @@ namespace BelnoRio.Messaging.Transport.T3Client
 				}
 			}
 
-			ChunkOutputStream @out = ChunkOutputStream.alloc();
-			@out.WriteByte(0); // in mem stream version
-			Write(@out);
-			buf = @out.OutMemStream.ToArray();
+			ChunkOutputStream output = ChunkOutputStream.alloc();
+			output.WriteByte(0); // in mem stream version
+			Write(output);
+			buf = output.OutMemStream.ToArray();
 		}
 
 		// Write this on an outputstream, not in our internal buf

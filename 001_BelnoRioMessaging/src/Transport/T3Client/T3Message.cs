@@ -183,9 +183,9 @@ namespace BelnoRio.Messaging.Transport.T3Client
 		{
 		}
 
-		private static byte readByte(System.IO.Stream @in)
+		private static byte readByte(System.IO.Stream input)
 		{
-			int b = @in.ReadByte();
+			int b = input.ReadByte();
 			if (b < 0)
 			{
 				throw new IOException("EOF");
