@@ -55,13 +55,13 @@ namespace BelnoRio.Messaging.Transport.Experiment
 				
 				sendHandlerTwoWay.Send(pingRequest, new AsyncResponseListener());
 				
-				ISendHandlerTwoWay sendHandlerTwoWay2 = transport.CreateTwoWay(PingService.SERVICE_CODE);
+				ISendHandlerTwoWay blockingTwoWay = transport.CreateTwoWay(PingService.SERVICE_CODE);
 				
-				sendHandlerTwoWay2.Send(pingRequest);
+				blockingTwoWay.Send(pingRequest);
 				
-				IMarshalReadable ping2Response = sendHandlerTwoWay2.GetResponse(true);
+				IMarshalReadable blockingResponse = blockingTwoWay.GetResponse(true);
 				
-				HandleResponse("Blocking Two Way: ", ping2Response);
+				HandleResponse("Blocking Two Way: ", blockingResponse);
 				
 				((TransportThreadPoolImpl)threadpool).Shutdown();
 			} 
