@@ -164,7 +164,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     case BOOLEAN_TYPE:
@@ -210,7 +209,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     case BYTE_TYPE:
@@ -260,7 +258,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     // Only widening is allowed: a stored byte reads as a short, but a stored int
@@ -347,7 +344,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     // Stored byte and short entries widen to int. Long, float and double entries
@@ -398,7 +394,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     // Stored byte, short and int entries all widen to long.
@@ -451,7 +446,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     // Only float and string entries are accepted. A stored double is rejected,
@@ -499,7 +493,6 @@ namespace BelnoRio.Messaging
 
             try
             {
-                value = null;
                 switch (typecode)
                 {
                     case DOUBLE_TYPE:
