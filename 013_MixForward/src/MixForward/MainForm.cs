@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Xml;
-using ComHelper;
 using DRAREREX.Misc;
 using DRAREREX.Framework.Utility.Logging;
 using PosNetTransport;

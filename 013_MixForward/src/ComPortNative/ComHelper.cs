@@ -42,18 +42,15 @@ namespace ComPortNative
 	{
 		public static IComHelper GetComHelper()
 		{
-			return new ComHelper.SerialPortHelper();
+			return new SerialPortHelper();
 		}
 	}
-}
 
-namespace ComHelper
-{
 	/// <summary>
 	/// IComHelper on System.IO.Ports. The reading thread polls with a read timeout instead of
 	/// relying on the DataReceived event, and ends when the port is closed.
 	/// </summary>
-	class SerialPortHelper : ComPortNative.IComHelper
+	class SerialPortHelper : IComHelper
 	{
 		private const int READ_TIMEOUT = 500;
 
@@ -83,7 +80,7 @@ namespace ComHelper
 			set { _port.RtsEnable = value; }
 		}
 
-		public event EventHandler<ComPortNative.ComHelperDataArgs> OnDataReceived;
+		public event EventHandler<ComHelperDataArgs> OnDataReceived;
 
 		public bool Open()
 		{
@@ -116,7 +113,7 @@ namespace ComHelper
 					int length = _port.Read(buffer, 0, buffer.Length);
 					var data = new byte[length];
 					Array.Copy(buffer, data, length);
-					CSU.Call(this, OnDataReceived, new ComPortNative.ComHelperDataArgs(data));
+					CSU.Call(this, OnDataReceived, new ComHelperDataArgs(data));
 				}
 				catch (TimeoutException)
 				{
