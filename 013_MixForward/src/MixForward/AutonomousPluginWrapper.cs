@@ -14,7 +14,7 @@ namespace MixForward
         public AutonomousPluginWrapper(ForwardContracts.IAutonomousPosPlugin plugin)
         {
             _plugin = ParameterHelper.CheckNull(plugin);
-            ((ForwardContracts.IBasePosPlugin)_plugin).OnPosError += onPosError;
+            _plugin.OnPosError += onPosError;
             _plugin.OnDataReady += new EventHandler<DataReadyEventArgs>(onDataReady);
            
         }
@@ -33,7 +33,7 @@ namespace MixForward
         /// <returns></returns>
         public string GetPluginType()
         {
-            return ((ForwardContracts.IBasePosPlugin)_plugin).GetPluginType();
+            return _plugin.GetPluginType();
         }
         /// <summary>
         /// проксием
@@ -41,7 +41,7 @@ namespace MixForward
         /// <returns></returns>
         public string GetFullDescription()
         {
-            return ((ForwardContracts.IBasePosPlugin)_plugin).GetFullDescription();
+            return _plugin.GetFullDescription();
         }
         /// <summary>
         /// ошибка из плагина
