@@ -21,11 +21,11 @@ namespace MixForward
         /// <summary>
         /// Сигнал, что сообщение для данного терминала есть
         /// </summary>
-        AutoResetEvent m_event = new AutoResetEvent(false);
+        AutoResetEvent m_messagesReady = new AutoResetEvent(false);
         /// <summary>
         /// сигнал, что данные данного сервера можно записывать в соответствующий терминал
         /// </summary>
-        AutoResetEvent m_event2 = new AutoResetEvent(true);
+        AutoResetEvent m_pushAllowed = new AutoResetEvent(true);
 
         /// <summary>
         /// собъитие нужное для того, чтобы вызывать событие обработки сообщения 
@@ -71,17 +71,17 @@ namespace MixForward
         public void Push(string transaction)
         {
             if (block)
-                m_event2.Set();
-            if (WaitHandle.WaitAny(new WaitHandle[] { m_event2, m_timeoutTokenSource.Token.WaitHandle }) == 0)
+                m_pushAllowed.Set();
+            if (WaitHandle.WaitAny(new WaitHandle[] { m_pushAllowed, m_timeoutTokenSource.Token.WaitHandle }) == 0)
             {
                 lock (m_waitingTransactions)
                 {
                     m_waitingTransactions.Add(transaction);
                 }
-                m_event.Set();
+                m_messagesReady.Set();
             }
             if (block)
-                m_event2.Set();
+                m_pushAllowed.Set();
         }
         /// <summary>
         /// Забрать накопленные сообщения из очереди
@@ -91,7 +91,7 @@ namespace MixForward
         {
             string[] transaction = new string[0];
 
-            if (WaitHandle.WaitAny(new WaitHandle[] { m_event, m_timeoutTokenSource.Token.WaitHandle }) == 0)
+            if (WaitHandle.WaitAny(new WaitHandle[] { m_messagesReady, m_timeoutTokenSource.Token.WaitHandle }) == 0)
             {
                 lock (m_waitingTransactions)
                 {
@@ -102,7 +102,7 @@ namespace MixForward
                     }
                 }
 
-                m_event2.Set();
+                m_pushAllowed.Set();
             }
 
             return transaction;
@@ -115,7 +115,7 @@ namespace MixForward
         public void SetBlock()
         {
             block = true;
-            m_event2.Set();
+            m_pushAllowed.Set();
         }
     }
 }
