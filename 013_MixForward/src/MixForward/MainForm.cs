@@ -43,7 +43,7 @@ namespace MixForward
         private bool m_bLoadSettings = false;
 
         private bool _reallyClose;
-        private FormWindowState _lastWindowTest;
+        private FormWindowState _lastWindowState;
 
         private static string LOGGER_WINDOWS_NAME = Application.ExecutablePath;
         private static string LOGGER_CLIENT_NAME = Application.ExecutablePath + ".Client";
@@ -556,7 +556,7 @@ namespace MixForward
         private void notifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             Show();
-            WindowState = _lastWindowTest;
+            WindowState = _lastWindowState;
         }
 
         private void MainForm_Resize(object sender, EventArgs e)
@@ -565,7 +565,7 @@ namespace MixForward
             {
                 // Remember the last non-minimized state so a tray double-click restores it.
                 // Minimizing hides the form, leaving only the tray icon.
-                _lastWindowTest = WindowState;
+                _lastWindowState = WindowState;
             }
 
             if (WindowState == FormWindowState.Minimized)
@@ -640,10 +640,10 @@ namespace MixForward
                     // A PluginServer supplies its own plugin instances. Otherwise the loader's
                     // translator for the configured protocol is used, and an older IPosPlugin is
                     // wrapped to fit IPosPlugin2.
-                    var wrapper = _server as PluginServer;
-                    if (wrapper != null)
+                    var pluginServer = _server as PluginServer;
+                    if (pluginServer != null)
                     {
-                        plugin = wrapper.CreatePlugin();
+                        plugin = pluginServer.CreatePlugin();
                     }
                     else
                     {
