@@ -877,7 +877,7 @@ namespace MixForward
                     }
                     else
                     {
-                        list.Add(new Forward {Id = deviceId, Ip = "MUST SET!", Port = 0});
+                        list.Add(new Forward {Id = deviceId, Ip = MUST_SET, Port = 0});
                     }
                 }
                 // Numeric ids sort by their value, and other ids sort by their object hash code.
@@ -894,7 +894,7 @@ namespace MixForward
                 {
                     var el =
                         new System.Xml.Linq.XElement("forward",
-                        new System.Xml.Linq.XAttribute("ip", o.Ip), new System.Xml.Linq.XAttribute("port", o.Port == 0 ? "MUST SET!" : o.Port.ToString()), new System.Xml.Linq.XAttribute("id", o.Id));
+                        new System.Xml.Linq.XAttribute("ip", o.Ip), new System.Xml.Linq.XAttribute("port", o.Port == 0 ? MUST_SET : o.Port.ToString()), new System.Xml.Linq.XAttribute("id", o.Id));
                     doc.Add(el);
                 });
 
