@@ -283,7 +283,7 @@ namespace PosNetTransport
             catch (SocketException se)
             {
                 //this 10054 error means the remote has closed the socket 
-                if (se.ErrorCode == 10054)
+                if (se.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     // A UDP socket is not connected to a peer, so a reset there (an empty datagram)
                     // neither reports a disconnect nor removes a worker: it goes on receiving.
