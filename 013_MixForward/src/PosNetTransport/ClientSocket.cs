@@ -99,7 +99,7 @@ namespace PosNetTransport
         /// </summary>
         /// <param name="terminal">Terminal number</param>
         /// <returns>TRUE if terminal have right to get data from port, FALSE if otherwice</returns>
-        public bool IsSuppoortTerminal(string terminal)
+        public bool IsSupportTerminal(string terminal)
         {
             return m_sendAllTerminals || m_terminals.Contains(terminal);
         }

@@ -204,7 +204,7 @@ namespace PosNetTransport
             foreach (var item in m_socks)
             {
                 ClientSocket csocket = item.Value;
-                if (csocket != null && csocket.IsSuppoortTerminal(id))
+                if (csocket != null && csocket.IsSupportTerminal(id))
                 {
                     bool sent = false;
                     if (item.Value.IsConnected)

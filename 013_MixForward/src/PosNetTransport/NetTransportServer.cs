@@ -33,11 +33,11 @@ namespace PosNetTransport
                 int count;lock(this){count= m_workerSocketMap.Count;}return count;
             }
         }
-        public delegate void OnClientConnectedHanlder(Socket soc, System.Net.IPEndPoint pt);
-        private OnClientConnectedHanlder m_onClientConnected;
+        public delegate void OnClientConnectedHandler(Socket soc, System.Net.IPEndPoint pt);
+        private OnClientConnectedHandler m_onClientConnected;
 
-        public delegate void OnClientDisconnectedHanlder(Socket soc, System.Net.IPEndPoint pt);
-        private OnClientDisconnectedHanlder m_onClientDisconnected;
+        public delegate void OnClientDisconnectedHandler(Socket soc, System.Net.IPEndPoint pt);
+        private OnClientDisconnectedHandler m_onClientDisconnected;
 
         public delegate void OnRawDataReceivedHandler(Socket soc, byte[] values, int iRx, System.Net.IPEndPoint pt);
         private OnRawDataReceivedHandler m_onRawDataReceived;
@@ -129,13 +129,13 @@ namespace PosNetTransport
             }
             return false;
         }
-        public event OnClientConnectedHanlder OnClientConnected
+        public event OnClientConnectedHandler OnClientConnected
         {
             // The add and remove accessors of every event swap the delegate with a
             // compare-exchange retry loop, so concurrent subscribers cannot lose each other's
             // handlers.
-            add {OnClientConnectedHanlder prevHandler;OnClientConnectedHanlder newHandler;do{prevHandler=m_onClientConnected;newHandler=(OnClientConnectedHanlder)Delegate.Combine(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientConnected, newHandler,prevHandler)!=prevHandler);}
-            remove { OnClientConnectedHanlder prevHandler;OnClientConnectedHanlder newHandler;do{prevHandler=m_onClientConnected;newHandler=(OnClientConnectedHanlder)Delegate.Remove(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientConnected, newHandler,prevHandler)!=prevHandler);}
+            add {OnClientConnectedHandler prevHandler;OnClientConnectedHandler newHandler;do{prevHandler=m_onClientConnected;newHandler=(OnClientConnectedHandler)Delegate.Combine(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientConnected, newHandler,prevHandler)!=prevHandler);}
+            remove { OnClientConnectedHandler prevHandler;OnClientConnectedHandler newHandler;do{prevHandler=m_onClientConnected;newHandler=(OnClientConnectedHandler)Delegate.Remove(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientConnected, newHandler,prevHandler)!=prevHandler);}
         }
 
         /// <summary>
@@ -220,10 +220,10 @@ namespace PosNetTransport
             }
         }
 
-        public event OnClientDisconnectedHanlder OnClientDisconnected
+        public event OnClientDisconnectedHandler OnClientDisconnected
         {
-            add { OnClientDisconnectedHanlder prevHandler;OnClientDisconnectedHanlder newHandler;do{prevHandler=m_onClientDisconnected;newHandler=(OnClientDisconnectedHanlder)Delegate.Combine(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientDisconnected, newHandler,prevHandler)!=prevHandler);}
-            remove { OnClientDisconnectedHanlder prevHandler;OnClientDisconnectedHanlder newHandler;do{prevHandler=m_onClientDisconnected;newHandler=(OnClientDisconnectedHanlder)Delegate.Remove(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientDisconnected, newHandler,prevHandler)!=prevHandler);}
+            add { OnClientDisconnectedHandler prevHandler;OnClientDisconnectedHandler newHandler;do{prevHandler=m_onClientDisconnected;newHandler=(OnClientDisconnectedHandler)Delegate.Combine(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientDisconnected, newHandler,prevHandler)!=prevHandler);}
+            remove { OnClientDisconnectedHandler prevHandler;OnClientDisconnectedHandler newHandler;do{prevHandler=m_onClientDisconnected;newHandler=(OnClientDisconnectedHandler)Delegate.Remove(prevHandler,value);}while(System.Threading.Interlocked.CompareExchange(ref m_onClientDisconnected, newHandler,prevHandler)!=prevHandler);}
         }
 
         public event OnRawDataReceivedHandler OnRawDataReceived
