@@ -200,7 +200,7 @@ namespace PosNetTransport
             {
                 m_onTrySend(id);
             }
-            bool flag = false;
+            bool sentAny = false;
             foreach (var item in m_socks)
             {
                 ClientSocket csocket = item.Value;
@@ -212,15 +212,15 @@ namespace PosNetTransport
                         sent = item.Value.Send(value);
                         if (sent)
                         {
-                            flag = true;
+                            sentAny = true;
                         }
                     }
                     if (!sent)
                     {
-                        string str = string.Format("No connection with {0}:{1} for terminal '{2}'", item.Value.IpAddress, item.Value.Port, id);
+                        string noConnection = string.Format("No connection with {0}:{1} for terminal '{2}'", item.Value.IpAddress, item.Value.Port, id);
                         if (m_onSendError != null)
                         {
-                            m_onSendError(str);
+                            m_onSendError(noConnection);
                         }
                     }
                 }
@@ -228,15 +228,15 @@ namespace PosNetTransport
 
             // The "*" id is exempt from the no-destination message, although it still returns
             // false when nothing was sent.
-            if (id != "*" && !flag)
+            if (id != "*" && !sentAny)
             {
-                string str2 = string.Format("Terminal '{0}' don't have destination!", id);
+                string noDestination = string.Format("Terminal '{0}' don't have destination!", id);
                 if (m_onSendError != null)
                 {
-                    m_onSendError(str2);
+                    m_onSendError(noDestination);
                 }
             }
-            return flag;
+            return sentAny;
         }
         /// <summary>
         /// Detaches the pool's forwarders before closing each socket, so events raised during Close
