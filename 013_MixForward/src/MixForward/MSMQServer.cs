@@ -277,8 +277,8 @@ namespace MixForward
 		{
 			// This is a one-shot timer: 30 seconds gives 30000 ms. A value of 0 or less never
 			// fires, so no periodic reconnect happens.
-			var timout = _settings.ReconnectTimeout > 0 ? _settings.ReconnectTimeout * MILLISECONDS : -1;
-			getData(queueName).Timer.Change(timout, -1);
+			var timeout = _settings.ReconnectTimeout > 0 ? _settings.ReconnectTimeout * MILLISECONDS : -1;
+			getData(queueName).Timer.Change(timeout, -1);
 		}
 
 		private void onTimer(object state)
