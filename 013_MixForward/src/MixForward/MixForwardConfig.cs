@@ -237,7 +237,7 @@ namespace MixForward
     {
 
         [XmlElement(ElementName = "Address")]
-        public TcpClientAddress[] Adresses;
+        public TcpClientAddress[] Addresses;
     }
 
 

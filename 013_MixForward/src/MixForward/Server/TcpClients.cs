@@ -29,7 +29,7 @@ namespace MixForward.Server
         public TcpClients(TcpClientsSettings settings)
         {
 
-            foreach (var addr in settings.Adresses)
+            foreach (var addr in settings.Addresses)
             {
                 // IPAddress.Parse throws on a malformed address, so one bad entry aborts
                 // construction of the whole group.
@@ -121,7 +121,7 @@ namespace MixForward.Server
         private IPAddress _address;
         private int _port;
         private string _message;
-        private int _interlval;
+        private int _interval;
         private string _terminalId;
         private bool _exitThread;
         /// <summary>
@@ -131,13 +131,13 @@ namespace MixForward.Server
         private const int _sleep = 5000;
         private Thread _connectThread;
 
-        public TcpClientSimple(IPAddress adress, int port, string message, int interval, string TerminalId)
+        public TcpClientSimple(IPAddress address, int port, string message, int interval, string terminalId)
         {
-            _address = adress;
+            _address = address;
             _port = port;
             _message = message;
-            _interlval = interval;
-            _terminalId = TerminalId;
+            _interval = interval;
+            _terminalId = terminalId;
         }
 
         private bool connectToSocket()
@@ -295,9 +295,9 @@ namespace MixForward.Server
                             break;
                         }
                         // An interval of 0 or less polls again immediately after each reply.
-                        if (_interlval > 0)
+                        if (_interval > 0)
                         {
-                            Thread.Sleep(_interlval);
+                            Thread.Sleep(_interval);
                         }
                     }
                     // After a dropped connection it reconnects at once without waiting; only a
