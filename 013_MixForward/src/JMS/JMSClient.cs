@@ -8,7 +8,6 @@ using System.Threading;
 
 using BelnoRio.Messaging;
 
-using natif = BelnoRio.Messaging.Constants;
 using DRAREREX.Misc;
 
 using System.Diagnostics;
@@ -185,7 +184,7 @@ namespace JMS
             // A unique client id on each connect keeps a new connection from clashing with an
             // earlier one the broker still holds.
             _connection.ClientID = string.Format("{0}.{1}", CLIENT_ID, Guid.NewGuid().ToString().ToUpper());
-            _session = _connection.CreateSession(natif.SessionMode.AUTO_ACKNOWLEDGE);
+            _session = _connection.CreateSession(Constants.SessionMode.AUTO_ACKNOWLEDGE);
 
             _topic = (ITopic)context.LookupDestination(topicName);
 
