@@ -49,7 +49,7 @@ namespace JMS
         private static readonly string CLIENT_ID = "pip.ExampleClientCCTV";
         private static readonly string SUBSCRIPTION = "pip.ExampleSubscription";
 
-        public const string Mode = "pip.receipts.POSLogLineByLine";
+        public const string TOPIC = "pip.receipts.POSLogLineByLine";
 
         private Timer _timer;
 
@@ -117,7 +117,7 @@ namespace JMS
                     System.Diagnostics.Trace.WriteLine("Debug Start get Context");
                     var context = getInitialContext(_url, _user, _password);
                     System.Diagnostics.Trace.WriteLine("Debug Stop get Context");
-                    init(context, Mode);
+                    init(context, TOPIC);
                     State = EClientState.Connected;
                     CSU.Call(this, OnConnected, EventArgs.Empty);
                     return true;
