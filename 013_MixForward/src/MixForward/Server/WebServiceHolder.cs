@@ -156,8 +156,7 @@ namespace MixForward.Server
 				// Only the first child element is used, looked up with no namespace. If the
 				// element is missing, the resulting null dereference is reported as "Invalid
 				// param".
-				string value = doc.Root.Elements(paramName).FirstOrDefault().Value;
-				return value;
+				return doc.Root.Elements(paramName).FirstOrDefault().Value;
 			}
 			catch (Exception)
 			{

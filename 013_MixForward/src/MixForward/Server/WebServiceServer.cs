@@ -60,13 +60,11 @@ namespace MixForward.Server
 
 		Responce responce(string resultStatus, string resultDescription)
 		{
-			var responce = new Responce()
+			return new Responce()
 			{
 				Status = resultStatus,
 				Description = resultDescription
 			};
-
-			return responce;
 		}
 
 		public Responce RawEventXml(Stream stream)
