@@ -67,8 +67,8 @@ namespace MixForward.Server
 				};
 
 				_webServiceHost.AddServiceEndpoint(typeof(IWebServiceServer), httpBinding, "");
-				ServiceDebugBehavior stp = _webServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
-				stp.HttpHelpPageEnabled = false;
+				ServiceDebugBehavior debugBehavior = _webServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
+				debugBehavior.HttpHelpPageEnabled = false;
 				_webServiceHost.Open();
 
 				return true;
