@@ -264,11 +264,11 @@ namespace MixForward.Server
                                 var data = Encoding.Default.GetBytes(_message + '\r');
                                 _sock.Send(data);
                             }
-                            int readed = _sock.Receive(buffer);
+                            int bytesRead = _sock.Receive(buffer);
                             // Zero bytes means the peer closed the connection; the thrown
                             // exception goes to the generic handler and reports a disconnect
                             // without an error event.
-                            if (readed == 0)
+                            if (bytesRead == 0)
                             {
                                 closeSocket();
                                 throw new Exception();
@@ -276,7 +276,7 @@ namespace MixForward.Server
 
                             // Only the bytes actually read are passed on; a reply longer than 1024
                             // bytes arrives as several data events.
-                            var read = buffer.Take(Math.Min(readed, buffer.Length)).ToArray();
+                            var read = buffer.Take(Math.Min(bytesRead, buffer.Length)).ToArray();
 
                             var terminal = String.IsNullOrEmpty(_terminalId) ? Name : _terminalId;
 
