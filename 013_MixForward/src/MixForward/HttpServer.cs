@@ -24,8 +24,8 @@ namespace MixForward
         /// </summary>
         /// <param name="endPoint"></param>
         /// <param name="terminalId"></param>
-        /// <param name="exeptionMessage"></param>
-        public delegate void OnRemoteDisconnectedHandler(IPEndPoint endPoint, string terminalId, string exeptionMessage);
+        /// <param name="exceptionMessage"></param>
+        public delegate void OnRemoteDisconnectedHandler(IPEndPoint endPoint, string terminalId, string exceptionMessage);
         /// <summary>
         /// событие при подключении
         /// </summary>
