@@ -42,10 +42,10 @@ namespace JSON.Namespace
                 {
                     // Properties marked with ScriptIgnore are skipped as well, because a custom
                     // converter bypasses the serializer's own handling of that attribute.
-                    var attribute = property.IsDefined(typeof(ScriptIgnoreAttribute), true);
+                    var ignored = property.IsDefined(typeof(ScriptIgnoreAttribute), true);
                     var value = property.GetValue(obj, System.Reflection.BindingFlags.Public, null, null, null);
                     // A value of 0 or false is still written; only null is left out.
-                    if (value != null && !attribute)
+                    if (value != null && !ignored)
                     {
                         result.Add(property.Name, value);
                     }
