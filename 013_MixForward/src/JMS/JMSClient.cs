@@ -8,7 +8,6 @@ using System.Threading;
 
 using BelnoRio.Messaging;
 
-using natif = BelnoRio.Messaging.Constants;
 using DRAREREX.Misc;
 
 using System.Diagnostics;
@@ -50,7 +49,7 @@ namespace JMS
         private static readonly string CLIENT_ID = "pip.ExampleClientCCTV";
         private static readonly string SUBSCRIPTION = "pip.ExampleSubscription";
 
-        public const string Mode = "pip.receipts.POSLogLineByLine";
+        public const string TOPIC = "pip.receipts.POSLogLineByLine";
 
         private Timer _timer;
 
@@ -118,7 +117,7 @@ namespace JMS
                     System.Diagnostics.Trace.WriteLine("Debug Start get Context");
                     var context = getInitialContext(_url, _user, _password);
                     System.Diagnostics.Trace.WriteLine("Debug Stop get Context");
-                    init(context, Mode);
+                    init(context, TOPIC);
                     State = EClientState.Connected;
                     CSU.Call(this, OnConnected, EventArgs.Empty);
                     return true;
@@ -185,7 +184,7 @@ namespace JMS
             // A unique client id on each connect keeps a new connection from clashing with an
             // earlier one the broker still holds.
             _connection.ClientID = string.Format("{0}.{1}", CLIENT_ID, Guid.NewGuid().ToString().ToUpper());
-            _session = _connection.CreateSession(natif.SessionMode.AUTO_ACKNOWLEDGE);
+            _session = _connection.CreateSession(Constants.SessionMode.AUTO_ACKNOWLEDGE);
 
             _topic = (ITopic)context.LookupDestination(topicName);
 

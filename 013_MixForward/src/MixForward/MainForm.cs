@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Xml;
-using ComHelper;
 using DRAREREX.Misc;
 using DRAREREX.Framework.Utility.Logging;
 using PosNetTransport;
@@ -44,7 +43,7 @@ namespace MixForward
         private bool m_bLoadSettings = false;
 
         private bool _reallyClose;
-        private FormWindowState _lastWindowTest;
+        private FormWindowState _lastWindowState;
 
         private static string LOGGER_WINDOWS_NAME = Application.ExecutablePath;
         private static string LOGGER_CLIENT_NAME = Application.ExecutablePath + ".Client";
@@ -557,7 +556,7 @@ namespace MixForward
         private void notifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             Show();
-            WindowState = _lastWindowTest;
+            WindowState = _lastWindowState;
         }
 
         private void MainForm_Resize(object sender, EventArgs e)
@@ -566,7 +565,7 @@ namespace MixForward
             {
                 // Remember the last non-minimized state so a tray double-click restores it.
                 // Minimizing hides the form, leaving only the tray icon.
-                _lastWindowTest = WindowState;
+                _lastWindowState = WindowState;
             }
 
             if (WindowState == FormWindowState.Minimized)
@@ -641,10 +640,10 @@ namespace MixForward
                     // A PluginServer supplies its own plugin instances. Otherwise the loader's
                     // translator for the configured protocol is used, and an older IPosPlugin is
                     // wrapped to fit IPosPlugin2.
-                    var wrapper = _server as PluginServer;
-                    if (wrapper != null)
+                    var pluginServer = _server as PluginServer;
+                    if (pluginServer != null)
                     {
-                        plugin = wrapper.CreatePlugin();
+                        plugin = pluginServer.CreatePlugin();
                     }
                     else
                     {
@@ -878,7 +877,7 @@ namespace MixForward
                     }
                     else
                     {
-                        list.Add(new Forward {Id = deviceId, Ip = "MUST SET!", Port = 0});
+                        list.Add(new Forward {Id = deviceId, Ip = MUST_SET, Port = 0});
                     }
                 }
                 // Numeric ids sort by their value, and other ids sort by their object hash code.
@@ -895,7 +894,7 @@ namespace MixForward
                 {
                     var el =
                         new System.Xml.Linq.XElement("forward",
-                        new System.Xml.Linq.XAttribute("ip", o.Ip), new System.Xml.Linq.XAttribute("port", o.Port == 0 ? "MUST SET!" : o.Port.ToString()), new System.Xml.Linq.XAttribute("id", o.Id));
+                        new System.Xml.Linq.XAttribute("ip", o.Ip), new System.Xml.Linq.XAttribute("port", o.Port == 0 ? MUST_SET : o.Port.ToString()), new System.Xml.Linq.XAttribute("id", o.Id));
                     doc.Add(el);
                 });
 
