@@ -111,10 +111,9 @@ namespace AriusPlugin
 			if (data != null)
 			{
 				string dataString = Encoding.UTF8.GetString(data);
-				string dS = dataString;
             	// Records are separated by NUL characters; empty pieces from consecutive or
             	// trailing NULs are skipped below.
-            	List<string> splitLinesString = dS.Split(new char[] {'\0'}).ToList();
+            	List<string> splitLinesString = dataString.Split(new char[] {'\0'}).ToList();
 				foreach (string line in splitLinesString)
 				{
 					if(!string.IsNullOrEmpty(line))
