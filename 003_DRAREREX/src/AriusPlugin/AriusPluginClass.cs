@@ -97,7 +97,7 @@ namespace AriusPlugin
 		/// Field rather than local, reset per line before the total is parsed; it only carries the
 		/// sign of the current total.
 		/// </summary>
-		private bool badTotal;
+		private bool negativeTotal;
 		
 		private const int PRECISION_QUANTITY = 3;
 		private const int PRECISION_UNITARY_TOTAL_VALUE = 2;
@@ -212,13 +212,13 @@ namespace AriusPlugin
 						}        	        
 	        	        transactionBlock.AddValue("UnitaryValue", unitaryValue);
 	        	        string totalValue = line.Substring(70, 10);
-	        	        badTotal = false;
+	        	        negativeTotal = false;
 	        	        // A leading minus marks a negative total; it is removed first so the zero
 	        	        // trim can reach the digits, then added back after formatting.
 	        	        if (totalValue[0] == '-')
 	        	        {
 	        	        	totalValue = totalValue.Remove(0, 1);
-	        	        	badTotal = true;
+	        	        	negativeTotal = true;
 	        	        }
 	        	        totalValue = totalValue.TrimStart(new char[]{'0'});
 	        	        // An all-zero total adds no TotalValue element, unlike the other numeric
@@ -230,7 +230,7 @@ namespace AriusPlugin
 		        	        {
 		        	            totalValue = totalValue.Insert(totalValue.Length - PRECISION_UNITARY_TOTAL_VALUE, ",");
 		        	        }
-		        	        if (badTotal)
+		        	        if (negativeTotal)
 		        	        {
 		        	        	totalValue = totalValue.Insert(0, "-");
 		        	        }
