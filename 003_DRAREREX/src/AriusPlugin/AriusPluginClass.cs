@@ -275,7 +275,7 @@ namespace AriusPlugin
 			Xml.AppendChild(Xml.CreateElement(TRANSACTION_BLOCK));
 			// Element order is fixed here, with function number, name and timestamp written before
 			// any field values.
-			AddValue(FUNCTION_NUMBER, functionNumber.ToString());
+			AddValue(FUNCTION_NUMBER, functionNumber);
 			AddValue(FUNCTION_NAME, functionName);
 			// Local time without an offset, taken when the line is parsed rather than read from
 			// the record.
