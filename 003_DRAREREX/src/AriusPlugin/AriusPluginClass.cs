@@ -284,11 +284,11 @@ namespace AriusPlugin
 		
 		public void AddValue(string name, string value)
 		{
-			var itemNumber = Xml.CreateElement(name);
+			var element = Xml.CreateElement(name);
 			// InnerText escapes XML markup, so description text cannot change the document
 			// structure.
-			itemNumber.InnerText = value;
-			Xml.DocumentElement.AppendChild(itemNumber);
+			element.InnerText = value;
+			Xml.DocumentElement.AppendChild(element);
 		}
 	}
 }
