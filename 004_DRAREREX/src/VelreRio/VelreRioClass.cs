@@ -101,11 +101,11 @@ namespace VelreRio
                                     _sb.Clear();
                                     if (items.Length > 0)
                                     {
-                                        Dictionary<string, string> d = new Dictionary<string, string>();
+                                        Dictionary<string, string> itemsByName = new Dictionary<string, string>();
                                         for (int j = 0; j < items.Length; j++)
                                         {
                                             string key = string.Format("item{0}", j);
-                                            d[key] = items[j];
+                                            itemsByName[key] = items[j];
                                         }
                                         // One UTC instant is taken per line, so every rule's block
                                         // for that line carries the same timestamp, e.g.
@@ -116,20 +116,20 @@ namespace VelreRio
                                             // FunctionNumber and TransactionTimestamp come first;
                                             // item fields follow in split order. Items missing
                                             // from the line are left out, not emitted empty.
-                                            var dd = new Dictionary<string, string>
+                                            var blockElements = new Dictionary<string, string>
                                             {
                                                 {FUNCTION_NUMBER, "1"},
                                                 {TRANSACTION_TIMESTAMP, now.ToString(@"yyyy-MM-ddTHH:mm:ss.fff")},
                                             };
-                                            var ssss = d.Keys.Where(o => rule.ItemNames.Contains(o)).ToArray();
-                                            foreach (var s in ssss)
+                                            var ruleItemNames = itemsByName.Keys.Where(o => rule.ItemNames.Contains(o)).ToArray();
+                                            foreach (var s in ruleItemNames)
                                             {
-                                                dd[s] = d[s];
+                                                blockElements[s] = itemsByName[s];
                                             }
                                         
                                             // Field text is escaped by XElement, so commas or
                                             // markup in a field cannot break the document.
-                                            var xml = new XElement(TRANSACTION_BLOCK, dd.Select(kv => new XElement(kv.Key, kv.Value)));
+                                            var xml = new XElement(TRANSACTION_BLOCK, blockElements.Select(kv => new XElement(kv.Key, kv.Value)));
 
                                             var xmlDocument = new XmlDocument();
                                             xmlDocument.LoadXml(xml.ToString());
