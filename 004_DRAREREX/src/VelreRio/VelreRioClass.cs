@@ -133,10 +133,9 @@ namespace VelreRio
 
                                             var xmlDocument = new XmlDocument();
                                             xmlDocument.LoadXml(xml.ToString());
-                                            var terminalId = rule.TerminalId;
                                             // Each rule fires one event; a line with three rules
                                             // produces three blocks.
-                                            OnDataReady(this, new DataReadyEventArgs(terminalId, xmlDocument, null));
+                                            OnDataReady(this, new DataReadyEventArgs(rule.TerminalId, xmlDocument, null));
                                         }
                                     }
                                     continue;
