@@ -145,29 +145,29 @@ namespace DataMan
 
         void createEthSystemClient(IPAddress ip, int port)
         {
-            var m_dataManSystem = new DataManEthSystem(ip, port);
-            m_dataManSystem.OnConnected += (message) =>
+            var dataManSystem = new DataManEthSystem(ip, port);
+            dataManSystem.OnConnected += (message) =>
             {
                 addLog("DataMan client connected: " + message, PluginLogger.logType.Info);
                 CSU.Call(this, OnConnected);
             };
-            m_dataManSystem.OnDisconnected += (message) =>
+            dataManSystem.OnDisconnected += (message) =>
             {
                 addLog("DataMan client disconnected: " + message, PluginLogger.logType.Info);
                 CSU.Call(this, OnDisconnected);
             };
-            m_dataManSystem.OnPosError += (sender, args) =>
+            dataManSystem.OnPosError += (sender, args) =>
             {
                 CSU.Call(this, OnPosError, args);
             };
-            m_dataManSystem.OnDataReady += (sender, args) =>
+            dataManSystem.OnDataReady += (sender, args) =>
             {
                 if (OnDataReady != null)
                     CSU.Call(this, OnDataReady, args);
             };
             // Images are saved as BAD_READ_{imageId}.jpeg under the configured folder; an equal
             // imageId overwrites the earlier file.
-            m_dataManSystem.OnSaveImage += (data, imageId) =>
+            dataManSystem.OnSaveImage += (data, imageId) =>
             {
                 var image = ImageArrivedEventArgs.GetImageFromImageBytes(data);
                 var filepath = Path.Combine(_settings.SaveImagePathOnBadResults, string.Format("BAD_READ_{0}.jpeg", imageId));
@@ -186,15 +186,15 @@ namespace DataMan
                     image.Dispose();
                 }
             };
-            m_dataManSystem.OnLog += (message) =>
+            dataManSystem.OnLog += (message) =>
             {
                 addLog(message, PluginLogger.logType.Info);
             };
-            m_dataManSystem.Connect();
+            dataManSystem.Connect();
 
             // The client is added after Connect, so Dispose reaches it only if Connect returned
             // without throwing.
-            m_dataManClients.Add(m_dataManSystem);
+            m_dataManClients.Add(dataManSystem);
         }
 
         public void Stop()
