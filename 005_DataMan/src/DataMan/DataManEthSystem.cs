@@ -312,10 +312,10 @@ namespace DataMan
             {
                 // Returns the first word; a status with no space, or starting with one, is
                 // returned whole.
-                int newLineIndex = status.IndexOf(" ");
-                if (newLineIndex > 0)
+                int spaceIndex = status.IndexOf(" ");
+                if (spaceIndex > 0)
                 {
-                    return status.Substring(0, newLineIndex);
+                    return status.Substring(0, spaceIndex);
                 }
             }
             catch (Exception) { }
