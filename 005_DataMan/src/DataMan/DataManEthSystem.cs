@@ -90,7 +90,7 @@ namespace DataMan
             systemConnect();
         }
 
-        private void ShowResult(ComplexResult complexResult)
+        private void processResult(ComplexResult complexResult)
         {
             try
             {
@@ -164,7 +164,7 @@ namespace DataMan
         /// </summary>
         private async void Results_ComplexResultCompleted(object sender, ComplexResult e)
         {
-            await System.Threading.Tasks.Task.Factory.StartNew(() => ShowResult(e));
+            await System.Threading.Tasks.Task.Factory.StartNew(() => processResult(e));
         }
 
         private void Results_SimpleResultDropped(object sender, SimpleResult e)
