@@ -172,7 +172,7 @@ namespace GAAPPlugin
                 {
                     // Tender, change and card values are fixed-width slices, and a receipt that
                     // ends sooner throws.
-                    tender = text.Substring(pos_tender + TENDER.Length, 12) + "\n";
+                    tender = text.Substring(pos_tender + TENDER.Length, TENDER_COUNT) + "\n";
                     block.AddValue(TENDER, tender.Trim());
                 }
                 int pos_change = text.IndexOf(CHANGE,pos_sub);
