@@ -200,14 +200,14 @@ namespace GAAPPlugin
         /// <param name="items_text">Ссылка на строку, содержащую информацию о товаре</param>
         public void SetItems(ref string items_text)
         {
-            int POS_ITEMS = GetPositionItems(ref items_text);
-            if(POS_ITEMS != -1)
+            int pos_items = GetPositionItems(ref items_text);
+            if(pos_items != -1)
             {
                 // The staff field runs from index 2 up to the first item, which starts at the
                 // first capital letter after index 8.
-                string staff = items_text.Substring(2, POS_ITEMS - 2);
+                string staff = items_text.Substring(2, pos_items - 2);
                 block.AddValue(STAFF, staff.Trim());
-                string str = items_text.Substring(POS_ITEMS, items_text.Length - POS_ITEMS);
+                string str = items_text.Substring(pos_items, items_text.Length - pos_items);
                
                 StringBuilder items = new StringBuilder();
                 str = str.TrimEnd();
