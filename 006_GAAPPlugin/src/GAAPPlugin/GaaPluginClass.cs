@@ -185,11 +185,11 @@ namespace GAAPPlugin
                 // The card amount is found by "CREDIT CARD" but skipped by the length of
                 // "Credit_card"; both are 11 characters long.
                 int pos_credit = text.IndexOf("CREDIT CARD",pos_sub);
-                string _credit_card = string.Empty;
+                string credit_card = string.Empty;
                 if(pos_credit != -1)
                 {
-                    _credit_card = text.Substring(pos_credit + CREDIT_CARD.Length, CREDIT_CARD_COUNT) + "\n";
-                    block.AddValue(CREDIT_CARD, _credit_card.Trim());
+                    credit_card = text.Substring(pos_credit + CREDIT_CARD.Length, CREDIT_CARD_COUNT) + "\n";
+                    block.AddValue(CREDIT_CARD, credit_card.Trim());
                 }
             }
         }
