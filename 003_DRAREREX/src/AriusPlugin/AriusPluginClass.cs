@@ -97,7 +97,7 @@ namespace AriusPlugin
 		/// Field rather than local, reset per line before the total is parsed; it only carries the
 		/// sign of the current total.
 		/// </summary>
-		private bool badTotal;
+		private bool negativeTotal;
 		
 		private const int PRECISION_QUANTITY = 3;
 		private const int PRECISION_UNITARY_TOTAL_VALUE = 2;
@@ -111,10 +111,9 @@ namespace AriusPlugin
 			if (data != null)
 			{
 				string dataString = Encoding.UTF8.GetString(data);
-				string dS = dataString;
             	// Records are separated by NUL characters; empty pieces from consecutive or
             	// trailing NULs are skipped below.
-            	List<string> splitLinesString = dS.Split(new char[] {'\0'}).ToList();
+            	List<string> splitLinesString = dataString.Split(new char[] {'\0'}).ToList();
 				foreach (string line in splitLinesString)
 				{
 					if(!string.IsNullOrEmpty(line))
@@ -213,13 +212,13 @@ namespace AriusPlugin
 						}        	        
 	        	        transactionBlock.AddValue("UnitaryValue", unitaryValue);
 	        	        string totalValue = line.Substring(70, 10);
-	        	        badTotal = false;
+	        	        negativeTotal = false;
 	        	        // A leading minus marks a negative total; it is removed first so the zero
 	        	        // trim can reach the digits, then added back after formatting.
 	        	        if (totalValue[0] == '-')
 	        	        {
 	        	        	totalValue = totalValue.Remove(0, 1);
-	        	        	badTotal = true;
+	        	        	negativeTotal = true;
 	        	        }
 	        	        totalValue = totalValue.TrimStart(new char[]{'0'});
 	        	        // An all-zero total adds no TotalValue element, unlike the other numeric
@@ -231,7 +230,7 @@ namespace AriusPlugin
 		        	        {
 		        	            totalValue = totalValue.Insert(totalValue.Length - PRECISION_UNITARY_TOTAL_VALUE, ",");
 		        	        }
-		        	        if (badTotal)
+		        	        if (negativeTotal)
 		        	        {
 		        	        	totalValue = totalValue.Insert(0, "-");
 		        	        }
@@ -276,7 +275,7 @@ namespace AriusPlugin
 			Xml.AppendChild(Xml.CreateElement(TRANSACTION_BLOCK));
 			// Element order is fixed here, with function number, name and timestamp written before
 			// any field values.
-			AddValue(FUNCTION_NUMBER, functionNumber.ToString());
+			AddValue(FUNCTION_NUMBER, functionNumber);
 			AddValue(FUNCTION_NAME, functionName);
 			// Local time without an offset, taken when the line is parsed rather than read from
 			// the record.
@@ -285,11 +284,11 @@ namespace AriusPlugin
 		
 		public void AddValue(string name, string value)
 		{
-			var itemNumber = Xml.CreateElement(name);
+			var element = Xml.CreateElement(name);
 			// InnerText escapes XML markup, so description text cannot change the document
 			// structure.
-			itemNumber.InnerText = value;
-			Xml.DocumentElement.AppendChild(itemNumber);
+			element.InnerText = value;
+			Xml.DocumentElement.AppendChild(element);
 		}
 	}
 }

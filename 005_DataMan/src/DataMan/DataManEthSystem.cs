@@ -90,7 +90,7 @@ namespace DataMan
             systemConnect();
         }
 
-        private void ShowResult(ComplexResult complexResult)
+        private void processResult(ComplexResult complexResult)
         {
             try
             {
@@ -164,7 +164,7 @@ namespace DataMan
         /// </summary>
         private async void Results_ComplexResultCompleted(object sender, ComplexResult e)
         {
-            await System.Threading.Tasks.Task.Factory.StartNew(() => ShowResult(e));
+            await System.Threading.Tasks.Task.Factory.StartNew(() => processResult(e));
         }
 
         private void Results_SimpleResultDropped(object sender, SimpleResult e)
@@ -312,10 +312,10 @@ namespace DataMan
             {
                 // Returns the first word; a status with no space, or starting with one, is
                 // returned whole.
-                int newLineIndex = status.IndexOf(" ");
-                if (newLineIndex > 0)
+                int spaceIndex = status.IndexOf(" ");
+                if (spaceIndex > 0)
                 {
-                    return status.Substring(0, newLineIndex);
+                    return status.Substring(0, spaceIndex);
                 }
             }
             catch (Exception) { }

@@ -172,7 +172,7 @@ namespace GAAPPlugin
                 {
                     // Tender, change and card values are fixed-width slices, and a receipt that
                     // ends sooner throws.
-                    tender = text.Substring(pos_tender + TENDER.Length, 12) + "\n";
+                    tender = text.Substring(pos_tender + TENDER.Length, TENDER_COUNT) + "\n";
                     block.AddValue(TENDER, tender.Trim());
                 }
                 int pos_change = text.IndexOf(CHANGE,pos_sub);
@@ -185,11 +185,11 @@ namespace GAAPPlugin
                 // The card amount is found by "CREDIT CARD" but skipped by the length of
                 // "Credit_card"; both are 11 characters long.
                 int pos_credit = text.IndexOf("CREDIT CARD",pos_sub);
-                string _credit_card = string.Empty;
+                string credit_card = string.Empty;
                 if(pos_credit != -1)
                 {
-                    _credit_card = text.Substring(pos_credit + CREDIT_CARD.Length, CREDIT_CARD_COUNT) + "\n";
-                    block.AddValue(CREDIT_CARD, _credit_card.Trim());
+                    credit_card = text.Substring(pos_credit + CREDIT_CARD.Length, CREDIT_CARD_COUNT) + "\n";
+                    block.AddValue(CREDIT_CARD, credit_card.Trim());
                 }
             }
         }
@@ -200,14 +200,14 @@ namespace GAAPPlugin
         /// <param name="items_text">Ссылка на строку, содержащую информацию о товаре</param>
         public void SetItems(ref string items_text)
         {
-            int POS_ITEMS = GetPositionItems(ref items_text);
-            if(POS_ITEMS != -1)
+            int pos_items = GetPositionItems(ref items_text);
+            if(pos_items != -1)
             {
                 // The staff field runs from index 2 up to the first item, which starts at the
                 // first capital letter after index 8.
-                string staff = items_text.Substring(2, POS_ITEMS - 2);
+                string staff = items_text.Substring(2, pos_items - 2);
                 block.AddValue(STAFF, staff.Trim());
-                string str = items_text.Substring(POS_ITEMS, items_text.Length - POS_ITEMS);
+                string str = items_text.Substring(pos_items, items_text.Length - pos_items);
                
                 StringBuilder items = new StringBuilder();
                 str = str.TrimEnd();
