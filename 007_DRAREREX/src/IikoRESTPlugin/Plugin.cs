@@ -160,7 +160,7 @@ namespace IikoRESTPlugin
                     {
                         // Events are requested from the fixed start time _receiveTime and from the
                         // next unread revision.
-                        var doc1 = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
+                        var events = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
                         int revision = _revision;
 
                         try
@@ -168,19 +168,19 @@ namespace IikoRESTPlugin
                             // The next request starts just after the last revision seen, once these
                             // events are delivered; if parsing or delivery fails, _revision stays and
                             // the same events come again.
-                            revision = doc1.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
+                            revision = events.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
                         }
                         catch(Exception e)
                         {
                             onError(e);
                         }
-                        var doc2 = new XmlDocument();
-                        using(var writer = doc2.CreateNavigator().AppendChild())
-                            _transform.Transform(doc1, null, writer);
+                        var blocks = new XmlDocument();
+                        using(var writer = blocks.CreateNavigator().AppendChild())
+                            _transform.Transform(events, null, writer);
 
                         // Expects the transformed root element to be the document's first child, each
                         // child being one event.
-                        foreach(XmlNode e in doc2.FirstChild.ChildNodes)
+                        foreach(XmlNode e in blocks.FirstChild.ChildNodes)
                         {
                             var t = e[TERMINAL_NODE];
                             // Events whose terminal is not a grouped terminal loaded by getTerminals
@@ -189,7 +189,7 @@ namespace IikoRESTPlugin
                             {
                                 XmlDocument from = new XmlDocument();
                                 //Добавление дополнительных полей
-                                addAdditionalChilds(e, doc2);
+                                addAdditionalChilds(e, blocks);
                                 //Изменение формата полей с числом
                                 listEditNode(e);
 
