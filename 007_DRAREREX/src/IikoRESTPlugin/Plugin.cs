@@ -395,15 +395,15 @@ namespace IikoRESTPlugin
             try
             {
                 XPathDocument doc = new XPathDocument(_service.GetEmployees(_token));
-                XPathNodeIterator nodesTerminals = doc.CreateNavigator().Select("//employees");
+                XPathNodeIterator nodesEmployees = doc.CreateNavigator().Select("//employees");
 
-                while(nodesTerminals.MoveNext())
+                while(nodesEmployees.MoveNext())
                 {
-                    XPathNodeIterator nodesTerminal = nodesTerminals.Current.Select(@"employee");
-                    while(nodesTerminal.MoveNext())
+                    XPathNodeIterator nodesEmployee = nodesEmployees.Current.Select(@"employee");
+                    while(nodesEmployee.MoveNext())
                     {
-                        var nodeId = nodesTerminal.Current.SelectSingleNode("id").Value;
-                        var nodeName = nodesTerminal.Current.SelectSingleNode("name").Value;
+                        var nodeId = nodesEmployee.Current.SelectSingleNode("id").Value;
+                        var nodeName = nodesEmployee.Current.SelectSingleNode("name").Value;
 
                         if(!string.IsNullOrEmpty(nodeId) && !string.IsNullOrEmpty(nodeName))
                         {
