@@ -346,7 +346,7 @@ namespace IikoRESTPlugin
 
                     getTerminals();
                     //Сохранение списка сотрудников в словарь
-                    saveEmployess();
+                    saveEmployees();
                 }
                 // Raised even when authorisation returned no token; the return value still reports
                 // failure.
@@ -390,7 +390,7 @@ namespace IikoRESTPlugin
             }
         }
 
-        private void saveEmployess()
+        private void saveEmployees()
         {
             try
             {
