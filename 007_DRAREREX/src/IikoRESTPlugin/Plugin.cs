@@ -245,11 +245,11 @@ namespace IikoRESTPlugin
         private void addElementAfterElement(XmlDocument xml, XmlNode node, string nameNewElement, string valueNewElement)
         {
             // создаем новый элемент
-            XmlElement addElement1 = xml.CreateElement(nameNewElement);
+            XmlElement newElement = xml.CreateElement(nameNewElement);
             // добавляем текстовкый элемент
-            addElement1.InnerText = valueNewElement;
+            newElement.InnerText = valueNewElement;
             //добавление элемента в определенный узел
-            node.AppendChild(addElement1);
+            node.AppendChild(newElement);
 
         }
 
