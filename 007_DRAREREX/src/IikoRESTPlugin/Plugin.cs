@@ -224,9 +224,9 @@ namespace IikoRESTPlugin
                     addElementAfterElement(xml, node, "waiterid", w.InnerText);
 
                 //Добавление userName
-                XmlElement t = node["user"];
-                if(t != null)
-                    addElementAfterElement(xml, node, "userName", USERS[t.InnerText]);
+                XmlElement u = node["user"];
+                if(u != null)
+                    addElementAfterElement(xml, node, "userName", USERS[u.InnerText]);
             }
             catch(Exception err)
             {
