@@ -448,9 +448,9 @@ namespace IikoRESTPlugin
         private void saveXmlTitles(XPathDocument doc)
         {
             var sb = new StringBuilder();
-            var sb2 = new StringBuilder();
+            var functionNames = new StringBuilder();
 
-            sb2.AppendLine("[FUNCTIONNAME]");
+            functionNames.AppendLine("[FUNCTIONNAME]");
 
             genFunctions(
                 doc,
@@ -464,11 +464,11 @@ namespace IikoRESTPlugin
                 }, (funcNum, funcId, funcName) =>
                 {
                     sb.AppendLine();
-                    sb2.AppendLine(string.Format("{0}={1}", funcNum, funcName));
+                    functionNames.AppendLine(string.Format("{0}={1}", funcNum, funcName));
                 });
 
             // Appends the [FUNCTIONNAME] id=name index after all function sections.
-            sb.Append(sb2);
+            sb.Append(functionNames);
 
             System.IO.File.WriteAllText(Path.Combine(PathHelper.folderTemp(), "iiko_default_xml_titles.txt"), sb.ToString(), Encoding.Default);
         }
