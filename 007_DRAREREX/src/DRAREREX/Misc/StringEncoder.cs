@@ -50,7 +50,7 @@ namespace DRAREREX.Misc
             {
                 try
                 {
-                    var b = new List<byte>();
+                    var bytes = new List<byte>();
 
                     // Reads two hex digits per byte; a trailing odd digit is dropped, e.g. "41424"
                     // decodes only "4142".
@@ -58,12 +58,12 @@ namespace DRAREREX.Misc
                     {
                         string sHex = source.Substring(i, 2);
                         byte data = Byte.Parse(sHex, NumberStyles.HexNumber);
-                        b.Add(data);
+                        bytes.Add(data);
                     }
 
                     // Bytes are read with the system ANSI code page, so the result depends on
                     // machine settings.
-                    return Encoding.Default.GetString(b.ToArray());
+                    return Encoding.Default.GetString(bytes.ToArray());
                 }
                 catch(Exception err)
                 {
