@@ -128,9 +128,9 @@ namespace SelvaVel
         {
             Stop();
             m_stopped = false;
-            // One-shot timer: the period is -1 and each callback re-arms it, so polls never
+            // One-shot timer: the period is Infinite and each callback re-arms it, so polls never
             // overlap.
-            m_timer.Change(m_settings.RequestInterval, -1);
+            m_timer.Change(m_settings.RequestInterval, Timeout.Infinite);
             return true;
         }
 
@@ -140,7 +140,7 @@ namespace SelvaVel
             lock (m_timer)
             {
                 m_stopped = true;
-                m_timer.Change(-1, -1);
+                m_timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             disconnected();
         }
@@ -177,7 +177,7 @@ namespace SelvaVel
             lock (m_timer)
             {
                 if (!m_stopped)
-                    m_timer.Change(m_settings.RequestInterval, -1);
+                    m_timer.Change(m_settings.RequestInterval, Timeout.Infinite);
             }
         }
 
