@@ -73,7 +73,7 @@ namespace SelvaVel
         public SelvaVelClass()
         {
             // The timer is created stopped; Start arms it.
-            m_timer = new Timer(sendRequestGetPurshases);
+            m_timer = new Timer(sendRequestGetPurchases);
         }
 
         public event EventHandler<DataReadyEventArgs> OnDataReady;
@@ -145,7 +145,7 @@ namespace SelvaVel
             disconnected();
         }
 
-        private void sendRequestGetPurshases(object state)
+        private void sendRequestGetPurchases(object state)
         {
             // dateTo becomes the next poll's start, so consecutive windows meet with no gap.
             DateTime dateTo = DateTime.UtcNow;
