@@ -103,7 +103,7 @@ namespace HttpHelper
             {
                 // Any failure, timeouts and non-success HTTP status included, is only logged; the
                 // caller gets an empty string, the same as an empty reply.
-                onEventLog("Error HttpRequest: " + ex.Message.ToString());
+                onEventLog("Error HttpRequest: " + ex.Message);
             }
 
             return string.Empty;
