@@ -20,8 +20,7 @@ namespace PluginPathHelper
         public static string folderTransformations()
         {
             // Like the other helpers, only builds a path; it does not create the folder.
-            string result = Path.Combine(folder(), TRANSFOR_PATH);
-            return result;
+            return Path.Combine(folder(), TRANSFOR_PATH);
         }
 
         public static string folderSettings()
