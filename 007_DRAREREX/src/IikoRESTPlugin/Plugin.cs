@@ -160,7 +160,7 @@ namespace IikoRESTPlugin
                     {
                         // Events are requested from the fixed start time _receiveTime and from the
                         // next unread revision.
-                        var doc1 = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
+                        var events = new XPathDocument(_service.GetEvents(_token, _receiveTime.ToString(TIME_ISO), _revision));
                         int revision = _revision;
 
                         try
@@ -168,19 +168,19 @@ namespace IikoRESTPlugin
                             // The next request starts just after the last revision seen, once these
                             // events are delivered; if parsing or delivery fails, _revision stays and
                             // the same events come again.
-                            revision = doc1.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
+                            revision = events.CreateNavigator().SelectSingleNode(REVISION_NODE).ValueAsInt + 1;
                         }
                         catch(Exception e)
                         {
                             onError(e);
                         }
-                        var doc2 = new XmlDocument();
-                        using(var writer = doc2.CreateNavigator().AppendChild())
-                            _transform.Transform(doc1, null, writer);
+                        var blocks = new XmlDocument();
+                        using(var writer = blocks.CreateNavigator().AppendChild())
+                            _transform.Transform(events, null, writer);
 
                         // Expects the transformed root element to be the document's first child, each
                         // child being one event.
-                        foreach(XmlNode e in doc2.FirstChild.ChildNodes)
+                        foreach(XmlNode e in blocks.FirstChild.ChildNodes)
                         {
                             var t = e[TERMINAL_NODE];
                             // Events whose terminal is not a grouped terminal loaded by getTerminals
@@ -189,7 +189,7 @@ namespace IikoRESTPlugin
                             {
                                 XmlDocument from = new XmlDocument();
                                 //Добавление дополнительных полей
-                                addAdditionalChilds(e, doc2);
+                                addAdditionalChilds(e, blocks);
                                 //Изменение формата полей с числом
                                 listEditNode(e);
 
@@ -224,9 +224,9 @@ namespace IikoRESTPlugin
                     addElementAfterElement(xml, node, "waiterid", w.InnerText);
 
                 //Добавление userName
-                XmlElement t = node["user"];
-                if(t != null)
-                    addElementAfterElement(xml, node, "userName", USERS[t.InnerText]);
+                XmlElement u = node["user"];
+                if(u != null)
+                    addElementAfterElement(xml, node, "userName", USERS[u.InnerText]);
             }
             catch(Exception err)
             {
@@ -245,11 +245,11 @@ namespace IikoRESTPlugin
         private void addElementAfterElement(XmlDocument xml, XmlNode node, string nameNewElement, string valueNewElement)
         {
             // создаем новый элемент
-            XmlElement addElement1 = xml.CreateElement(nameNewElement);
+            XmlElement newElement = xml.CreateElement(nameNewElement);
             // добавляем текстовкый элемент
-            addElement1.InnerText = valueNewElement;
+            newElement.InnerText = valueNewElement;
             //добавление элемента в определенный узел
-            node.AppendChild(addElement1);
+            node.AppendChild(newElement);
 
         }
 
@@ -346,7 +346,7 @@ namespace IikoRESTPlugin
 
                     getTerminals();
                     //Сохранение списка сотрудников в словарь
-                    saveEmployess();
+                    saveEmployees();
                 }
                 // Raised even when authorisation returned no token; the return value still reports
                 // failure.
@@ -390,20 +390,20 @@ namespace IikoRESTPlugin
             }
         }
 
-        private void saveEmployess()
+        private void saveEmployees()
         {
             try
             {
                 XPathDocument doc = new XPathDocument(_service.GetEmployees(_token));
-                XPathNodeIterator nodesTerminals = doc.CreateNavigator().Select("//employees");
+                XPathNodeIterator nodesEmployees = doc.CreateNavigator().Select("//employees");
 
-                while(nodesTerminals.MoveNext())
+                while(nodesEmployees.MoveNext())
                 {
-                    XPathNodeIterator nodesTerminal = nodesTerminals.Current.Select(@"employee");
-                    while(nodesTerminal.MoveNext())
+                    XPathNodeIterator nodesEmployee = nodesEmployees.Current.Select(@"employee");
+                    while(nodesEmployee.MoveNext())
                     {
-                        var nodeId = nodesTerminal.Current.SelectSingleNode("id").Value;
-                        var nodeName = nodesTerminal.Current.SelectSingleNode("name").Value;
+                        var nodeId = nodesEmployee.Current.SelectSingleNode("id").Value;
+                        var nodeName = nodesEmployee.Current.SelectSingleNode("name").Value;
 
                         if(!string.IsNullOrEmpty(nodeId) && !string.IsNullOrEmpty(nodeName))
                         {
@@ -448,9 +448,9 @@ namespace IikoRESTPlugin
         private void saveXmlTitles(XPathDocument doc)
         {
             var sb = new StringBuilder();
-            var sb2 = new StringBuilder();
+            var functionNames = new StringBuilder();
 
-            sb2.AppendLine("[FUNCTIONNAME]");
+            functionNames.AppendLine("[FUNCTIONNAME]");
 
             genFunctions(
                 doc,
@@ -464,11 +464,11 @@ namespace IikoRESTPlugin
                 }, (funcNum, funcId, funcName) =>
                 {
                     sb.AppendLine();
-                    sb2.AppendLine(string.Format("{0}={1}", funcNum, funcName));
+                    functionNames.AppendLine(string.Format("{0}={1}", funcNum, funcName));
                 });
 
             // Appends the [FUNCTIONNAME] id=name index after all function sections.
-            sb.Append(sb2);
+            sb.Append(functionNames);
 
             System.IO.File.WriteAllText(Path.Combine(PathHelper.folderTemp(), "iiko_default_xml_titles.txt"), sb.ToString(), Encoding.Default);
         }

@@ -73,7 +73,7 @@ namespace SelvaVel
         public SelvaVelClass()
         {
             // The timer is created stopped; Start arms it.
-            m_timer = new Timer(sendRequestGetPurshases);
+            m_timer = new Timer(sendRequestGetPurchases);
         }
 
         public event EventHandler<DataReadyEventArgs> OnDataReady;
@@ -128,9 +128,9 @@ namespace SelvaVel
         {
             Stop();
             m_stopped = false;
-            // One-shot timer: the period is -1 and each callback re-arms it, so polls never
+            // One-shot timer: the period is Infinite and each callback re-arms it, so polls never
             // overlap.
-            m_timer.Change(m_settings.RequestInterval, -1);
+            m_timer.Change(m_settings.RequestInterval, Timeout.Infinite);
             return true;
         }
 
@@ -140,12 +140,12 @@ namespace SelvaVel
             lock (m_timer)
             {
                 m_stopped = true;
-                m_timer.Change(-1, -1);
+                m_timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             disconnected();
         }
 
-        private void sendRequestGetPurshases(object state)
+        private void sendRequestGetPurchases(object state)
         {
             // dateTo becomes the next poll's start, so consecutive windows meet with no gap.
             DateTime dateTo = DateTime.UtcNow;
@@ -177,7 +177,7 @@ namespace SelvaVel
             lock (m_timer)
             {
                 if (!m_stopped)
-                    m_timer.Change(m_settings.RequestInterval, -1);
+                    m_timer.Change(m_settings.RequestInterval, Timeout.Infinite);
             }
         }
 
