@@ -41,8 +41,7 @@ namespace LbvPlugin
             foreach (string s in new string[]{"$SXHDM", "$SXDBT"})
             {
                 CPatStr str = new CPatStr();
-                byte[] ba = Encoding.ASCII.GetBytes(s);
-                str.Set(ba);
+                str.Set(Encoding.ASCII.GetBytes(s));
                 _strs.Add(str);
             }
         }
