@@ -28,7 +28,7 @@ namespace ForwardCommon.StreamProcessor
         {
             if (pattern == null)
             {
-                // An empty pattern is allowed and then never matches.
+                // Only null is refused; an empty pattern is allowed and then never matches.
                 throw new ArgumentNullException(); 
             }
 
