@@ -20,7 +20,7 @@ namespace LOCPlugin
         public event EventHandler<DataReadyEventArgs> OnDataReady;
         public event EventHandler<ResponseEventArgs> OnResponse;
 
-        private CPatStr patStr;
+        private CPatStr _endFinder;
         private List<byte> _buffer = new List<byte>();
         private List<CPatStr> _separStrs = new List<CPatStr>();
 
@@ -39,9 +39,9 @@ namespace LOCPlugin
 
             // Seeing this marker triggers processing of everything buffered so far, including the
             // marker itself.
-            string testPattern = "cls";
-            patStr = new CPatStr();
-            patStr.Set(Encoding.ASCII.GetBytes(testPattern));
+            string endMarker = "cls";
+            _endFinder = new CPatStr();
+            _endFinder.Set(Encoding.ASCII.GetBytes(endMarker));
         }
 
 
@@ -57,7 +57,7 @@ namespace LOCPlugin
 
                     // The marker is matched on the byte that completes it, before the byte is
                     // added to the buffer.
-                    if (patStr.Find(data[i]))
+                    if (_endFinder.Find(data[i]))
                     {
                       _allow = true;
                     }
