@@ -32,9 +32,9 @@ namespace LOCPlugin
 
             foreach (string strParam in separParams)
             {
-                CPatStr psTemp = new CPatStr();
-                psTemp.Set(Encoding.ASCII.GetBytes(strParam));
-                _separStrs.Add(psTemp);
+                CPatStr finder = new CPatStr();
+                finder.Set(Encoding.ASCII.GetBytes(strParam));
+                _separStrs.Add(finder);
             }
 
             // Seeing this marker triggers processing of everything buffered so far, including the
@@ -73,7 +73,7 @@ namespace LOCPlugin
 
                         List<byte> currentLine = new List<byte>();
                         bool separated = false;
-                        StringBuilder sbuTemp = new StringBuilder();
+                        StringBuilder text = new StringBuilder();
                         for (int j = 0; j < _buffer.Count; j++)
                         {
                             foreach (CPatStr separ in _separStrs)
@@ -90,17 +90,17 @@ namespace LOCPlugin
                             // marker.
                             if (separated)
                             {
-                                sbuTemp.Append(Encoding.ASCII.GetString(currentLine.ToArray()));
+                                text.Append(Encoding.ASCII.GetString(currentLine.ToArray()));
                                 currentLine.Clear();
                                 separated = false;
                             }
                         }
 
                         
-                        if (sbuTemp.Length > 0)
+                        if (text.Length > 0)
                         {
                             TransactionBlock trBlock = new TransactionBlock(FUNCTION_NUMBER, FUNCTION_NAME);
-                            trBlock.AddValue(VALUE_PARAM, sbuTemp.ToString());
+                            trBlock.AddValue(VALUE_PARAM, text.ToString());
                             // Raised without a null check; if there is no subscriber, the
                             // exception goes to OnPosError from the catch below and the rest of
                             // this data chunk is lost.
