@@ -46,14 +46,14 @@ namespace ForwardCommon.StreamProcessor
                 // start emits nothing.
                 if (OnDataReady != null)
                 {
-                    int n = _buffer.Count;
-                    if (n > 0)
+                    int length = _buffer.Count;
+                    if (length > 0)
                     {
-                        byte[] b1 = new byte[n];
-                        _buffer.CopyTo(0, b1, 0, n);
+                        byte[] data = new byte[length];
+                        _buffer.CopyTo(0, data, 0, length);
                         // A copy is handed out, so later buffer changes do not alter data already
                         // delivered.
-                        OnDataReady(this, new DataReadyArgs(b1));
+                        OnDataReady(this, new DataReadyArgs(data));
                     }
                 }
                 _buffer.Clear();
