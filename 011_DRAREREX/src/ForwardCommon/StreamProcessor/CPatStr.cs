@@ -31,11 +31,11 @@ namespace ForwardCommon.StreamProcessor
             {
                 // Only prefixes up to one longer than the best previous match can extend, so the
                 // scan is capped there and at the last index.
-                int n = Math.Min(_maxMatch + 1, _length - 1);
+                int currentMax = Math.Min(_maxMatch + 1, _length - 1);
                 _maxMatch = 0;
                 // Walking from high to low lets _matches[i-1] still hold the previous byte's state
                 // while index i is updated.
-                for (int i = n; i >= 0; i--)
+                for (int i = currentMax; i >= 0; i--)
                 {
                     if (i == 0 || _matches[i - 1])
                     {
