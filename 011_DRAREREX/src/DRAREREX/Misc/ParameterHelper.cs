@@ -23,9 +23,8 @@ namespace DRAREREX.Misc
         /// </summary>
         public static T CheckNull<T>(T entity, string name)
         {
-            // The cast to object lets the null test compile for unconstrained T; value types never
-            // throw here.
-            if ((object)entity == null)
+            // Non-nullable value types are never null, so they never throw here.
+            if (entity == null)
                 throw new ArgumentNullException(name);
             return entity;
         }
