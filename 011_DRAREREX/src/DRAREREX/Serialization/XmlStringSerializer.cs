@@ -147,9 +147,9 @@ namespace DRAREREX.Serialization
 
         public static string ToXML(T value)
         {
-            XmlStringSerializer<T> sri = new XmlStringSerializer<T>();
-            sri.Serialize(value);
-            return sri.XML;
+            XmlStringSerializer<T> serializer = new XmlStringSerializer<T>();
+            serializer.Serialize(value);
+            return serializer.XML;
         }
 
         public bool Serialize(T value)
