@@ -140,9 +140,9 @@ namespace LogisticsSystem {
 		/// </summary>
 		public void Stop() {
 			if(_timer != null) {
-				// Change(-1, -1) disables the timer without disposing it, so Start can arm it
-				// again.
-				_timer.Change(-1, -1);
+				// Change(Infinite, Infinite) disables the timer without disposing it, so Start can
+				// arm it again.
+				_timer.Change(Timeout.Infinite, Timeout.Infinite);
 			}
 		}
 
