@@ -21,7 +21,7 @@ namespace LogisticsSystem {
 		private LogisticsSystemSettings _settings;
 		private Timer _timer;
 		private TimeSpan _startTime;
-		private string[] _headlines;
+		private string[] _headers;
 		private FileInfo _currentFileCSV;
 		private readonly List<DataTransactionStep> STEPS;
 
@@ -185,7 +185,7 @@ namespace LogisticsSystem {
 					// The first row holds the column headers; each later row becomes one block per
 					// stage.
 					if(counterLine == 0) {
-						_headlines = fields;
+						_headers = fields;
 					} else {
 						generateXmlPacket(fields);
 					}
@@ -206,7 +206,7 @@ namespace LogisticsSystem {
 				foreach(var value in valueArray) {
 					// Headers are indexed from the stage's skip offset, so a row longer than the
 					// header row throws here.
-					string header = _headlines[headersIterator];
+					string header = _headers[headersIterator];
 					// Case-sensitive match, so a header with "Timestamp" is not treated as a time.
 					if(header.IndexOf("timestamp") != -1) {
 						// An empty timestamp becomes the current local time; a value that does not
