@@ -202,11 +202,11 @@ namespace LogisticsSystem {
 				// Skip/Take never throw, so a short row simply yields fewer values for a stage.
 				string[] valueArray = fields.Skip(step.SkipFields).Take(step.TakeFields).ToArray();
 
-				int headersIterator = step.SkipFields;
+				int headerIndex = step.SkipFields;
 				foreach(var value in valueArray) {
 					// Headers are indexed from the stage's skip offset, so a row longer than the
 					// header row throws here.
-					string header = _headers[headersIterator];
+					string header = _headers[headerIndex];
 					// Case-sensitive match, so a header with "Timestamp" is not treated as a time.
 					if(header.IndexOf("timestamp") != -1) {
 						// An empty timestamp becomes the current local time; a value that does not
@@ -217,7 +217,7 @@ namespace LogisticsSystem {
 					} else {
 						trBlock.AddValue(header, value);
 					}
-					headersIterator++;
+					headerIndex++;
 				}
 				functionNumber++;
 
