@@ -38,7 +38,7 @@ namespace DRAREREX.Misc {
 		#region Multiply thread processing
 
 		public static void BeginInvoke<T>(Action<T> del, T param) {
-			BeginInvoke((ISynchronizeInvoke)null, del, param);
+			BeginInvoke(null, del, param);
 		}
 
 		public static void BeginInvoke(Action del) {
