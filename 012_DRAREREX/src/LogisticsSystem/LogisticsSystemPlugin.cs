@@ -21,7 +21,7 @@ namespace LogisticsSystem {
 		private LogisticsSystemSettings _settings;
 		private Timer _timer;
 		private TimeSpan _startTime;
-		private string[] _headlines;
+		private string[] _headers;
 		private FileInfo _currentFileCSV;
 		private readonly List<DataTransactionStep> STEPS;
 
@@ -140,9 +140,9 @@ namespace LogisticsSystem {
 		/// </summary>
 		public void Stop() {
 			if(_timer != null) {
-				// Change(-1, -1) disables the timer without disposing it, so Start can arm it
-				// again.
-				_timer.Change(-1, -1);
+				// Change(Infinite, Infinite) disables the timer without disposing it, so Start can
+				// arm it again.
+				_timer.Change(Timeout.Infinite, Timeout.Infinite);
 			}
 		}
 
@@ -185,7 +185,7 @@ namespace LogisticsSystem {
 					// The first row holds the column headers; each later row becomes one block per
 					// stage.
 					if(counterLine == 0) {
-						_headlines = fields;
+						_headers = fields;
 					} else {
 						generateXmlPacket(fields);
 					}
@@ -202,11 +202,11 @@ namespace LogisticsSystem {
 				// Skip/Take never throw, so a short row simply yields fewer values for a stage.
 				string[] valueArray = fields.Skip(step.SkipFields).Take(step.TakeFields).ToArray();
 
-				int headersIterator = step.SkipFields;
+				int headerIndex = step.SkipFields;
 				foreach(var value in valueArray) {
 					// Headers are indexed from the stage's skip offset, so a row longer than the
 					// header row throws here.
-					string header = _headlines[headersIterator];
+					string header = _headers[headerIndex];
 					// Case-sensitive match, so a header with "Timestamp" is not treated as a time.
 					if(header.IndexOf("timestamp") != -1) {
 						// An empty timestamp becomes the current local time; a value that does not
@@ -217,7 +217,7 @@ namespace LogisticsSystem {
 					} else {
 						trBlock.AddValue(header, value);
 					}
-					headersIterator++;
+					headerIndex++;
 				}
 				functionNumber++;
 
