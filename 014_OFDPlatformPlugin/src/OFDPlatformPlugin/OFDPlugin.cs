@@ -194,15 +194,15 @@ namespace OFDPlatformPlugin
             {
                 try
                 {
-                    String KKTSData = m_ofdClient.GetKKTS();
-                    m_kktsData = KKTSData.FromJson<KKTSData>();
+                    String kktsJson = m_ofdClient.GetKKTS();
+                    m_kktsData = kktsJson.FromJson<KKTSData>();
 
                     // Any null level in the response throws here and is reported through
                     // OnPosError; zero branches simply leaves the plugin disconnected.
                     if (m_kktsData.kktList.orgBranches.Length > 0)
                     {
                         connected();
-                        addLog("List kkts organization: " + KKTSData);
+                        addLog("List kkts organization: " + kktsJson);
                         return true;
                     }
                 }
@@ -268,19 +268,19 @@ namespace OFDPlatformPlugin
             try
             {
                 // Requests receipts for the current UTC moment on every poll.
-                String receipt = m_ofdClient.GetReceipts(curKkt.kktRegNumber, DateTime.UtcNow);
-                var rec = receipt.FromJson<ReceiptData>();
+                String receiptsJson = m_ofdClient.GetReceipts(curKkt.kktRegNumber, DateTime.UtcNow);
+                var receiptData = receiptsJson.FromJson<ReceiptData>();
 
                 // For each receipt the order open, items, close is sent, and the host relies on it
                 // to build one check.
-                foreach (var I in rec.receipts)
+                foreach (var receipt in receiptData.receipts)
                 {
-                    sendEvent(I, FUNCTION_OPEN_CHECK, I.kktRegId);
-                    foreach (var item in I.items)
+                    sendEvent(receipt, FUNCTION_OPEN_CHECK, receipt.kktRegId);
+                    foreach (var item in receipt.items)
                     {
-                        sendEvent(item, FUNCTION_ADD_VALUE_CHECK, I.kktRegId);
+                        sendEvent(item, FUNCTION_ADD_VALUE_CHECK, receipt.kktRegId);
                     }
-                    sendEndReceiptEvent(I.rqId.ToString(), I.kktRegId);
+                    sendEndReceiptEvent(receipt.rqId.ToString(), receipt.kktRegId);
                 }
             }
             catch (Exception ex)
