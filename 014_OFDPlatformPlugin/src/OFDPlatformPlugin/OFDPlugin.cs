@@ -226,7 +226,7 @@ namespace OFDPlatformPlugin
                 {
                     // Flattens registers held directly on each top-level branch and on its direct
                     // sub-branches; deeper nesting is not visited.
-                    var allKKTs = m_kktsData.kktList.orgBranches.SelectMany(fLevel => fLevel.branches.SelectMany(branchs => branchs.kkts).Concat(fLevel.kkts));
+                    var allKKTs = m_kktsData.kktList.orgBranches.SelectMany(fLevel => fLevel.branches.SelectMany(branch => branch.kkts).Concat(fLevel.kkts));
 
                     foreach (var curKkt in allKKTs)
                     {
@@ -342,12 +342,12 @@ namespace OFDPlatformPlugin
         /// <param name="valueElement">Значение ноды</param>
         private void addAdditionalElement(XmlDocument xml, String nameElement, String valueElement)
         {
-            XmlElement fnmNode = xml.CreateElement(nameElement);
-            fnmNode.InnerText = valueElement;
+            XmlElement element = xml.CreateElement(nameElement);
+            element.InnerText = valueElement;
 
             // Relies on dataToXml having produced a root element; after a serialization error
             // DocumentElement is null and this throws.
-            xml.DocumentElement.AppendChild(fnmNode);
+            xml.DocumentElement.AppendChild(element);
         }
 
         /// <summary>
