@@ -97,7 +97,7 @@ namespace OFDPlatformPlugin
         }
 
         #region implementation of IAutonomousPosPlugin
-        public void Plugin() { }
+        public OFDPlugin() { }
 
         /// <summary>
         /// Returns false with errorMessage set when the settings XML does not deserialize; the
