@@ -33,7 +33,7 @@ namespace LanleNix
 		private ForwardCommon.StreamProcessor.IByteStreamSplitter _splitter = new ForwardCommon.StreamProcessor.BlockSplitter(ENCODING.GetBytes(START_BLOCK), ENCODING.GetBytes(END_BLOCK));
 		private readonly System.Globalization.CultureInfo _provider = System.Globalization.CultureInfo.InvariantCulture;
 		public readonly Dictionary<string, DateTime> _times = new Dictionary<string, DateTime>();
-		private readonly TimeSpan _pingPeriod = new TimeSpan(0, 0, 1);
+		private readonly TimeSpan _pingPeriod = new TimeSpan(0, 0, PING_KEEPALIVE_SECONDS);
 		private System.Threading.Timer _pingTimer;
 
 		public LanleNixClass()
