@@ -127,7 +127,6 @@ namespace LanleNix
 
 		private void sendInfo(string id, host host)
 		{
-			string dateTimeString = host.detector.date.value + " " + host.detector.time.value;
 			// The block timestamp is the time of receipt; the detector's own date and time are
 			// passed only as values.
 			DateTime dateTime = DateTime.Now;
