@@ -97,7 +97,7 @@ namespace OFDPlatformPlugin
         }
 
         #region implementation of IAutonomousPosPlugin
-        public void Plugin() { }
+        public OFDPlugin() { }
 
         /// <summary>
         /// Returns false with errorMessage set when the settings XML does not deserialize; the
@@ -194,15 +194,15 @@ namespace OFDPlatformPlugin
             {
                 try
                 {
-                    String KKTSData = m_ofdClient.GetKKTS();
-                    m_kktsData = KKTSData.FromJson<KKTSData>();
+                    String kktsJson = m_ofdClient.GetKKTS();
+                    m_kktsData = kktsJson.FromJson<KKTSData>();
 
                     // Any null level in the response throws here and is reported through
                     // OnPosError; zero branches simply leaves the plugin disconnected.
                     if (m_kktsData.kktList.orgBranches.Length > 0)
                     {
                         connected();
-                        addLog("List kkts organization: " + KKTSData);
+                        addLog("List kkts organization: " + kktsJson);
                         return true;
                     }
                 }
@@ -226,7 +226,7 @@ namespace OFDPlatformPlugin
                 {
                     // Flattens registers held directly on each top-level branch and on its direct
                     // sub-branches; deeper nesting is not visited.
-                    var allKKTs = m_kktsData.kktList.orgBranches.SelectMany(fLevel => fLevel.branches.SelectMany(branchs => branchs.kkts).Concat(fLevel.kkts));
+                    var allKKTs = m_kktsData.kktList.orgBranches.SelectMany(fLevel => fLevel.branches.SelectMany(branch => branch.kkts).Concat(fLevel.kkts));
 
                     foreach (var curKkt in allKKTs)
                     {
@@ -268,19 +268,19 @@ namespace OFDPlatformPlugin
             try
             {
                 // Requests receipts for the current UTC moment on every poll.
-                String receipt = m_ofdClient.GetReceipts(curKkt.kktRegNumber, DateTime.UtcNow);
-                var rec = receipt.FromJson<ReceiptData>();
+                String receiptsJson = m_ofdClient.GetReceipts(curKkt.kktRegNumber, DateTime.UtcNow);
+                var receiptData = receiptsJson.FromJson<ReceiptData>();
 
                 // For each receipt the order open, items, close is sent, and the host relies on it
                 // to build one check.
-                foreach (var I in rec.receipts)
+                foreach (var receipt in receiptData.receipts)
                 {
-                    sendEvent(I, FUNCTION_OPEN_CHECK, I.kktRegId);
-                    foreach (var item in I.items)
+                    sendEvent(receipt, FUNCTION_OPEN_CHECK, receipt.kktRegId);
+                    foreach (var item in receipt.items)
                     {
-                        sendEvent(item, FUNCTION_ADD_VALUE_CHECK, I.kktRegId);
+                        sendEvent(item, FUNCTION_ADD_VALUE_CHECK, receipt.kktRegId);
                     }
-                    sendEndReceiptEvent(I.rqId.ToString(), I.kktRegId);
+                    sendEndReceiptEvent(receipt.rqId.ToString(), receipt.kktRegId);
                 }
             }
             catch (Exception ex)
@@ -342,12 +342,12 @@ namespace OFDPlatformPlugin
         /// <param name="valueElement">Значение ноды</param>
         private void addAdditionalElement(XmlDocument xml, String nameElement, String valueElement)
         {
-            XmlElement fnmNode = xml.CreateElement(nameElement);
-            fnmNode.InnerText = valueElement;
+            XmlElement element = xml.CreateElement(nameElement);
+            element.InnerText = valueElement;
 
             // Relies on dataToXml having produced a root element; after a serialization error
             // DocumentElement is null and this throws.
-            xml.DocumentElement.AppendChild(fnmNode);
+            xml.DocumentElement.AppendChild(element);
         }
 
         /// <summary>
