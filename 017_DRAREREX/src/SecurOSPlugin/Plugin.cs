@@ -83,7 +83,7 @@ namespace SecurOSPlugin
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Authorization
                 = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(_authData));
-            _httpClient.BaseAddress = new Uri(@_settings.BaseApiURL);
+            _httpClient.BaseAddress = new Uri(_settings.BaseApiURL);
             _httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
         }
@@ -224,7 +224,7 @@ namespace SecurOSPlugin
                                 camId = string.IsNullOrEmpty(camId)? "*":subscr.id_terminal;
                             }
 
-                            OnDataReady(this, new DataReadyEventArgs(camId, block.Xml, (XmlDocument)null));
+                            OnDataReady(this, new DataReadyEventArgs(camId, block.Xml, null));
                         }
                         else
                         {
