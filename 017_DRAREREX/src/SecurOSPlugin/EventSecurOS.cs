@@ -53,7 +53,7 @@ namespace SecurOSPlugin
             public string img_uuid { get; set; }
         }
 
-        public class RootСommentData
+        public class RootCommentData
         {
             public string cam_id { get; set; }
             public string thumb_name { get; set; }

@@ -197,7 +197,7 @@ namespace SecurOSPlugin
                             block.AddValue("type", item.type);
                             block.AddValue("type_id", item.id);
                             block.AddValue("timestamp", item.time);
-                            var objCommentSec = JSONHelper.FromJson<RootСommentData>(item.@params.comment);
+                            var objCommentSec = JSONHelper.FromJson<RootCommentData>(item.@params.comment);
                             var camId = string.Empty;
 
                             if (item.type == "FACE_X_SERVER")

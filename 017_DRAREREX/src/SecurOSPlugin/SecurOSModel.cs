@@ -114,11 +114,7 @@ namespace SecurOSPlugin
         public string notes { get; set; }
     }
 
-    /// <summary>
-    /// The first letter of this class name is a non-ASCII character, so searching for the name with
-    /// an ASCII "C" will not find it.
-    /// </summary>
-    public class RootСommentData
+    public class RootCommentData
     {
         public Links _links { get; set; }
         public BoundingBox bounding_box { get; set; }
