@@ -122,7 +122,7 @@ namespace SecurOSPlugin
                                 if(ValidAndSuccessResponse(rootObject,"Subscribes" ))
                                 {
                                     SubscribeInfo subscrInfo = new SubscribeInfo();
-                                    subscrInfo.id_subsribe = rootObject.data.id;
+                                    subscrInfo.id_subscribe = rootObject.data.id;
                                     subscrInfo.id_terminal = objInfo.idTerminal;
                                     List<Filter> filtersList = new List<Filter>();
                                     foreach (var item in objInfo.SubscribeEvent)
@@ -166,11 +166,11 @@ namespace SecurOSPlugin
 
         bool ValidAndSuccessResponse(SecurOSResponse resp,string operation)
         {
-            bool validSucccess = resp.status == STATUS_OK;
-            logType type = validSucccess ? logType.Info : logType.Error;
+            bool validSuccess = resp.status == STATUS_OK;
+            logType type = validSuccess ? logType.Info : logType.Error;
             string message = string.Format("[Response][{0}] to event: Action={1}  Id={2}  Type={3}  Status={4}", operation, resp.data.filter.action, resp.data.filter.id, resp.data.filter.type, resp.status);
             addLog(message, type);
-            return validSucccess;
+            return validSuccess;
         }
 
         public void EventReceiver(string response)
@@ -291,7 +291,7 @@ namespace SecurOSPlugin
                 {
                     foreach (SubscribeInfo item in _subscribes.Keys)
                     {
-                        using (HttpResponseMessage response = SendRequest(SecurOSUrl.UnSubscriptionsEventUrl(item.id_subsribe), "DELETE").Result)
+                        using (HttpResponseMessage response = SendRequest(SecurOSUrl.UnSubscriptionsEventUrl(item.id_subscribe), "DELETE").Result)
                         {
                             if (response.StatusCode == HttpStatusCode.OK)
                             {
@@ -304,7 +304,7 @@ namespace SecurOSPlugin
                             }
                             else
                             {
-                                string urlUnsubscribe = SecurOSUrl.UnSubscriptionsEventUrl(item.id_subsribe);
+                                string urlUnsubscribe = SecurOSUrl.UnSubscriptionsEventUrl(item.id_subscribe);
                                 string logMsg = string.Format("Unsubscriptions problem: url = {0}",urlUnsubscribe );
                                 addLog(logMsg, logType.Error);
                             }

@@ -8,7 +8,7 @@ namespace SecurOSPlugin
         /// <summary>
         /// uri подписки
         /// </summary>
-        public string id_subsribe;
+        public string id_subscribe;
         /// <summary>
         /// uri терминала
         /// </summary>

@@ -18,7 +18,7 @@ namespace SecurOSPlugin
 
         string _url;
         volatile bool isListening;
-        Thread bgListnearThread;
+        Thread bgListenerThread;
 
         HttpListener _listener;
         HttpListenerContext context;
@@ -42,9 +42,9 @@ namespace SecurOSPlugin
                 isListening = true;
                 onLog("Start listener server ...", logType.Info);
 
-                bgListnearThread = new Thread(new ThreadStart(Start));
-                bgListnearThread.IsBackground = true;
-                bgListnearThread.Start();
+                bgListenerThread = new Thread(new ThreadStart(Start));
+                bgListenerThread.IsBackground = true;
+                bgListenerThread.Start();
             }
             catch (Exception ex)
             {
@@ -112,12 +112,12 @@ namespace SecurOSPlugin
         public void StopListen()
         {
             onLog("Stop listener server ...", logType.Info);
-            if (bgListnearThread != null && _listener != null)
+            if (bgListenerThread != null && _listener != null)
             {
                 _listener.Stop();
                 _listener.Close();
 
-                bgListnearThread.Join(1000);
+                bgListenerThread.Join(1000);
             }
         }
 
