@@ -75,7 +75,7 @@ namespace SecurOSPlugin
                         System.Text.Encoding encoding = request.ContentEncoding;
 
                         System.IO.StreamReader reader = new System.IO.StreamReader(body, encoding);
-                        string s = reader.ReadToEnd();
+                        string content = reader.ReadToEnd();
 
                         response.Headers.Clear();
                         response.SendChunked = false;
@@ -85,7 +85,7 @@ namespace SecurOSPlugin
 
                         response.Close();
 
-                        onEventData(s);
+                        onEventData(content);
                     }
                     catch (Exception ex)
                     {
