@@ -38,7 +38,7 @@ namespace TransformXmlPlugin
         /// Loads BlockNode and XsltFile from the settings file; on failure it reports the error to
         /// the host, then rethrows so construction fails.
         /// </summary>
-        private void serializeSettings()
+        private void loadSettings()
         {
             var xmlSerializer = new XmlSerializer(typeof(Settings));
             try
@@ -79,7 +79,7 @@ namespace TransformXmlPlugin
         /// </summary>
         public Plugin()
         {
-            serializeSettings();
+            loadSettings();
             try
             {
                 // Only the exact form <Node> is matched; an opening tag with attributes or
