@@ -45,9 +45,9 @@ namespace TransformXmlPlugin
             {
                 using (TextReader reader = new StreamReader(Path.Combine(PluginPathHelper.PathHelper.folderSettings(), XML_PLUGIN_SETTINGS)))
                 {
-                    var multiSettings = (Settings)xmlSerializer.Deserialize(reader);
-                    m_BlockNode = multiSettings.BlockNode;
-                    m_xslt = multiSettings.XsltFile;
+                    var settings = (Settings)xmlSerializer.Deserialize(reader);
+                    m_BlockNode = settings.BlockNode;
+                    m_xslt = settings.XsltFile;
 
                 }
             }
@@ -90,9 +90,9 @@ namespace TransformXmlPlugin
                 _splitter = new BlockSplitter(ENCODING.GetBytes(blockStart), ENCODING.GetBytes(blockEnd));
                 _splitter.OnDataReady += onDataReady;
 
-                var c = Path.Combine(PluginPathHelper.PathHelper.folderTransformations(), m_xslt);
+                var xsltPath = Path.Combine(PluginPathHelper.PathHelper.folderTransformations(), m_xslt);
                 
-				_transform.Load(c);
+				_transform.Load(xsltPath);
             }
             catch (Exception ex)
             {
