@@ -35,14 +35,14 @@ namespace TruckScale1Plugin
                         // been collected, so a frame without CR is still cut off.
                         if (data[i] == 13 || _currentPosition > 6)
                         {
-                            var temp = 0;
-                            // Parsing failure leaves temp at 0, so blank or non-numeric readings
+                            var weight = 0;
+                            // Parsing failure leaves weight at 0, so blank or non-numeric readings
                             // are dropped silently.
-                            Int32.TryParse(_sb.ToString(), out temp);
-                            if (temp > 0)
+                            Int32.TryParse(_sb.ToString(), out weight);
+                            if (weight > 0)
                             {
                                 var transaction = new TransactionBlock(FUNCTION_NUMBER, FUNCTION_NAME);
-                                // The trimmed text is sent rather than temp, keeping the scale's
+                                // The trimmed text is sent rather than weight, keeping the scale's
                                 // own formatting; e.g. " 01250" becomes "01250".
                                 transaction.AddValue(WEIGHT_PARAM, _sb.ToString().Trim());
                                 OnDataReady(this, new DataReadyEventArgs("*", transaction.Xml, null));
