@@ -22,8 +22,8 @@ namespace TruckScalesPlugin
 
         private const string VALUE_PARAM = "Value";
 
-        private static readonly byte XON_BYTE = 0x02;
-        private static readonly byte XOFF_BYTE = 0x03;
+        private static readonly byte STX_BYTE = 0x02;
+        private static readonly byte ETX_BYTE = 0x03;
 
         private static readonly int INVALID_POSITION = -1;
 
@@ -68,7 +68,7 @@ namespace TruckScalesPlugin
                 // Otherwise the loop stops once every buffered byte has been scanned.
                 while (_buffer.Count > 0 && _buffer.Count > _readPosition)
                 {
-                    if (_buffer[0] == XON_BYTE)
+                    if (_buffer[0] == STX_BYTE)
                     {
                         if (_readPosition == INVALID_POSITION)
                         {
@@ -79,7 +79,7 @@ namespace TruckScalesPlugin
                         {
                             break;
                         }
-                        if (_buffer[_readPosition] == XOFF_BYTE)
+                        if (_buffer[_readPosition] == ETX_BYTE)
                         {
                             // The frame includes both the start and end bytes. For example, end
                             // byte at index 11 gives a 12-byte block.
@@ -97,14 +97,14 @@ namespace TruckScalesPlugin
                         {
                             while (_buffer.Count > _readPosition)
                             {
-                                if (_buffer[_readPosition] == XOFF_BYTE)
+                                if (_buffer[_readPosition] == ETX_BYTE)
                                 {
                                     break;
                                 }
                                 // A new start byte before any end byte drops the incomplete frame.
                                 // The buffer then begins at the new start byte, and the outer loop
                                 // takes it up again.
-                                if (_buffer[_readPosition] == XON_BYTE)
+                                if (_buffer[_readPosition] == STX_BYTE)
                                 {
                                     _buffer.RemoveRange(0, _readPosition);
                                     _readPosition = INVALID_POSITION;
