@@ -83,7 +83,7 @@ namespace SecurOSPlugin
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Authorization
                 = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(_authData));
-            _httpClient.BaseAddress = new Uri(@_settings.BaseApiURL);
+            _httpClient.BaseAddress = new Uri(_settings.BaseApiURL);
             _httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
         }
@@ -122,7 +122,7 @@ namespace SecurOSPlugin
                                 if(ValidAndSuccessResponse(rootObject,"Subscribes" ))
                                 {
                                     SubscribeInfo subscrInfo = new SubscribeInfo();
-                                    subscrInfo.id_subsribe = rootObject.data.id;
+                                    subscrInfo.id_subscribe = rootObject.data.id;
                                     subscrInfo.id_terminal = objInfo.idTerminal;
                                     List<Filter> filtersList = new List<Filter>();
                                     foreach (var item in objInfo.SubscribeEvent)
@@ -166,11 +166,11 @@ namespace SecurOSPlugin
 
         bool ValidAndSuccessResponse(SecurOSResponse resp,string operation)
         {
-            bool validSucccess = resp.status == STATUS_OK;
-            logType type = validSucccess ? logType.Info : logType.Error;
+            bool validSuccess = resp.status == STATUS_OK;
+            logType type = validSuccess ? logType.Info : logType.Error;
             string message = string.Format("[Response][{0}] to event: Action={1}  Id={2}  Type={3}  Status={4}", operation, resp.data.filter.action, resp.data.filter.id, resp.data.filter.type, resp.status);
             addLog(message, type);
-            return validSucccess;
+            return validSuccess;
         }
 
         public void EventReceiver(string response)
@@ -197,7 +197,7 @@ namespace SecurOSPlugin
                             block.AddValue("type", item.type);
                             block.AddValue("type_id", item.id);
                             block.AddValue("timestamp", item.time);
-                            var objCommentSec = JSONHelper.FromJson<RootСommentData>(item.@params.comment);
+                            var objCommentSec = JSONHelper.FromJson<RootCommentData>(item.@params.comment);
                             var camId = string.Empty;
 
                             if (item.type == "FACE_X_SERVER")
@@ -224,7 +224,7 @@ namespace SecurOSPlugin
                                 camId = string.IsNullOrEmpty(camId)? "*":subscr.id_terminal;
                             }
 
-                            OnDataReady(this, new DataReadyEventArgs(camId, block.Xml, (XmlDocument)null));
+                            OnDataReady(this, new DataReadyEventArgs(camId, block.Xml, null));
                         }
                         else
                         {
@@ -291,7 +291,7 @@ namespace SecurOSPlugin
                 {
                     foreach (SubscribeInfo item in _subscribes.Keys)
                     {
-                        using (HttpResponseMessage response = SendRequest(SecurOSUrl.UnSubscriptionsEventUrl(item.id_subsribe), "DELETE").Result)
+                        using (HttpResponseMessage response = SendRequest(SecurOSUrl.UnSubscriptionsEventUrl(item.id_subscribe), "DELETE").Result)
                         {
                             if (response.StatusCode == HttpStatusCode.OK)
                             {
@@ -304,7 +304,7 @@ namespace SecurOSPlugin
                             }
                             else
                             {
-                                string urlUnsubscribe = SecurOSUrl.UnSubscriptionsEventUrl(item.id_subsribe);
+                                string urlUnsubscribe = SecurOSUrl.UnSubscriptionsEventUrl(item.id_subscribe);
                                 string logMsg = string.Format("Unsubscriptions problem: url = {0}",urlUnsubscribe );
                                 addLog(logMsg, logType.Error);
                             }

@@ -38,16 +38,16 @@ namespace TransformXmlPlugin
         /// Loads BlockNode and XsltFile from the settings file; on failure it reports the error to
         /// the host, then rethrows so construction fails.
         /// </summary>
-        private void serializeSettings()
+        private void loadSettings()
         {
             var xmlSerializer = new XmlSerializer(typeof(Settings));
             try
             {
                 using (TextReader reader = new StreamReader(Path.Combine(PluginPathHelper.PathHelper.folderSettings(), XML_PLUGIN_SETTINGS)))
                 {
-                    var multiSettings = (Settings)xmlSerializer.Deserialize(reader);
-                    m_BlockNode = multiSettings.BlockNode;
-                    m_xslt = multiSettings.XsltFile;
+                    var settings = (Settings)xmlSerializer.Deserialize(reader);
+                    m_BlockNode = settings.BlockNode;
+                    m_xslt = settings.XsltFile;
 
                 }
             }
@@ -79,7 +79,7 @@ namespace TransformXmlPlugin
         /// </summary>
         public Plugin()
         {
-            serializeSettings();
+            loadSettings();
             try
             {
                 // Only the exact form <Node> is matched; an opening tag with attributes or
@@ -90,9 +90,9 @@ namespace TransformXmlPlugin
                 _splitter = new BlockSplitter(ENCODING.GetBytes(blockStart), ENCODING.GetBytes(blockEnd));
                 _splitter.OnDataReady += onDataReady;
 
-                var c = Path.Combine(PluginPathHelper.PathHelper.folderTransformations(), m_xslt);
+                var xsltPath = Path.Combine(PluginPathHelper.PathHelper.folderTransformations(), m_xslt);
                 
-				_transform.Load(c);
+				_transform.Load(xsltPath);
             }
             catch (Exception ex)
             {
